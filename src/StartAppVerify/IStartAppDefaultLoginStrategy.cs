@@ -1,0 +1,18 @@
+using System;
+using Kingdee.BOS.Authentication;
+using Kingdee.BOS.ServiceFacade.KDServiceFx;
+
+namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
+{
+    public interface IStartAppDefaultLoginStrategy
+    {
+        void initProtocolParameter(StartAppParameterProtocol sapp);
+
+        void VerifyLogin(KDServiceContext context, StartAppResult ret, StartAppParameterProtocol sapp, Action<KDServiceContext, StartAppResult, Kingdee.BOS.Authentication.PluginLoginInfo> DoLoginCore);
+
+    }
+    public interface IStartAppDefaultLoginStrategyExt : IStartAppDefaultLoginStrategy
+    {
+        void VerifyLoginExt(KDServiceContext context, StartAppResult ret, StartAppParameterProtocol sapp, Action<KDServiceContext, StartAppResult, Kingdee.BOS.Authentication.PluginLoginInfo, StartAppParameterProtocol> DoLoginCoreExt);
+    }
+}
