@@ -1,0 +1,197 @@
+// The host's part: serves the project's services over HTTP on 127.0.0.1. A request is
+// POST /<full type name>.<method>.common.kdsvc with a JSON array of the method's arguments; each
+// request gets a real System.Web HttpContext, and each session cookie one KDServiceSession.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Web;
+using System.Web.Hosting;
+using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.ServiceFacade.KDServiceFx;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace ExampleHost
+{
+    public class ServiceHost
+    {
+        private const string Suffix = ".common.kdsvc";
+        private const string SessionCookie = "kdsvcsessionid";
+        private static readonly Assembly services = Assembly.Load("ServicesStub");
+        private readonly JsonSerializerSettings json = new JsonSerializerSettings
+        {
+            ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
+            Converters = { new DynamicObjectConverter() }
+        };
+        private readonly HttpListener listener = new HttpListener();
+
+        public void Start(int port)
+        {
+            listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); }
+                    catch (HttpListenerException) { return; }
+                    catch (ObjectDisposedException) { return; }
+                    ThreadPool.QueueUserWorkItem(_ => Serve(context));
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Stop()
+        {
+            listener.Close();
+        }
+
+        private void Serve(HttpListenerContext context)
+        {
+            HttpListenerResponse response = context.Response;
+            try
+            {
+                string text;
+                try
+                {
+                    text = JsonConvert.SerializeObject(Invoke(context), json);
+                    response.ContentType = "application/json; charset=utf-8";
+                }
+                catch (Exception ex)
+                {
+                    while (ex is TargetInvocationException && ex.InnerException != null) ex = ex.InnerException;
+                    Console.Error.WriteLine(ex);
+                    response.StatusCode = ex is EntryPointNotFoundException ? 404 : 500;
+                    response.ContentType = "text/plain; charset=utf-8";
+                    text = ex.Message;
+                }
+                byte[] bytes = Encoding.UTF8.GetBytes(text);
+                response.ContentLength64 = bytes.Length;
+                response.OutputStream.Write(bytes, 0, bytes.Length);
+                response.Close();
+            }
+            catch (ObjectDisposedException)
+            {
+                // the listener has answered the request itself (411 for a POST without a length)
+            }
+        }
+
+        private object Invoke(HttpListenerContext context)
+        {
+            HttpListenerRequest request = context.Request;
+            string path = request.Url.AbsolutePath.TrimStart('/');
+            int dot = path.EndsWith(Suffix, StringComparison.OrdinalIgnoreCase) ? path.LastIndexOf('.', path.Length - Suffix.Length - 1) : -1;
+            Type type = dot > 0 ? services.GetType(path.Substring(0, dot)) : null;
+            if (request.HttpMethod != "POST" || type == null || !typeof(KDBaseService).IsAssignableFrom(type) || type.IsAbstract)
+            {
+                throw new EntryPointNotFoundException("No service at " + request.Url.AbsolutePath);
+            }
+            string methodName = path.Substring(dot + 1, path.Length - Suffix.Length - dot - 1);
+            MethodInfo[] methods = type.GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .Where(m => m.Name == methodName && m.DeclaringType != typeof(object)).ToArray();
+            if (methods.Length == 0)
+            {
+                throw new EntryPointNotFoundException("No method " + methodName + " on " + type.FullName);
+            }
+
+            byte[] body;
+            using (var buffer = new MemoryStream())
+            {
+                request.InputStream.CopyTo(buffer);
+                body = buffer.ToArray();
+            }
+            // A method without parameters reads the request body itself, if it wants it.
+            JArray args = methods.All(m => m.GetParameters().Length == 0) || body.Length == 0
+                ? new JArray() : JArray.Parse(Encoding.UTF8.GetString(body));
+            MethodInfo method = methods.Where(m => m.GetParameters().Length >= args.Count)
+                .OrderBy(m => m.GetParameters().Length).FirstOrDefault();
+            if (method == null)
+            {
+                throw new ArgumentException(string.Format("{0} takes no {1} arguments", methodName, args.Count));
+            }
+
+            var output = new StringWriter();
+            var httpContext = new HttpContext(new ListenerWorkerRequest(request, body, output));
+            HttpContext.Current = httpContext;
+            var service = (KDBaseService)Activator.CreateInstance(type, new KDServiceContext(httpContext, GetSession(context)));
+            JsonSerializer serializer = JsonSerializer.Create(json);
+            object[] values = method.GetParameters().Select((p, i) => i < args.Count ? args[i].ToObject(p.ParameterType, serializer)
+                : p.HasDefaultValue ? p.DefaultValue
+                : p.ParameterType.IsArray ? Array.CreateInstance(p.ParameterType.GetElementType(), 0)
+                : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray();
+            return method.Invoke(service, values);
+        }
+
+        private static KDServiceSession GetSession(HttpListenerContext context)
+        {
+            Cookie cookie = context.Request.Cookies[SessionCookie];
+            KDServiceSession session = cookie == null ? null : SessionManager.GetBySessionId(cookie.Value);
+            if (session == null)
+            {
+                session = new KDServiceSession(Guid.NewGuid().ToString("N"));
+                context.Response.SetCookie(new Cookie(SessionCookie, session.SessionId, "/"));
+            }
+            return session;
+        }
+
+        /// <summary>The request as System.Web sees it: verb, path, query, body, headers and the caller's address.</summary>
+        private class ListenerWorkerRequest : SimpleWorkerRequest
+        {
+            private readonly HttpListenerRequest request;
+            private readonly byte[] body;
+
+            public ListenerWorkerRequest(HttpListenerRequest request, byte[] body, TextWriter output)
+                : base("/", AppDomain.CurrentDomain.BaseDirectory, request.Url.AbsolutePath.TrimStart('/'), request.Url.Query.TrimStart('?'), output)
+            {
+                this.request = request;
+                this.body = body;
+            }
+
+            public override string GetHttpVerbName() { return request.HttpMethod; }
+            public override byte[] GetPreloadedEntityBody() { return body; }
+            public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+            public override string GetKnownRequestHeader(int index) { return request.Headers[GetKnownRequestHeaderName(index)]; }
+            public override string GetRemoteAddress() { return request.RemoteEndPoint.Address.ToString(); }
+            public override string GetRemoteName() { return request.RemoteEndPoint.Address.ToString(); }
+            public override int GetRemotePort() { return request.RemoteEndPoint.Port; }
+            public override string GetLocalAddress() { return request.LocalEndPoint.Address.ToString(); }
+            public override int GetLocalPort() { return request.Url.Port; }
+            public override string GetServerName() { return request.Url.Host; }
+
+            public override string GetUnknownRequestHeader(string name)
+            {
+                return request.Headers[name];
+            }
+
+            public override string[][] GetUnknownRequestHeaders()
+            {
+                return request.Headers.AllKeys.Where(k => GetKnownRequestHeaderIndex(k) < 0)
+                    .Select(k => new[] { k, request.Headers[k] }).ToArray();
+            }
+        }
+
+        /// <summary>A record goes out as a JSON object of its values.</summary>
+        private class DynamicObjectConverter : JsonConverter
+        {
+            public override bool CanRead { get { return false; } }
+
+            public override bool CanConvert(Type objectType) { return typeof(DynamicObject).IsAssignableFrom(objectType); }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
+                serializer.Serialize(writer, ((DynamicObject)value).Values);
+            }
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                throw new NotSupportedException();
+            }
+        }
+    }
+}

@@ -1,0 +1,172 @@
+// Stand-in for the host platform: its service framework (KDServiceFx), which creates a service per
+// request with a KDServiceContext, keeps the caller's session, and reads the site's settings.
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
+using System.Web;
+
+namespace Kingdee.BOS.ServiceFacade.KDServiceFx
+{
+    /// <summary>The base of every service: the host creates one per request.</summary>
+    public class KDBaseService
+    {
+        public KDBaseService(KDServiceContext context)
+        {
+            KDContext = context;
+        }
+
+        public KDServiceContext KDContext { get; private set; }
+
+        protected string UserAgent
+        {
+            get { return KDContext.RequestExtractor.UserAgent; }
+        }
+
+        /// <summary>The caller's IP address and machine name.</summary>
+        protected Tuple<string, string> GetClientInfo(HttpContext context)
+        {
+            return Tuple.Create(context.Request.UserHostAddress, context.Request.UserHostName);
+        }
+    }
+
+    /// <summary>What the host hands to a service: the web request and the caller's session.</summary>
+    public class KDServiceContext
+    {
+        public KDServiceContext(HttpContext context, KDServiceSession session)
+        {
+            WebContext = new KDWebContext(context);
+            RequestExtractor = new RequestExtractor(context);
+            Session = session;
+        }
+
+        public KDServiceSession Session { get; private set; }
+
+        public KDWebContext WebContext { get; private set; }
+
+        public RequestExtractor RequestExtractor { get; private set; }
+    }
+
+    public class KDWebContext
+    {
+        public KDWebContext(HttpContext context)
+        {
+            Context = context;
+        }
+
+        public HttpContext Context { get; private set; }
+    }
+
+    public class RequestExtractor
+    {
+        private readonly HttpContext context;
+
+        public RequestExtractor(HttpContext context)
+        {
+            this.context = context;
+        }
+
+        public string UserAgent
+        {
+            get { return context == null ? null : context.Request.UserAgent; }
+        }
+    }
+
+    /// <summary>One caller's session: its logged-in context and its values.</summary>
+    public class KDServiceSession
+    {
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+        public KDServiceSession(string sessionId)
+        {
+            SessionId = sessionId;
+            SessionManager.Add(this);
+        }
+
+        public string SessionId { get; private set; }
+
+        public Context AppContext { get; set; }
+
+        public string Token { get; set; }
+
+        public string UserName { get; set; }
+
+        public object this[string key]
+        {
+            get
+            {
+                object value;
+                return values.TryGetValue(key, out value) ? value : null;
+            }
+            set { values[key] = value; }
+        }
+
+        public IEnumerable<string> Keys
+        {
+            get { return values.Keys.ToList(); }
+        }
+
+        public void Remove(string key)
+        {
+            values.Remove(key);
+        }
+    }
+
+    /// <summary>The host's live sessions, by session id.</summary>
+    public static class SessionManager
+    {
+        private static readonly Dictionary<string, KDServiceSession> sessions = new Dictionary<string, KDServiceSession>();
+
+        internal static void Add(KDServiceSession session)
+        {
+            lock (sessions)
+            {
+                sessions[session.SessionId] = session;
+            }
+        }
+
+        internal static KDServiceSession GetBySessionId(string sessionId)
+        {
+            lock (sessions)
+            {
+                KDServiceSession session;
+                return sessions.TryGetValue(sessionId, out session) ? session : null;
+            }
+        }
+
+        public static KDServiceSession GetByUserToken(string userToken)
+        {
+            lock (sessions)
+            {
+                return sessions.Values.FirstOrDefault(s => s.AppContext != null && s.AppContext.UserToken == userToken);
+            }
+        }
+    }
+
+    /// <summary>The site's settings: the appSettings of the host program's configuration file.</summary>
+    public class KDConfiguration
+    {
+        // Read from the file itself: once System.Web has a request, ConfigurationManager.AppSettings looks for a web.config.
+        private static readonly KeyValueConfigurationCollection settings = ConfigurationManager.OpenMappedExeConfiguration(
+            new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile },
+            ConfigurationUserLevel.None).AppSettings.Settings;
+
+        public static KDConfiguration Current { get; } = new KDConfiguration();
+
+        public static string GetValue(string key)
+        {
+            KeyValueConfigurationElement setting = settings[key];
+            return setting == null ? null : setting.Value;
+        }
+
+        public bool IsManagementSite
+        {
+            get { return string.Equals(GetValue("IsManagementSite"), "true", StringComparison.OrdinalIgnoreCase); }
+        }
+
+        public string ManagementSiteUrl
+        {
+            get { return GetValue("ManagementSiteUrl"); }
+        }
+    }
+}
