@@ -11,6 +11,8 @@ using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.ServiceFacade.ServicesStub.Metadata
 {
+    using DataCenterService = Kingdee.BOS.ServiceHelper.DataCenterService;
+
     public class SQLScriptService : KDBaseService
     {
         public SQLScriptService(KDServiceContext context) : base(context)
