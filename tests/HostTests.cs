@@ -1,0 +1,65 @@
+using System.Net;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The request path of the example host.</summary>
+    public class HostTests
+    {
+        private const string Stub = "Kingdee.BOS.ServiceFacade.ServicesStub.";
+
+        private static string Call(string serviceAndMethod, string body = "", string sessionId = null)
+        {
+            string text;
+            Assert.Equal(HttpStatusCode.OK, Host.Post(Stub + serviceAndMethod, body, out text, sessionId));
+            return text;
+        }
+
+        [Fact]
+        public void Serves_settings_and_the_servers_paths_and_names()
+        {
+            Assert.Equal("\"management\"", Call("KdConfigService.GetValue", "[\"ManagementDBId\"]"));
+            Assert.Equal("false", Call("DataCenterAssistantService.CheckIsManagementSite"));
+            Assert.Equal("\"http://localhost:8090/\"", Call("DataCenterAssistantService.GetManagementSiteUrl"));
+            Assert.Equal("\"127.0.0.1\"", Call("PathService.PathService.GetWebServerHostName"));
+            Assert.Equal(System.Net.Dns.GetHostName(), JToken.Parse(Call("PathService.PathService.GetAppServerHostName")).ToString());
+            Assert.Equal(System.AppDomain.CurrentDomain.BaseDirectory, JToken.Parse(Call("PathService.PathService.GetWebServerAssemblyPath")).ToString());
+            Assert.Equal(System.AppDomain.CurrentDomain.BaseDirectory, JToken.Parse(Call("PathService.PathService.GetAppServerAssemblyPath")).ToString());
+        }
+
+        [Fact]
+        public void Takes_a_context_and_a_table_as_arguments()
+        {
+            var session = new Session();
+            string context = "{\"DBId\":\"" + session.Context.DBId + "\"}";
+
+            Call("DB.DBService.BulkInserts", "[" + context + ",\"INSERT INTO TMP2 (A) VALUES (@A)\",\"CREATE TABLE TMP2 (A)\",[{\"A\":\"x\"},{\"A\":\"y\"}]]");
+
+            Assert.Equal("x,y", session.Scalar("SELECT GROUP_CONCAT(A) FROM TMP2"));
+        }
+
+        [Fact]
+        public void Reaches_each_overload_by_its_number_of_arguments_in_the_callers_session()
+        {
+            var session = new Session();
+            session.Sql("INSERT INTO T_BAS_ASSISTANTDATA VALUES ('A1','T1',0)");
+
+            JArray all = JArray.Parse(Call("AppDesigner.AppDesignerService.GetAssistantDataEntry", "[\"A1\"]", session.Service.SessionId));
+            JArray chosen = JArray.Parse(Call("AppDesigner.AppDesignerService.GetAssistantDataEntry", "[\"A1\",\"FID\",\"FID\",\"FID\",\"FID\"]", session.Service.SessionId));
+
+            Assert.Contains("'T1'", (string)all[0]["T_BAS_ASSISTANTDATA"]);
+            Assert.DoesNotContain("'T1'", (string)chosen[0]["T_BAS_ASSISTANTDATA"]);
+        }
+
+        [Fact]
+        public void An_unknown_service_is_404_and_a_failure_500_with_its_message()
+        {
+            string text;
+            Assert.Equal(HttpStatusCode.NotFound, Host.Post(Stub + "NoService.Run", "", out text));
+            Assert.Equal(HttpStatusCode.NotFound, Host.Post(Stub + "KdConfigService.NoMethod", "", out text));
+            Assert.Equal(HttpStatusCode.InternalServerError, Host.Post(Stub + "DB.DBService.IsExistTable", "[\"T_SEC_ROLE\"]", out text));
+            Assert.Equal("Object reference not set to an instance of an object", text);
+        }
+    }
+}

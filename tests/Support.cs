@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using ExampleHost;
+using Kingdee.BOS;
+using Kingdee.BOS.ServiceFacade.KDServiceFx;
+using Kingdee.BOS.ServiceHelper;
+
+namespace Tests
+{
+    /// <summary>A session of the test's own, logged in to a new, empty data centre.</summary>
+    internal sealed class Session
+    {
+        public Session(string dbId = null)
+        {
+            Context = new Context { DBId = dbId ?? "dc" + Guid.NewGuid().ToString("N") };
+            Service = new KDServiceSession(Guid.NewGuid().ToString("N")) { AppContext = Context };
+            KDContext = new KDServiceContext(null, Service);
+        }
+
+        public Context Context { get; }
+
+        public KDServiceSession Service { get; }
+
+        public KDServiceContext KDContext { get; }
+
+        public void Sql(params string[] statements)
+        {
+            foreach (string sql in statements) DBServiceHelper.Execute(Context, sql);
+        }
+
+        public object Scalar(string sql)
+        {
+            var rows = DBServiceHelper.ExecuteDataSet(Context, sql).Tables[0].Rows;
+            return rows.Count == 0 ? null : rows[0][0];
+        }
+
+        /// <summary>Lists the data centre in the management centre.</summary>
+        public void Register()
+        {
+            DBServiceHelper.Execute(DataCenterService.GetManagementDataCenterContext(""),
+                "INSERT INTO T_BAS_DATACENTER (FID, FNUMBER, FNAME) VALUES (@id, @id, @id)",
+                new System.Collections.Generic.List<SqlParam> { new SqlParam("@id", KDDbType.String, Context.DBId) });
+        }
+    }
+
+    /// <summary>The example host, serving on a free port of 127.0.0.1.</summary>
+    internal static class Host
+    {
+        private static readonly Lazy<int> port = new Lazy<int>(() =>
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int free = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            new ServiceHost().Start(free);
+            return free;
+        });
+
+        public static HttpStatusCode Post(string service, string body, out string text, string sessionId = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(string.Format("http://127.0.0.1:{0}/{1}.common.kdsvc", port.Value, service));
+            request.Method = "POST";
+            if (sessionId != null)
+            {
+                request.CookieContainer = new CookieContainer();
+                request.CookieContainer.Add(new Cookie("kdsvcsessionid", sessionId, "/", "127.0.0.1"));
+            }
+            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            request.ContentLength = bytes.Length;
+            using (Stream stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
+            HttpWebResponse response;
+            try { response = (HttpWebResponse)request.GetResponse(); }
+            catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                text = reader.ReadToEnd();
+                return response.StatusCode;
+            }
+        }
+    }
+}
