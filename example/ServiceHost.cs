@@ -1,6 +1,7 @@
 // The host's part: serves the project's services over HTTP on 127.0.0.1. A request is
 // POST /<full type name>.<method>.common.kdsvc with a JSON array of the method's arguments; each
-// request gets a real System.Web HttpContext, and each session cookie one KDServiceSession.
+// request gets a real System.Web HttpContext, and each session cookie one KDServiceSession (with an
+// ASP.NET session of its own).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,6 +12,7 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using System.Web.SessionState;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceFacade.KDServiceFx;
 using Newtonsoft.Json;
@@ -29,6 +31,8 @@ namespace ExampleHost
             Converters = { new DynamicObjectConverter() }
         };
         private readonly HttpListener listener = new HttpListener();
+        // each KD session's ASP.NET session, by the KD session's id
+        private readonly Dictionary<string, HttpSessionStateContainer> webSessions = new Dictionary<string, HttpSessionStateContainer>();
 
         public void Start(int port)
         {
@@ -119,7 +123,19 @@ namespace ExampleHost
             var output = new StringWriter();
             var httpContext = new HttpContext(new ListenerWorkerRequest(request, body, output));
             HttpContext.Current = httpContext;
-            var service = (KDBaseService)Activator.CreateInstance(type, new KDServiceContext(httpContext, GetSession(context)));
+            KDServiceSession session = GetSession(context);
+            lock (webSessions)
+            {
+                HttpSessionStateContainer webSession;
+                if (!webSessions.TryGetValue(session.SessionId, out webSession))
+                {
+                    webSession = new HttpSessionStateContainer(Guid.NewGuid().ToString("N"), new SessionStateItemCollection(),
+                        new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
+                    webSessions.Add(session.SessionId, webSession);
+                }
+                SessionStateUtility.AddHttpSessionStateToContext(httpContext, webSession);
+            }
+            var service = (KDBaseService)Activator.CreateInstance(type, new KDServiceContext(httpContext, session));
             JsonSerializer serializer = JsonSerializer.Create(json);
             object[] values = method.GetParameters().Select((p, i) => i < args.Count ? args[i].ToObject(p.ParameterType, serializer)
                 : p.HasDefaultValue ? p.DefaultValue

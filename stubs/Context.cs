@@ -1,6 +1,7 @@
 // Stand-in for the host platform: the data-centre context (Kingdee.BOS.Context), SQL parameters and
 // the database types.
 using System;
+using System.Globalization;
 using System.Threading;
 using Newtonsoft.Json;
 
@@ -25,6 +26,8 @@ namespace Kingdee.BOS
         public DatabaseType DatabaseType { get; set; }
 
         public string UserToken { get; set; }
+
+        public CultureInfo UserLocale { get; set; }
 
         /// <summary>The thread the request runs on; its culture is the user's.</summary>
         [JsonIgnore]

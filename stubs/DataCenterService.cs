@@ -1,14 +1,22 @@
 // Stand-in for the host platform: its static data-centre helper (Kingdee.BOS.ServiceHelper.DataCenterService).
 // The management centre is the database named by the setting ManagementDBId; its T_BAS_DATACENTER lists
-// the data centres. Scripts (SQL, XML data, metadata) run on the data centre's database.
+// the data centres, with their versions and product info. A data centre's own database holds its
+// organisations, languages and product info. Scripts (SQL, XML data, metadata) run on the data centre's database.
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using Kingdee.BOS.Core.DataCenter;
+using Kingdee.BOS.DataCenterInfo;
+using Kingdee.BOS.ServiceFacade.KDServiceEntity;
 using Kingdee.BOS.ServiceFacade.KDServiceFx;
+using Kingdee.BOS.VersionInfor;
 using Mono.Data.Sqlite;
 
 namespace Kingdee.BOS.ServiceHelper
@@ -20,12 +28,160 @@ namespace Kingdee.BOS.ServiceHelper
             return new Context { DBId = KDConfiguration.GetValue("ManagementDBId") };
         }
 
+        public static Context GetMultiLanguageDataCenterContext()
+        {
+            return new Context { DBId = KDConfiguration.GetValue("MultiLanguageDBId") };
+        }
+
         /// <summary>The context of a data centre that the management centre lists, or null.</summary>
         public static Context GetDataCenterContextByID(string dataCenterId)
         {
-            DataTable rows = HostDb.Query(GetManagementDataCenterContext(""), "SELECT FID, FDBTYPE FROM T_BAS_DATACENTER WHERE FID=@id",
-                new[] { new SqlParam("@id", KDDbType.String, dataCenterId) });
-            return rows.Rows.Count == 0 ? null : new Context { DBId = Convert.ToString(rows.Rows[0]["FID"]), DatabaseType = (DatabaseType)Convert.ToInt32(rows.Rows[0]["FDBTYPE"]) };
+            return DataCenters("FID=@value", dataCenterId).Select(ToContext).FirstOrDefault();
+        }
+
+        public static Context GetDataCenterContextByNum(string number)
+        {
+            return DataCenters("FNUMBER=@value", number).Select(ToContext).FirstOrDefault();
+        }
+
+        /// <summary>The enabled data centres of a category, of the tenant when one is given.</summary>
+        public static List<DataCenter> GetDataCentersFromMC(string serverUrl, Context.DataBaseCategory curDBCategory, string tenantId = null)
+        {
+            return GetDataCenters(new DCListParam(curDBCategory, tenantId, null, null));
+        }
+
+        /// <summary>The enabled data centres that the parameter picks; a data centre bound to no host serves every host.</summary>
+        internal static List<DataCenter> GetDataCenters(DCListParam param, string flag = null)
+        {
+            string where = "FENABLED=1 AND FCATEGORY=@value AND (@tenant IS NULL OR FTENANTID=@tenant) AND (@id IS NULL OR FID=@id)"
+                + (param.Host == null ? "" : param.OnlyThisHost ? " AND FHOST=@host" : " AND (FHOST IS NULL OR FHOST=@host)")
+                + (flag == null ? "" : " AND " + flag + "=1");
+            return DataCenters(where, param.Category.ToString(), new SqlParam("@tenant", KDDbType.String, param.TenantId),
+                    new SqlParam("@id", KDDbType.String, param.DataCenterId), new SqlParam("@host", KDDbType.String, param.Host))
+                .Select(r => new DataCenter { Id = Convert.ToString(r["FID"]), Number = Convert.ToString(r["FNUMBER"]), Name = Convert.ToString(r["FNAME"]) }).ToList();
+        }
+
+        private static IEnumerable<DataRow> DataCenters(string where, string value, params SqlParam[] more)
+        {
+            return HostDb.Query(GetManagementDataCenterContext(""), "SELECT * FROM T_BAS_DATACENTER WHERE " + where + " ORDER BY FNUMBER",
+                more.Concat(new[] { new SqlParam("@value", KDDbType.String, value) })).Rows.Cast<DataRow>();
+        }
+
+        private static Context ToContext(DataRow row)
+        {
+            return new Context { DBId = Convert.ToString(row["FID"]), DatabaseType = (DatabaseType)Convert.ToInt32(row["FDBTYPE"]) };
+        }
+
+        /// <summary>The data centre's version, as the management centre keeps it.</summary>
+        public static string GetDataCenterVersion(Context ctx)
+        {
+            return DataCenters("FID=@value", ctx.DBId).Select(r => Convert.ToString(r["FVERSION"])).FirstOrDefault();
+        }
+
+        public static DCVersionInfo GetDataCenterVersionInfo(string dcId)
+        {
+            return DataCenters("FID=@value", dcId).Select(r => new DCVersionInfo
+            {
+                Id = dcId,
+                Version = Convert.ToString(r["FVERSION"]),
+                PublishedVersion = VersionBase.GetKingdeeBOSDllVer()
+            }).FirstOrDefault();
+        }
+
+        /// <summary>A data centre that can be upgraded, or null when the management centre does not list it.</summary>
+        public static BusinessDataCenterInfo GetBusinessDataCenterInfo(string dataCenterId)
+        {
+            return DataCenters("FID=@value", dataCenterId).Select(r => new BusinessDataCenterInfo { Id = dataCenterId }).FirstOrDefault();
+        }
+
+        /// <summary>Brings the data centre to the published version of the platform.</summary>
+        public static ResultInfo UpgradeDataCenter(IUpgradeDataCenter dataCenter)
+        {
+            if (dataCenter == null)
+            {
+                return new ResultInfo("The data centre does not exist.", false);
+            }
+            string version = VersionBase.GetKingdeeBOSDllVer();
+            HostDb.Execute(GetManagementDataCenterContext(""), "UPDATE T_BAS_DATACENTER SET FVERSION=@version WHERE FID=@id",
+                new[] { new SqlParam("@version", KDDbType.String, version), new SqlParam("@id", KDDbType.String, dataCenter.Id) });
+            return new ResultInfo("Upgraded to " + version, true);
+        }
+
+        /// <summary>The data centre's own product info (T_BAS_PRODUCTINFO of its database).</summary>
+        public static Core.DataCenter.DataCenterProductInfo GetDataCenterProductInfo(Context ctx)
+        {
+            DataRow row = HostDb.Query(ctx, "SELECT FACCOUNTTYPE, FBASEDBOSVERSION FROM T_BAS_PRODUCTINFO").Rows.Cast<DataRow>().FirstOrDefault();
+            return new Core.DataCenter.DataCenterProductInfo
+            {
+                AccountType = row == null ? null : Convert.ToString(row[0]),
+                CurrentAccountBasedBOSVersion = row == null ? null : Convert.ToString(row[1]),
+                PublishedBOSVersion = VersionBase.GetKingdeeBOSDllVer()
+            };
+        }
+
+        public static bool SetDataCenterProductInfo(Context ctx, Core.DataCenter.DataCenterProductInfo info)
+        {
+            HostDb.Execute(ctx, "DELETE FROM T_BAS_PRODUCTINFO");
+            return HostDb.Execute(ctx, "INSERT INTO T_BAS_PRODUCTINFO (FACCOUNTTYPE, FBASEDBOSVERSION) VALUES (@type, @version)", new[]
+            {
+                new SqlParam("@type", KDDbType.String, info.AccountType),
+                new SqlParam("@version", KDDbType.String, info.CurrentAccountBasedBOSVersion)
+            }) == 1;
+        }
+
+        /// <summary>Copies the data centre's own product info into the management centre's list.</summary>
+        public static ResultInfo SynchronousProductInfoFromBC(Context ctx)
+        {
+            Core.DataCenter.DataCenterProductInfo info = GetDataCenterProductInfo(ctx);
+            int rows = HostDb.Execute(GetManagementDataCenterContext(""), "UPDATE T_BAS_DATACENTER SET FACCOUNTTYPE=@type, FBASEDBOSVERSION=@version WHERE FID=@id", new[]
+            {
+                new SqlParam("@type", KDDbType.String, info.AccountType),
+                new SqlParam("@version", KDDbType.String, info.DataCenterBasedBOSVersion),
+                new SqlParam("@id", KDDbType.String, ctx.DBId)
+            });
+            return new ResultInfo(rows == 1 ? "" : "The management centre does not list the data centre.", rows == 1);
+        }
+
+        /// <summary>An identifier of the data centre for its registration, a digest of what the management centre keeps of it.</summary>
+        public static string GetUserRegistrationCode(Context ctx, bool isNew)
+        {
+            DataRow row = DataCenters("FID=@value", ctx.DBId).FirstOrDefault();
+            return row == null ? null : Digest(string.Join("|", row["FID"], row["FNUMBER"], row["FNAME"], row["FTENANTID"]));
+        }
+
+        /// <summary>An identifier of the site, a digest of its URL's scheme, host, port and path.</summary>
+        public static string GetSoftwareUniqueCodeByUrl(string serverUrl)
+        {
+            var uri = new Uri(serverUrl);
+            return Digest((uri.Scheme + "://" + uri.Host + ":" + uri.Port + uri.AbsolutePath.TrimEnd('/')).ToLowerInvariant());
+        }
+
+        private static string Digest(string text)
+        {
+            using (var sha = SHA1.Create())
+            {
+                string hex = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").Substring(0, 20);
+                return string.Join("-", Enumerable.Range(0, 5).Select(i => hex.Substring(i * 4, 4)));
+            }
+        }
+
+        /// <summary>The data centre's organisations, named in the context's language.</summary>
+        public static DataTable GetOrgList(Context ctx)
+        {
+            return HostDb.Query(ctx, "SELECT a.FORGID, a.FNUMBER, b.FNAME FROM T_ORG_ORGANIZATIONS a LEFT JOIN T_ORG_ORGANIZATIONS_L b ON a.FORGID=b.FORGID AND b.FLOCALEID=@lcid ORDER BY a.FNUMBER",
+                new[] { new SqlParam("@lcid", KDDbType.String, Lcid(ctx)) });
+        }
+
+        /// <summary>The data centre's languages (fmsnumber: the LCID), named in the context's language.</summary>
+        public static DataTable GetLangList(Context ctx)
+        {
+            return HostDb.Query(ctx, "SELECT a.FLANGID AS fmsnumber, b.FNAME AS FName FROM T_BAS_LANGUAGE a LEFT JOIN T_BAS_LANGUAGE_L b ON a.FLANGID=b.FLANGID AND b.FLOCALEID=@lcid ORDER BY a.FLANGID",
+                new[] { new SqlParam("@lcid", KDDbType.String, Lcid(ctx)) });
+        }
+
+        private static int Lcid(Context ctx)
+        {
+            return (ctx.UserLocale ?? CultureInfo.CurrentCulture).LCID;
         }
 
         public static bool IsDeployAsPublicCloud(Context ctx)

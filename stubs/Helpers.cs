@@ -1,7 +1,8 @@
-// Stand-in for the host platform: small helpers and their types: OQL filters, the operation log,
-// string checks, and the servers' paths and host names.
+// Stand-in for the host platform: small helpers and their types: OQL filters, the operation log, the
+// servers' paths and host names, the logger, and the localised texts.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
 using System.Web;
 using Kingdee.BOS.Core.Log;
@@ -78,20 +79,31 @@ namespace Kingdee.BOS.ServiceHelper
     }
 }
 
-namespace Kingdee.BOS.Util
+namespace Kingdee.BOS.Log
 {
-    public static class StringUtils
+    /// <summary>The host's log: the stand-in writes to the trace listeners.</summary>
+    public static class Logger
     {
-        public static bool IsEmpty(string value)
+        public static void Info(string category, string message)
         {
-            return string.IsNullOrEmpty(value);
+            Trace.WriteLine(message, category);
         }
+    }
+}
 
-        /// <summary>False when the SQL holds a comment or chains a second statement.</summary>
-        public static bool CheckSqlValidate(string sql)
+namespace Kingdee.BOS.Resource
+{
+    public enum SubSystemType
+    {
+        BOS
+    }
+
+    /// <summary>The localised texts. The stand-in has no resource packs, so a text is its default (Chinese) one.</summary>
+    public static class ResManager
+    {
+        public static string LoadKDString(string defaultText, string resourceId, SubSystemType subSystem, params object[] args)
         {
-            string text = (sql ?? "").Trim().TrimEnd(';');
-            return !(text.Contains("--") || text.Contains("/*") || text.Contains(";"));
+            return args.Length == 0 ? defaultText : string.Format(defaultText, args);
         }
     }
 }

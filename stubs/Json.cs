@@ -1,5 +1,8 @@
 // Stand-in for the host platform: its JSON objects (Kingdee.BOS.JSON).
 using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Kingdee.BOS.JSON
 {
@@ -14,6 +17,43 @@ namespace Kingdee.BOS.JSON
                 return TryGetValue(key, out value) ? value : null;
             }
             set { base[key] = value; }
+        }
+
+        /// <summary>The JSON text as a JSONObject (its objects JSONObjects, its arrays JSONArrays), or the default when it is no object.</summary>
+        public static JSONObject Parse(string json, JSONObject defaultValue)
+        {
+            try
+            {
+                return FromToken(JToken.Parse(json)) as JSONObject ?? defaultValue;
+            }
+            catch (JsonException)
+            {
+                return defaultValue;
+            }
+            catch (System.ArgumentNullException)
+            {
+                return defaultValue;
+            }
+        }
+
+        internal static object FromToken(JToken token)
+        {
+            switch (token.Type)
+            {
+                case JTokenType.Object:
+                    var result = new JSONObject();
+                    foreach (JProperty property in ((JObject)token).Properties())
+                    {
+                        result[property.Name] = FromToken(property.Value);
+                    }
+                    return result;
+                case JTokenType.Array:
+                    var array = new JSONArray();
+                    array.AddRange(token.Select(FromToken));
+                    return array;
+                default:
+                    return ((JValue)token).Value;
+            }
         }
     }
 

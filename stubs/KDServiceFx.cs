@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Web;
+using Newtonsoft.Json;
 
 namespace Kingdee.BOS.ServiceFacade.KDServiceFx
 {
@@ -161,12 +162,117 @@ namespace Kingdee.BOS.ServiceFacade.KDServiceFx
 
         public bool IsManagementSite
         {
-            get { return string.Equals(GetValue("IsManagementSite"), "true", StringComparison.OrdinalIgnoreCase); }
+            get { return string.Equals(GetValue("isManagementSite"), "true", StringComparison.OrdinalIgnoreCase); }
         }
 
         public string ManagementSiteUrl
         {
             get { return GetValue("ManagementSiteUrl"); }
+        }
+
+        /// <summary>The client's control plug-ins: the settings named ClientCustomControl.&lt;key&gt;.</summary>
+        public Dictionary<string, string> GetClientCustomControls()
+        {
+            return Prefixed("ClientCustomControl.");
+        }
+
+        public Dictionary<string, string> GetTextBlockRules()
+        {
+            return Prefixed("TextBlockRule.");
+        }
+
+        public Dictionary<string, string> GetUrlBlockRules()
+        {
+            return Prefixed("UrlBlockRule.");
+        }
+
+        /// <summary>The login page's links: the setting LoginExtLinks, a JSON array.</summary>
+        public List<LoginExtLink> GetLoginExtLinks()
+        {
+            string links = GetValue("LoginExtLinks");
+            return string.IsNullOrWhiteSpace(links) ? new List<LoginExtLink>() : JsonConvert.DeserializeObject<List<LoginExtLink>>(links);
+        }
+
+        private static Dictionary<string, string> Prefixed(string prefix)
+        {
+            return settings.AllKeys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal))
+                .ToDictionary(k => k.Substring(prefix.Length), k => settings[k].Value);
+        }
+
+        internal static IEnumerable<KeyValuePair<string, string>> All()
+        {
+            return settings.AllKeys.Select(k => new KeyValuePair<string, string>(k, settings[k].Value));
+        }
+    }
+
+    public class LoginExtLink
+    {
+        public bool Enabled { get; set; }
+
+        public string Id { get; set; }
+
+        public string Icon { get; set; }
+
+        public string Url { get; set; }
+
+        /// <summary>JSON text: the title in each language.</summary>
+        public string Title { get; set; }
+
+        public string Description { get; set; }
+
+        public int Width { get; set; }
+
+        public int Height { get; set; }
+    }
+
+    /// <summary>The settings of a service type: the stand-in's services share the site's settings.</summary>
+    public static class CommonUtil
+    {
+        public static string GetTypeKeyConfig(string key)
+        {
+            return KDConfiguration.GetValue(key);
+        }
+
+        public static IEnumerable<KeyValuePair<string, string>> GetTypeConfig(Type serviceType)
+        {
+            return KDConfiguration.All();
+        }
+    }
+}
+
+namespace Kingdee.BOS.ServiceFacade.KDServiceFx.BaseStructure
+{
+    public enum ClickOnceType
+    {
+        Client,
+        Develop,
+        Report
+    }
+}
+
+namespace Kingdee.BOS.ServiceFacade.KDServiceFx.ComponentModel
+{
+    public class JsonSerializerProxy
+    {
+        public JsonSerializerProxy(System.Text.Encoding encoding)
+        {
+        }
+
+        public string Serialize(object value)
+        {
+            return JsonConvert.SerializeObject(value);
+        }
+    }
+}
+
+namespace Kingdee.BOS.VersionInfor
+{
+    public static class VersionBase
+    {
+        /// <summary>The version of the platform's assembly: the stand-in's own.</summary>
+        public static string GetKingdeeBOSDllVer()
+        {
+            return typeof(VersionBase).Assembly.GetName().Version.ToString();
         }
     }
 }

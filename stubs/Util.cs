@@ -1,0 +1,91 @@
+// Stand-in for the host platform: its utilities (Kingdee.BOS.Util): string checks and request URLs,
+// deep copies, and the captcha image, drawn with System.Drawing.
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Web;
+
+namespace Kingdee.BOS.Util
+{
+    public static class StringUtils
+    {
+        public static bool IsEmpty(string value)
+        {
+            return string.IsNullOrEmpty(value);
+        }
+
+        /// <summary>False when the SQL holds a comment or chains a second statement.</summary>
+        public static bool CheckSqlValidate(string sql)
+        {
+            string text = (sql ?? "").Trim().TrimEnd(';');
+            return !(text.Contains("--") || text.Contains("/*") || text.Contains(";"));
+        }
+
+        /// <summary>A configured URL as the caller can request it: a relative one is taken from the current request's site.</summary>
+        public static string ConvertToRequestUrl(this string url)
+        {
+            if (string.IsNullOrEmpty(url) || Uri.IsWellFormedUriString(url, UriKind.Absolute) || HttpContext.Current == null)
+            {
+                return url ?? "";
+            }
+            return new Uri(HttpContext.Current.Request.Url, url.TrimStart('~')).AbsoluteUri;
+        }
+    }
+
+    public static class ObjectUtils
+    {
+        /// <summary>A deep copy of a serialisable object.</summary>
+        public static object CreateCopy(object source)
+        {
+            var formatter = new BinaryFormatter();
+            using (var buffer = new MemoryStream())
+            {
+                formatter.Serialize(buffer, source);
+                buffer.Position = 0;
+                return formatter.Deserialize(buffer);
+            }
+        }
+    }
+
+    public static class ImageUtil
+    {
+        private const string Letters = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+        private static readonly Random random = new Random();
+
+        /// <summary>Draws a new code of the given length, which it hands back through code.</summary>
+        public static byte[] CreateValidateCodeImage(int length, ref object code)
+        {
+            lock (random)
+            {
+                code = new string(Enumerable.Range(0, length).Select(i => Letters[random.Next(Letters.Length)]).ToArray());
+            }
+            return CreateValidateCodeImage(code);
+        }
+
+        /// <summary>A PNG image of the code, on noise lines.</summary>
+        public static byte[] CreateValidateCodeImage(object code)
+        {
+            string text = Convert.ToString(code);
+            using (var image = new Bitmap(text.Length * 16 + 12, 32))
+            using (Graphics graphics = Graphics.FromImage(image))
+            using (var font = new Font(FontFamily.GenericSansSerif, 16, FontStyle.Bold))
+            using (var buffer = new MemoryStream())
+            {
+                graphics.Clear(Color.White);
+                lock (random)
+                {
+                    for (int i = 0; i < 6; i++)
+                    {
+                        graphics.DrawLine(Pens.Silver, random.Next(image.Width), random.Next(image.Height), random.Next(image.Width), random.Next(image.Height));
+                    }
+                }
+                graphics.DrawString(text, font, Brushes.DarkBlue, 4, 3);
+                image.Save(buffer, ImageFormat.Png);
+                return buffer.ToArray();
+            }
+        }
+    }
+}
