@@ -13,6 +13,8 @@ using System.Web;
 
 namespace Kingdee.BOS.ServiceFacade.ServicesStub.Account
 {
+    using DataCenterService = Kingdee.BOS.ServiceHelper.DataCenterService;
+
     public class AccountService : KDBaseService
     {
         public AccountService(KDServiceContext context) : base(context) { }
@@ -103,12 +105,12 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Account
                 object fname = dr["FName"];
                 // Rows missing either column are logged and skipped so one bad row does not drop
                 // the whole list; a non-numeric fmsnumber still makes int.Parse throw.
-                if (fmsnumber == null)
+                if (fmsnumber is DBNull)
                 {
                     Kingdee.BOS.Log.Logger.Info("GetDataCenterLoginLanguages","dr[\"fmsnumber\"]==null");
                     continue;
                 }
-                else if (fname == null)
+                else if (fname is DBNull)
                 {
                     Kingdee.BOS.Log.Logger.Info("GetDataCenterLoginLanguages", "dr[\"FName\"]==null");
                     continue;
