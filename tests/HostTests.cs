@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -50,6 +51,46 @@ namespace Tests
 
             Assert.Contains("'T1'", (string)all[0]["T_BAS_ASSISTANTDATA"]);
             Assert.DoesNotContain("'T1'", (string)chosen[0]["T_BAS_ASSISTANTDATA"]);
+        }
+
+        [Fact]
+        public void Lists_data_centres_and_finds_the_portal_accounts()
+        {
+            string tenant = System.Guid.NewGuid().ToString("N");
+            var cp = new Session();
+            cp.Register("FTENANTID, FCPENABLED, FHOST", "'" + tenant + "', 1, '127.0.0.1'");
+            new Session().Register("FSRMENABLED, FHOST", "1, 'elsewhere.example'");
+
+            JArray list = JArray.Parse(Call("DataCenterService.GetDataCentersFromMC", "[\"\", \"Normal\", \"" + tenant + "\"]"));
+            string cpId = JToken.Parse(Call("Account.AccountService.GetCPEnabledAcctId")).ToString();
+
+            Assert.Equal(cp.Context.DBId, (string)list.Single()["Id"]);
+            Assert.Equal(cp.Context.DBId, cpId);
+            Assert.Equal("false", Call("Account.AccountService.IsDeployAsPublicCloud"));
+        }
+
+        [Fact]
+        public void Draws_the_captcha_for_a_cookie_session()
+        {
+            var session = new Session();
+
+            JObject info = JObject.Parse(Call("Account.AccountService.GetVImageInfo4CookieOnly", "", session.Service.SessionId));
+
+            Assert.Equal(session.Service.SessionId, (string)info["KDSID"]);
+            Assert.Matches("^[0-9a-f]{32}$", (string)info["ASPNETSID"]);
+            Assert.NotEqual(session.Service.SessionId, (string)info["ASPNETSID"]);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, System.Convert.FromBase64String((string)info["imageData"]).Take(4));
+            Assert.NotNull(session.Service["VerificationCode"]);
+        }
+
+        [Fact]
+        public void Gives_the_click_once_urls_of_the_requested_site()
+        {
+            string client = JToken.Parse(Call("ClienterService.GetClickOnceUrl", "[\"Client\"]")).ToString();
+
+            Assert.Matches(@"^http://127\.0\.0\.1:\d+/ClientBin/client\.application$", client);
+            Assert.Equal("\"http://reports.example/designer.application\"", Call("ClienterService.GetClickOnceUrl", "[\"Report\"]"));
+            Assert.Equal("\"\"", Call("ClienterService.GetClickOnceUrl", "[\"Develop\"]"));
         }
 
         [Fact]

@@ -140,16 +140,9 @@ namespace Tests
         {
             Assert.False(service.IsEnableMetaDataManagement());
 
-            session.Register();
-            DataCenter("UPDATE T_BAS_DATACENTER SET FMETADATAMANAGE=1 WHERE FID=@id");
+            session.Register("FMETADATAMANAGE", "1");
 
             Assert.True(service.IsEnableMetaDataManagement());
-        }
-
-        private void DataCenter(string sql)
-        {
-            Kingdee.BOS.ServiceHelper.DBServiceHelper.Execute(Kingdee.BOS.ServiceHelper.DataCenterService.GetManagementDataCenterContext(""), sql,
-                new List<SqlParam> { new SqlParam("@id", KDDbType.String, session.Context.DBId) });
         }
 
         [Fact]

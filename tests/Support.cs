@@ -13,6 +13,13 @@ namespace Tests
     /// <summary>A session of the test's own, logged in to a new, empty data centre.</summary>
     internal sealed class Session
     {
+        static Session()
+        {
+            // each run starts from empty databases
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "testdata");
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+
         public Session(string dbId = null)
         {
             Context = new Context { DBId = dbId ?? "dc" + Guid.NewGuid().ToString("N") };
@@ -37,12 +44,16 @@ namespace Tests
             return rows.Count == 0 ? null : rows[0][0];
         }
 
-        /// <summary>Lists the data centre in the management centre.</summary>
-        public void Register()
+        /// <summary>Lists the data centre in the management centre, with the values of the other columns given.</summary>
+        public void Register(string columns = "", string values = "")
         {
-            DBServiceHelper.Execute(DataCenterService.GetManagementDataCenterContext(""),
-                "INSERT INTO T_BAS_DATACENTER (FID, FNUMBER, FNAME) VALUES (@id, @id, @id)",
-                new System.Collections.Generic.List<SqlParam> { new SqlParam("@id", KDDbType.String, Context.DBId) });
+            Management(string.Format("INSERT INTO T_BAS_DATACENTER (FID, FNUMBER, FNAME{0}) VALUES ('{1}', '{1}', 'DC {1}'{2})",
+                columns == "" ? "" : ", " + columns, Context.DBId, values == "" ? "" : ", " + values));
+        }
+
+        public static void Management(string sql)
+        {
+            DBServiceHelper.Execute(DataCenterService.GetManagementDataCenterContext(""), sql);
         }
     }
 
