@@ -1,6 +1,7 @@
 // Stand-in for the host platform: the data-centre context (Kingdee.BOS.Context), SQL parameters and
 // the database types.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using Newtonsoft.Json;
@@ -25,9 +26,29 @@ namespace Kingdee.BOS
 
         public DatabaseType DatabaseType { get; set; }
 
+        public string ServerUrl { get; set; }
+
+        public long UserId { get; set; }
+
+        public string UserName { get; set; }
+
         public string UserToken { get; set; }
 
         public CultureInfo UserLocale { get; set; }
+
+        public string SessionId { get; set; }
+
+        public string IpAddress { get; set; }
+
+        public string ComputerName { get; set; }
+
+        public ClientType ClientType { get; set; }
+
+        public Authentication.ClientInfo ClientInfo { get; set; }
+
+        public WebType ServiceType { get; set; }
+
+        public OrganizationInfo CurrentOrganizationInfo { get; set; }
 
         /// <summary>The thread the request runs on; its culture is the user's.</summary>
         [JsonIgnore]
@@ -35,6 +56,48 @@ namespace Kingdee.BOS
         {
             get { return Thread.CurrentThread; }
         }
+    }
+
+    /// <summary>The organisation a user works in after the login.</summary>
+    [Serializable]
+    public class OrganizationInfo
+    {
+        public long ID { get; set; }
+
+        public string Name { get; set; }
+
+        public List<long> FunctionIds { get; set; }
+
+        public string AcctOrgType { get; set; }
+    }
+
+    /// <summary>The kind of client; the names written in upper case are the same clients.</summary>
+    public enum ClientType
+    {
+        Unknown,
+        Silverlight,
+        Winform,
+        XPF = Winform,
+        Mobile,
+        MOBILE = Mobile,
+        HTML
+    }
+
+    public enum WebType
+    {
+        Unknown,
+        ServiceCenter
+    }
+
+    [Serializable]
+    public class KDException : Exception
+    {
+        public KDException(string code, string message) : base(message)
+        {
+            Code = code;
+        }
+
+        public string Code { get; private set; }
     }
 
     public enum DatabaseType

@@ -143,6 +143,11 @@ namespace Kingdee.BOS.MC.ServiceFacade.KDServiceClient
     {
         public string HostURL { get; set; }
 
+        public List<DataCenter> GetDataCenterListForSite(DCListParam param)
+        {
+            return DataCenterService.GetDataCenters(param);
+        }
+
         /// <summary>The first data centre that the parameter picks and that is enabled for the CP portal, or null.</summary>
         public string GetCPEnabledAcctId(DCListParam param)
         {

@@ -88,6 +88,11 @@ namespace Kingdee.BOS.Log
         {
             Trace.WriteLine(message, category);
         }
+
+        public static void Error(string category, string message, Exception exception)
+        {
+            Trace.WriteLine(message + Environment.NewLine + exception, category);
+        }
     }
 }
 
@@ -95,7 +100,12 @@ namespace Kingdee.BOS.Resource
 {
     public enum SubSystemType
     {
-        BOS
+        BOS,
+        WEB,
+        WEBCLIENT,
+        SL,
+        INTERFACE,
+        UnitTest
     }
 
     /// <summary>The localised texts. The stand-in has no resource packs, so a text is its default (Chinese) one.</summary>

@@ -19,6 +19,25 @@ namespace Kingdee.BOS.JSON
             set { base[key] = value; }
         }
 
+        public void Put(string key, object value)
+        {
+            this[key] = value;
+        }
+
+        /// <summary>The value of the key as a T, or the default when the key is missing or null.</summary>
+        public T GetValue<T>(string key, T defaultValue)
+        {
+            object value = this[key];
+            if (value is JToken) value = FromToken((JToken)value);
+            if (value == null) return defaultValue;
+            return value is T ? (T)value : (T)System.Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        public string ToJSONString()
+        {
+            return JsonConvert.SerializeObject(this);
+        }
+
         /// <summary>The JSON text as a JSONObject (its objects JSONObjects, its arrays JSONArrays), or the default when it is no object.</summary>
         public static JSONObject Parse(string json, JSONObject defaultValue)
         {
@@ -59,5 +78,13 @@ namespace Kingdee.BOS.JSON
 
     public class JSONArray : List<object>
     {
+    }
+
+    public static class KDObjectConverter
+    {
+        public static T DeserializeObject<T>(string json)
+        {
+            return JsonConvert.DeserializeObject<T>(json);
+        }
     }
 }

@@ -88,7 +88,11 @@ namespace Kingdee.BOS.ServiceFacade.KDServiceFx
 
         public Context AppContext { get; set; }
 
-        public string Token { get; set; }
+        /// <summary>The session's user token: its logged-in context's.</summary>
+        public string Token
+        {
+            get { return AppContext == null ? null : AppContext.UserToken; }
+        }
 
         public string UserName { get; set; }
 
@@ -168,6 +172,17 @@ namespace Kingdee.BOS.ServiceFacade.KDServiceFx
         public string ManagementSiteUrl
         {
             get { return GetValue("ManagementSiteUrl"); }
+        }
+
+        public bool IsAllowMobileStat
+        {
+            get { return string.Equals(GetValue("IsAllowMobileStat"), "true", StringComparison.OrdinalIgnoreCase); }
+        }
+
+        /// <summary>The external login plug-ins: "type, assembly" names separated by ';'.</summary>
+        public string CurrentLoginExtrenalPlugIn
+        {
+            get { return GetValue("LoginExternalPlugIns"); }
         }
 
         /// <summary>The client's control plug-ins: the settings named ClientCustomControl.&lt;key&gt;.</summary>

@@ -12,6 +12,6 @@ namespace Kingdee.BOS.Metadata.EntityElement.Operation { internal static class N
 namespace Kingdee.BOS.Abstraction { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Metadata.EntityElement { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Config.YunZhiJia { internal static class NamespaceMarker { } }
-namespace Kingdee.BOS.BusinessEntity { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Orm.Metadata.DataEntity { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.SqlBuilder { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Permission.Args { internal static class NamespaceMarker { } }

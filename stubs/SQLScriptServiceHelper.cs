@@ -20,6 +20,13 @@ namespace Kingdee.BOS.ServiceHelper
             return new Dictionary<string, string> { { strTableName, InsertScript(strTableName, data, columns) } };
         }
 
+        /// <summary>The insert script of the rows whose column holds the value.</summary>
+        internal static string InsertScript(Context ctx, string table, string column, string value)
+        {
+            DataTable data = HostDb.Query(ctx, "SELECT * FROM " + table + " WHERE " + column + "=@value", new[] { new SqlParam("@value", KDDbType.String, value) });
+            return InsertScript(table, data, data.Columns.Cast<DataColumn>().ToList());
+        }
+
         private static string InsertScript(string table, DataTable data, List<DataColumn> columns)
         {
             var script = new StringBuilder();
@@ -141,11 +148,9 @@ namespace Kingdee.BOS.ServiceHelper
             var result = new Dictionary<string, string>();
             foreach (string id in objsIds)
             {
-                var objectId = new[] { new SqlParam("@id", KDDbType.String, id) };
-                DataTable details = HostDb.Query(ctx, "SELECT * FROM T_META_CONSOLEDETAIL WHERE FOBJECTID=@id", objectId);
-                DataTable names = HostDb.Query(ctx, "SELECT * FROM T_META_CONSOLEDETAIL_L WHERE FDETAILFUNCID IN (SELECT FDETAILFUNCID FROM T_META_CONSOLEDETAIL WHERE FOBJECTID=@id)", objectId);
-                result[id] = InsertScript("T_META_CONSOLEDETAIL", details, details.Columns.Cast<DataColumn>().ToList())
-                    + InsertScript("T_META_CONSOLEDETAIL_L", names, names.Columns.Cast<DataColumn>().ToList());
+                DataTable names = HostDb.Query(ctx, "SELECT * FROM T_META_CONSOLEDETAIL_L WHERE FDETAILFUNCID IN (SELECT FDETAILFUNCID FROM T_META_CONSOLEDETAIL WHERE FOBJECTID=@id)",
+                    new[] { new SqlParam("@id", KDDbType.String, id) });
+                result[id] = InsertScript(ctx, "T_META_CONSOLEDETAIL", "FOBJECTID", id) + InsertScript("T_META_CONSOLEDETAIL_L", names, names.Columns.Cast<DataColumn>().ToList());
             }
             return result;
         }

@@ -1,6 +1,7 @@
 // Stand-in for the host platform: its utilities (Kingdee.BOS.Util): string checks and request URLs,
-// deep copies, and the captcha image, drawn with System.Drawing.
+// deep copies, the password cipher, digests, and the captcha image, drawn with System.Drawing.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -35,8 +36,33 @@ namespace Kingdee.BOS.Util
         }
     }
 
+    public static class ListUtils
+    {
+        public static bool IsEmpty<T>(IEnumerable<T> items)
+        {
+            return items == null || !items.Any();
+        }
+    }
+
+    /// <summary>Passwords travel and are kept ciphered: the stand-in's cipher is the base-64 SHA-256 of the text.</summary>
+    public static class ConfidentialDataSecurityUtil
+    {
+        public static string CipherText(string text)
+        {
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            {
+                return Convert.ToBase64String(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text ?? "")));
+            }
+        }
+    }
+
     public static class ObjectUtils
     {
+        public static bool IsNullOrEmptyOrWhiteSpace(object value)
+        {
+            return value == null || string.IsNullOrWhiteSpace(Convert.ToString(value));
+        }
+
         /// <summary>A deep copy of a serialisable object.</summary>
         public static object CreateCopy(object source)
         {
@@ -85,6 +111,21 @@ namespace Kingdee.BOS.Util
                 graphics.DrawString(text, font, Brushes.DarkBlue, 4, 3);
                 image.Save(buffer, ImageFormat.Png);
                 return buffer.ToArray();
+            }
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core.Util
+{
+    public static class MD5Compute
+    {
+        /// <summary>The MD5 digest of the text's UTF-8 bytes, in upper-case hex.</summary>
+        public static string GetMD5UPString(string text)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            {
+                return BitConverter.ToString(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text))).Replace("-", "");
             }
         }
     }

@@ -26,7 +26,7 @@ namespace Tests
         {
             session.Context.UserLocale = new CultureInfo("zh-CN");
             var other = new Session();
-            other.Sql("INSERT INTO T_ORG_ORGANIZATIONS VALUES (1, '100'), (2, '200')", "INSERT INTO T_ORG_ORGANIZATIONS_L VALUES (1, 2052, '总部'), (1, 1033, 'HQ')");
+            other.Sql("INSERT INTO T_ORG_ORGANIZATIONS (FORGID, FNUMBER) VALUES (1, '100'), (2, '200')", "INSERT INTO T_ORG_ORGANIZATIONS_L VALUES (1, 2052, '总部'), (1, 1033, 'HQ')");
 
             DataTable orgs = service.GetOrgList(other.Context.DBId, default(DatabaseType));
 
@@ -70,7 +70,7 @@ namespace Tests
         [Fact]
         public void Login_languages_of_the_management_and_multi_language_centres()
         {
-            new Session("management").Sql("DELETE FROM T_BAS_LANGUAGE", "INSERT INTO T_BAS_LANGUAGE VALUES (2052)", "DELETE FROM T_BAS_LANGUAGE_L", "INSERT INTO T_BAS_LANGUAGE_L VALUES (2052, 2052, '简体中文')");
+            new Session("999").Sql("DELETE FROM T_BAS_LANGUAGE", "INSERT INTO T_BAS_LANGUAGE VALUES (2052)", "DELETE FROM T_BAS_LANGUAGE_L", "INSERT INTO T_BAS_LANGUAGE_L VALUES (2052, 2052, '简体中文')");
             new Session("multilanguage").Sql("DELETE FROM T_BAS_LANGUAGE", "INSERT INTO T_BAS_LANGUAGE VALUES (1033)", "DELETE FROM T_BAS_LANGUAGE_L", "INSERT INTO T_BAS_LANGUAGE_L VALUES (1033, 1033, 'English')");
 
             Assert.Equal("简体中文", service.GetManageDataCenterLoginLanguages("zh-CN").Single().Name);

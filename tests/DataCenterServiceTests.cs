@@ -29,7 +29,7 @@ namespace Tests
             var info = service.GetDataCenterProductInfo();
             Assert.Equal("7.5", info.DataCenterBasedBOSVersion);
             Assert.Equal(VersionBase.GetKingdeeBOSDllVer(), info.PublishedBOSVersion);
-            Assert.Equal("7.5", new Session("management").Scalar("SELECT FBASEDBOSVERSION FROM T_BAS_DATACENTER WHERE FID='" + session.Context.DBId + "'"));
+            Assert.Equal("7.5", new Session("999").Scalar("SELECT FBASEDBOSVERSION FROM T_BAS_DATACENTER WHERE FID='" + session.Context.DBId + "'"));
         }
 
         [Fact]
@@ -65,7 +65,7 @@ namespace Tests
             Assert.Equal(session.Context.DBId, service.GetDataCenterContextByNum("N-" + session.Context.DBId).DBId);
             Assert.Equal(session.Context.DBId, service.GetDataCenterContextByID(session.Context.DBId).DBId);
             Assert.Null(service.GetDataCenterContextByID("unlisted"));
-            Assert.Equal("management", service.GetManagementDataCenterContext().DBId);
+            Assert.Equal("999", service.GetManagementDataCenterContext().DBId);
         }
 
         [Fact]

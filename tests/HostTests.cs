@@ -20,7 +20,7 @@ namespace Tests
         [Fact]
         public void Serves_settings_and_the_servers_paths_and_names()
         {
-            Assert.Equal("\"management\"", Call("KdConfigService.GetValue", "[\"ManagementDBId\"]"));
+            Assert.Equal("\"999\"", Call("KdConfigService.GetValue", "[\"ManagementDBId\"]"));
             Assert.Equal("false", Call("DataCenterAssistantService.CheckIsManagementSite"));
             Assert.Equal("\"http://localhost:8090/\"", Call("DataCenterAssistantService.GetManagementSiteUrl"));
             Assert.Equal("\"127.0.0.1\"", Call("PathService.PathService.GetWebServerHostName"));
