@@ -25,6 +25,8 @@ using Kingdee.BOS.KDThread;
 
 namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
 {
+    using DataCenterService = Kingdee.BOS.ServiceHelper.DataCenterService;
+
     /// <summary>
     /// 用户服务
     /// </summary>
@@ -127,7 +129,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
         {
             string acctId = "999";
             string ServerUrl = "";
-            LoginResult result = this.ValidateUser(ServerUrl, acctId, username, password);
+            LoginResult result = this.ValidateUser(ServerUrl, acctId, username, password, lcid);
             return result;
         }
 
@@ -875,6 +877,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
             try
             {
                 var ctx = CommonSession.GetContext(userToken);
+                if (ctx == null) return false;
                 //去掉 ClientInfo，因为移动端传过来的会丢失
                 if (clientInfo != null)
                 {
