@@ -194,7 +194,7 @@ namespace Kingdee.BOS.ServiceHelper
                     ServerUrl = serverUrl,
                     UserId = Convert.ToInt64(user["FUSERID"]),
                     UserName = Convert.ToString(user["FNAME"]),
-                    UserLocale = new System.Globalization.CultureInfo(loginInfo.Lcid)
+                    UserLocale = loginInfo.Lcid > 0 ? new System.Globalization.CultureInfo(loginInfo.Lcid) : System.Globalization.CultureInfo.CurrentCulture
                 }
             };
         }

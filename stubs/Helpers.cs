@@ -2,7 +2,6 @@
 // servers' paths and host names, the logger, and the localised texts.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Net;
 using System.Web;
 using Kingdee.BOS.Core.Log;
@@ -81,17 +80,17 @@ namespace Kingdee.BOS.ServiceHelper
 
 namespace Kingdee.BOS.Log
 {
-    /// <summary>The host's log: the stand-in writes to the trace listeners.</summary>
+    /// <summary>The host's log: the stand-in writes to standard error (Trace would read a web.config within a request).</summary>
     public static class Logger
     {
         public static void Info(string category, string message)
         {
-            Trace.WriteLine(message, category);
+            Console.Error.WriteLine("{0}: {1}", category, message);
         }
 
         public static void Error(string category, string message, Exception exception)
         {
-            Trace.WriteLine(message + Environment.NewLine + exception, category);
+            Console.Error.WriteLine("{0}: {1}{2}{3}", category, message, Environment.NewLine, exception);
         }
     }
 }

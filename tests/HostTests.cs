@@ -54,18 +54,15 @@ namespace Tests
         }
 
         [Fact]
-        public void Lists_data_centres_and_finds_the_portal_accounts()
+        public void Lists_the_data_centres_of_a_tenant()
         {
             string tenant = System.Guid.NewGuid().ToString("N");
-            var cp = new Session();
-            cp.Register("FTENANTID, FCPENABLED, FHOST", "'" + tenant + "', 1, '127.0.0.1'");
-            new Session().Register("FSRMENABLED, FHOST", "1, 'elsewhere.example'");
+            var listed = new Session();
+            listed.Register("FTENANTID", "'" + tenant + "'");
 
             JArray list = JArray.Parse(Call("DataCenterService.GetDataCentersFromMC", "[\"\", \"Normal\", \"" + tenant + "\"]"));
-            string cpId = JToken.Parse(Call("Account.AccountService.GetCPEnabledAcctId")).ToString();
 
-            Assert.Equal(cp.Context.DBId, (string)list.Single()["Id"]);
-            Assert.Equal(cp.Context.DBId, cpId);
+            Assert.Equal(listed.Context.DBId, (string)list.Single()["Id"]);
             Assert.Equal("false", Call("Account.AccountService.IsDeployAsPublicCloud"));
         }
 

@@ -51,6 +51,27 @@ namespace Tests
                 columns == "" ? "" : ", " + columns, Context.DBId, values == "" ? "" : ", " + values));
         }
 
+        /// <summary>Adds a user with the password as the login ciphers it.</summary>
+        public void AddUser(long id, string name, string password, string type = "Normal")
+        {
+            DBServiceHelper.Execute(Context, "INSERT INTO T_SEC_USER (FUSERID, FNAME, FPASSWORD, FUSERTYPE) VALUES (@id, @name, @password, @type)", new System.Collections.Generic.List<SqlParam>
+            {
+                new SqlParam("@id", KDDbType.String, id), new SqlParam("@name", KDDbType.String, name),
+                new SqlParam("@password", KDDbType.String, Kingdee.BOS.Util.ConfidentialDataSecurityUtil.CipherText(password)), new SqlParam("@type", KDDbType.String, type)
+            });
+        }
+
+        /// <summary>Puts the session's context in the web core, as a login does, under a new user token.</summary>
+        public Session LogIn(long userId = 1, string userName = "ann")
+        {
+            Context.UserId = userId;
+            Context.UserName = userName;
+            Context.UserToken = Guid.NewGuid().ToString();
+            Context.UserLocale = new System.Globalization.CultureInfo(2052);
+            Kingdee.BOS.Web.Core.CommonSession.AddOrUpdateContext(Context.UserToken, Context);
+            return this;
+        }
+
         public static void Management(string sql)
         {
             DBServiceHelper.Execute(DataCenterService.GetManagementDataCenterContext(""), sql);
@@ -70,7 +91,7 @@ namespace Tests
             return free;
         });
 
-        public static HttpStatusCode Post(string service, string body, out string text, string sessionId = null)
+        public static HttpStatusCode Post(string service, string body, out string text, string sessionId = null, params string[] headers)
         {
             var request = (HttpWebRequest)WebRequest.Create(string.Format("http://127.0.0.1:{0}/{1}.common.kdsvc", port.Value, service));
             request.Method = "POST";
@@ -78,6 +99,11 @@ namespace Tests
             {
                 request.CookieContainer = new CookieContainer();
                 request.CookieContainer.Add(new Cookie("kdsvcsessionid", sessionId, "/", "127.0.0.1"));
+            }
+            for (int i = 0; i < headers.Length; i += 2)
+            {
+                if (headers[i] == "User-Agent") request.UserAgent = headers[i + 1];
+                else request.Headers[headers[i]] = headers[i + 1];
             }
             byte[] bytes = Encoding.UTF8.GetBytes(body);
             request.ContentLength = bytes.Length;
