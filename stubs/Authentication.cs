@@ -69,6 +69,9 @@ namespace Kingdee.BOS.Authentication
     public class ClientInfo
     {
         public ClientType ClientType { get; set; }
+
+        /// <summary>The page the client was started from.</summary>
+        public string EntryPageUrl { get; set; }
     }
 
     [Serializable]
@@ -166,8 +169,9 @@ namespace Kingdee.BOS.ServiceHelper
     public static class LoginServiceHelper
     {
         /// <summary>
-        /// Checks the name and the (ciphered) password against the data centre's users. An Admin login of a user
-        /// who holds a live session on that data centre (a switch of session) needs no password.
+        /// Checks the name and the (ciphered) password against the data centre's users. A certificate (CAS) login
+        /// carries a ticket of the CAS server instead of the password. An Admin login of a user who holds a live
+        /// session on that data centre (a switch of session) needs neither.
         /// </summary>
         public static LoginResult Login(PerformanceContext performanceContext, string serverUrl, LoginInfo loginInfo)
         {
@@ -180,7 +184,9 @@ namespace Kingdee.BOS.ServiceHelper
             DataRow user = HostDb.Query(dataCenter, "SELECT FUSERID, FNAME, FPASSWORD FROM T_SEC_USER WHERE FNAME=@name",
                 new[] { new SqlParam("@name", KDDbType.String, loginInfo.Username) }).Rows.Cast<DataRow>().FirstOrDefault();
             bool switching = loginInfo.LoginType == LoginType.Admin && CommonSession.HoldsUser(dataCenter.DBId, loginInfo.Username);
-            if (user == null || !(switching || Convert.ToString(user["FPASSWORD"]) == loginInfo.Password))
+            bool proven = loginInfo.AuthenticateType == AuthenticationType.Certificate
+                ? Authentication.CasAuth.KDCasUtils.CheckTicket(loginInfo.Username, loginInfo.Password) : Convert.ToString(user == null ? null : user["FPASSWORD"]) == loginInfo.Password;
+            if (user == null || !(switching || proven))
             {
                 return new LoginResult { LoginResultType = LoginResultType.WrongPassword, Message = "The user name or the password is wrong." };
             }

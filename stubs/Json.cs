@@ -38,6 +38,17 @@ namespace Kingdee.BOS.JSON
             return JsonConvert.SerializeObject(this);
         }
 
+        public T ConvertToObject<T>()
+        {
+            return JsonConvert.DeserializeObject<T>(ToJSONString());
+        }
+
+        /// <summary>The JSON text as a JSONObject; blank text is an empty one.</summary>
+        public static JSONObject Parse(string json)
+        {
+            return string.IsNullOrWhiteSpace(json) ? new JSONObject() : (JSONObject)FromToken(JToken.Parse(json));
+        }
+
         /// <summary>The JSON text as a JSONObject (its objects JSONObjects, its arrays JSONArrays), or the default when it is no object.</summary>
         public static JSONObject Parse(string json, JSONObject defaultValue)
         {

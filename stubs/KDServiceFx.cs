@@ -174,6 +174,16 @@ namespace Kingdee.BOS.ServiceFacade.KDServiceFx
             get { return GetValue("ManagementSiteUrl"); }
         }
 
+        public string GetAppSettingItemValue(string key)
+        {
+            return GetValue(key);
+        }
+
+        public bool IsStartWriteDebugLog
+        {
+            get { return string.Equals(GetValue("IsStartWriteDebugLog"), "true", StringComparison.OrdinalIgnoreCase); }
+        }
+
         public bool IsAllowMobileStat
         {
             get { return string.Equals(GetValue("IsAllowMobileStat"), "true", StringComparison.OrdinalIgnoreCase); }

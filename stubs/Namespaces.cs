@@ -15,3 +15,10 @@ namespace Kingdee.BOS.Config.YunZhiJia { internal static class NamespaceMarker {
 namespace Kingdee.BOS.Orm.Metadata.DataEntity { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.SqlBuilder { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Permission.Args { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.App { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.App.Core { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Account { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Base.BillStatus { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Dependency { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Permission { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Configuration { internal static class NamespaceMarker { } }
