@@ -121,6 +121,14 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         }
 
         /// <summary>
+        /// 用于自动登录的核心方法(异构专用接口，带协议解析参数)
+        /// </summary>
+        protected static void DoLoginCoreExt(KDServiceContext context, StartAppResult saRet, PluginLoginInfo pluginLoginInfo, StartAppParameterProtocol sapp)
+        {
+            DoLoginCore(context, saRet, pluginLoginInfo);
+        }
+
+        /// <summary>
         /// Builds client info from the verify data and overrides ClientType from the request user
         /// agent. If conversion fails, an empty ClientInfo is returned instead of null.
         /// </summary>

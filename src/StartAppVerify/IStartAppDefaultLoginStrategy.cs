@@ -15,4 +15,14 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
     {
         void VerifyLoginExt(KDServiceContext context, StartAppResult ret, StartAppParameterProtocol sapp, Action<KDServiceContext, StartAppResult, Kingdee.BOS.Authentication.PluginLoginInfo, StartAppParameterProtocol> DoLoginCoreExt);
     }
+
+    /// <summary>The default app-start plug-in, which picks a login strategy by the packet's origin type.</summary>
+    public interface IStartAppDefaultPlugin : IStartAppVerifyServicePlugin
+    {
+    }
+
+    /// <summary>A strategy that sets the exit type of a failed start itself.</summary>
+    public interface IExitTypeByStrategy
+    {
+    }
 }

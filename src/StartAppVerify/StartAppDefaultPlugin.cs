@@ -35,7 +35,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
         public override StartAppResult Verify(KDServiceContext context, string argsStr)
         {
             StartAppResult ret = Verify(argsStr);
-            if (ret.ResultType == StartAppResultType.success)
+            if (ret.ResultType == StartAppResultType.NoLogin)
             {
                 var sapp = GetProtocolParameter(context, argsStr);
 
