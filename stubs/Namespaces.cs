@@ -1,7 +1,6 @@
 // Stand-in for the host platform: namespaces that the project's using directives name but from which
 // the stand-in needs no type (yet). Each holds one internal, empty marker so that the namespace exists.
 namespace Kingdee.BOS.ServiceFacade.KDServiceFx.Security { internal static class NamespaceMarker { } }
-namespace Kingdee.BOS.Orm { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.DataEntity { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Operation { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.ServiceFacade.KDServiceEntity.Operation { internal static class NamespaceMarker { } }
@@ -12,7 +11,6 @@ namespace Kingdee.BOS.Metadata.EntityElement.Operation { internal static class N
 namespace Kingdee.BOS.Abstraction { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Metadata.EntityElement { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Config.YunZhiJia { internal static class NamespaceMarker { } }
-namespace Kingdee.BOS.Orm.Metadata.DataEntity { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.SqlBuilder { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Permission.Args { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.App { internal static class NamespaceMarker { } }
@@ -22,3 +20,15 @@ namespace Kingdee.BOS.Base.BillStatus { internal static class NamespaceMarker { 
 namespace Kingdee.BOS.Dependency { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Permission { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Configuration { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Orm.Bas { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Metadata.DataEntity.DynamicPatch { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Metadata.ElementTree { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Web.Metadata { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Localization { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.DynamicMobileForm { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Orm.DataEntity.Structure { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Bill { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.ImportAndExport { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Metadata.FieldElement { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Validation { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Workflow.Contracts { internal static class NamespaceMarker { } }

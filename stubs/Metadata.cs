@@ -1,0 +1,348 @@
+// Stand-in for the host platform: its metadata objects. A form's metadata names its entities: the head
+// entity (its table and fields) and its entries (child tables, whose rows a record holds under a
+// property). The metadata store keeps each object as XML in T_META_OBJECTTYPE.FKERNELXML, where an
+// element with a TableName is a table and the elements under it with a FieldName are its columns.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Serialization;
+using Kingdee.BOS.Orm.Metadata.DataEntity;
+
+namespace Kingdee.BOS.Core.Metadata
+{
+    public abstract class AbstractElement
+    {
+        /// <summary>Whether a save turns element ids into keys; the stand-in's elements are known by their keys.</summary>
+        public static bool _bUpdateIdToKey;
+    }
+
+    public abstract class AbstractBusinessMetadata
+    {
+        [XmlIgnore]
+        public bool _bUpdateIdToKey;
+
+        [XmlAttribute]
+        public string Id { get; set; }
+
+        [XmlAttribute]
+        public string Name { get; set; }
+
+        [XmlAttribute]
+        public int ModelTypeId { get; set; }
+
+        [XmlAttribute]
+        public string SubSystemId { get; set; }
+
+        /// <summary>The object this one inherits from, or extends.</summary>
+        [XmlAttribute]
+        public string BaseObjectId { get; set; }
+
+        [XmlAttribute]
+        public bool IsExtension { get; set; }
+
+        /// <summary>The ISV (developer) that owns the object.</summary>
+        [XmlAttribute]
+        public string IsvId { get; set; }
+    }
+
+    public class FormMetadata : AbstractBusinessMetadata
+    {
+        public FormMetadata()
+        {
+            BusinessInfo = new BusinessInfo();
+            Layouts = new List<LayoutInfo>();
+        }
+
+        public BusinessInfo BusinessInfo { get; set; }
+
+        [XmlElement("Layout")]
+        public List<LayoutInfo> Layouts { get; set; }
+    }
+
+    public class LayoutInfo
+    {
+        [XmlAttribute]
+        public string Id { get; set; }
+
+        [XmlAttribute]
+        public string Name { get; set; }
+    }
+
+    public class Form
+    {
+        [XmlAttribute]
+        public string Id { get; set; }
+
+        [XmlAttribute]
+        public string SubsysId { get; set; }
+
+        [XmlAttribute]
+        public int ElementType { get; set; }
+    }
+
+    public class BusinessInfo
+    {
+        public BusinessInfo()
+        {
+            Entities = new List<Entity>();
+        }
+
+        public Form Form { get; set; }
+
+        [XmlElement("Entity")]
+        public List<Entity> Entities { get; set; }
+
+        public Form GetForm()
+        {
+            return Form;
+        }
+
+        public Entity GetEntity(string key)
+        {
+            Entity entity = Entities.FirstOrDefault(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
+            if (entity != null) entity.Owner = this;
+            return entity;
+        }
+
+        /// <summary>The type of the form's records: its head entity's, with the entries' types under it.</summary>
+        public DynamicObjectType GetDynamicObjectType()
+        {
+            return GetEntity(Entities.First(e => e.ParentKey == null).Key).DynamicObjectType;
+        }
+    }
+
+    public class Entity
+    {
+        public Entity()
+        {
+            PrimaryKey = "FID";
+            Fields = new List<Field>();
+        }
+
+        [XmlAttribute]
+        public string Key { get; set; }
+
+        [XmlAttribute]
+        public string TableName { get; set; }
+
+        [XmlAttribute]
+        public string PrimaryKey { get; set; }
+
+        /// <summary>For an entry: the entity it belongs to, the column that holds that entity's key, and the property that holds its rows.</summary>
+        [XmlAttribute]
+        public string ParentKey { get; set; }
+
+        [XmlAttribute]
+        public string ForeignKey { get; set; }
+
+        [XmlAttribute]
+        public string EntryProperty { get; set; }
+
+        [XmlElement("Field")]
+        public List<Field> Fields { get; set; }
+
+        [XmlIgnore]
+        internal BusinessInfo Owner { get; set; }
+
+        [XmlIgnore]
+        public DynamicObjectType DynamicObjectType
+        {
+            get
+            {
+                var type = new DynamicObjectType(Key) { TableName = TableName, PrimaryKey = PrimaryKey, ForeignKey = ForeignKey };
+                foreach (Field each in Fields)
+                {
+                    type.Properties[each.Key] = each.FieldName;
+                }
+                foreach (Entity entry in Owner == null ? new List<Entity>() : Owner.Entities.Where(e => e.ParentKey == Key))
+                {
+                    type.Entries[entry.EntryProperty ?? entry.Key] = Owner.GetEntity(entry.Key).DynamicObjectType;
+                }
+                return type;
+            }
+        }
+    }
+
+    public class Field
+    {
+        [XmlAttribute]
+        public string Key { get; set; }
+
+        [XmlAttribute]
+        public string FieldName { get; set; }
+
+        [XmlAttribute]
+        public string Name { get; set; }
+
+        /// <summary>The kind of field (Text, Base, Lookup, Combo, DateTime, ...).</summary>
+        [XmlAttribute]
+        public string FieldType { get; set; }
+
+        /// <summary>The object a base-data or lookup field refers to.</summary>
+        [XmlAttribute]
+        public string LookupObject { get; set; }
+    }
+
+    public class SelectorItemInfo
+    {
+        public SelectorItemInfo(string key)
+        {
+            Key = key;
+        }
+
+        public string Key { get; set; }
+    }
+
+    public class LookUpObject
+    {
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+
+        public int ModelTypeId { get; set; }
+
+        public string LookupClassId { get; set; }
+    }
+
+    /// <summary>Which objects a lookup list holds: those of a lookup class and a subsystem, when given.</summary>
+    public class LookUpObjectFilter
+    {
+        public string LookupClassId { get; set; }
+
+        public string SubSystemId { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.DynamicForm
+{
+    /// <summary>An ISV: a developer that owns metadata.</summary>
+    public class ISV
+    {
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.Metadata.ElementMetadata
+{
+    public class DomainModel
+    {
+        public DomainModel()
+        {
+            ElementGroups = new List<ElementGroup>();
+        }
+
+        public int Id { get; set; }
+
+        public string Name { get; set; }
+
+        public string ImgKey { get; set; }
+
+        public string DesignerClass { get; set; }
+
+        public List<ElementGroup> ElementGroups { get; set; }
+    }
+
+    public class ElementGroup
+    {
+        public int Id { get; set; }
+
+        public string Name { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.Metadata.BarElement
+{
+    /// <summary>A menu bar template: its items.</summary>
+    public class BarDataManager
+    {
+        public BarDataManager()
+        {
+            BarItems = new List<BarItem>();
+        }
+
+        public List<BarItem> BarItems { get; set; }
+    }
+
+    public class BarItem
+    {
+        public string Key { get; set; }
+
+        public string Caption { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.Metadata.SystemElement
+{
+    public class ConsoleSubFunc
+    {
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+    }
+
+    public class ConsoleDetailFunc
+    {
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+
+        public string ObjectId { get; set; }
+    }
+
+    /// <summary>A form, and whether it is published to the menu (under a sub-function of the console).</summary>
+    public class MenuPublishInfo
+    {
+        public string FormId { get; set; }
+
+        public string FormName { get; set; }
+
+        public string SubFuncId { get; set; }
+
+        public bool IsPublished { get; set; }
+    }
+
+    public class FormValidationType
+    {
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.Designer
+{
+    public class IDEOperateResult
+    {
+        public bool Successful { get; set; }
+
+        public string Message { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.CommonFilter
+{
+    /// <summary>The fields of a form that a filter can use.</summary>
+    public class FilterMetaData
+    {
+        public string FormId { get; set; }
+
+        public List<Metadata.Field> Fields { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.Deploy
+{
+    /// <summary>What a deployment replaces of an object: its metadata as stored, with its version.</summary>
+    public class AbstractDeployMetaInfo
+    {
+        public string FormId { get; set; }
+
+        public int ModelTypeId { get; set; }
+
+        public string Version { get; set; }
+
+        public string KernelXml { get; set; }
+    }
+}
