@@ -1,4 +1,3 @@
-using Kingdee.BOS.Context;
 using Kingdee.BOS.Core.BosCheck;
 using Kingdee.BOS.Core.BosCheck.Dto;
 using Kingdee.BOS.ServiceFacade.KDServiceFx;
