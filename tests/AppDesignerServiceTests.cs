@@ -180,7 +180,7 @@ namespace Tests
         [Fact]
         public void The_path_of_a_convert_rule()
         {
-            session.Sql("INSERT INTO T_META_CONVERTRULE VALUES ('C1','SAL_ORDER','SAL_OUTSTOCK')");
+            session.Sql("INSERT INTO T_META_CONVERTRULE (FID, FSOURCEFORMID, FTARGETFORMID) VALUES ('C1','SAL_ORDER','SAL_OUTSTOCK')");
 
             var path = service.GetConvertPath("C1").Single();
             Assert.Equal("SAL_ORDER", path["FSOURCEFORMID"]);

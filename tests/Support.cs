@@ -78,6 +78,22 @@ namespace Tests
         }
     }
 
+    internal static class Forms
+    {
+        /// <summary>A form whose head entity keeps its records in the table, one field a "key:column" pair.</summary>
+        public static Kingdee.BOS.Core.Metadata.FormMetadata Make(string id, string table, params string[] fields)
+        {
+            var form = new Kingdee.BOS.Core.Metadata.FormMetadata { Id = id, Name = id };
+            var head = new Kingdee.BOS.Core.Metadata.Entity { Key = "FBillHead", TableName = table };
+            foreach (string field in fields)
+            {
+                head.Fields.Add(new Kingdee.BOS.Core.Metadata.Field { Key = field.Split(':')[0], FieldName = field.Split(':')[1] });
+            }
+            form.BusinessInfo.Entities.Add(head);
+            return form;
+        }
+    }
+
     /// <summary>The example host, serving on a free port of 127.0.0.1.</summary>
     internal static class Host
     {
