@@ -26,6 +26,21 @@ namespace Kingdee.BOS.ServiceHelper
             return HostDb.QueryObjects(ctx, sql, paramList);
         }
 
+        /// <summary>The next values of the named counter.</summary>
+        public static int[] GetSequenceInt32(Context ctx, string key, int count)
+        {
+            var values = new[] { new SqlParam("@key", KDDbType.String, key), new SqlParam("@count", KDDbType.String, count) };
+            using (var connection = HostDb.Open(ctx))
+            using (var transaction = connection.BeginTransaction())
+            {
+                HostDb.Command(connection, "INSERT OR IGNORE INTO T_BAS_SEQUENCE (FKEY, FVALUE) VALUES (@key, 0)", values).ExecuteNonQuery();
+                HostDb.Command(connection, "UPDATE T_BAS_SEQUENCE SET FVALUE=FVALUE+@count WHERE FKEY=@key", values).ExecuteNonQuery();
+                int last = Convert.ToInt32(HostDb.Command(connection, "SELECT FVALUE FROM T_BAS_SEQUENCE WHERE FKEY=@key", values).ExecuteScalar());
+                transaction.Commit();
+                return Enumerable.Range(last - count + 1, count).ToArray();
+            }
+        }
+
         public static bool IsExistTable(Context ctx, string tableName)
         {
             return HostDb.Query(ctx, "SELECT name FROM sqlite_master WHERE type='table' AND name=@name COLLATE NOCASE",

@@ -174,6 +174,11 @@ namespace Kingdee.BOS.ServiceFacade.KDServiceFx
             get { return GetValue("ManagementSiteUrl"); }
         }
 
+        public string YSCDefaultLink
+        {
+            get { return GetValue("YSCDefaultLink"); }
+        }
+
         public string GetAppSettingItemValue(string key)
         {
             return GetValue(key);

@@ -154,7 +154,6 @@ namespace Kingdee.BOS.ServiceHelper
         /// <summary>Keeps the object, with a new version, and its name in the user's language.</summary>
         public static void Save(Context ctx, AbstractBusinessMetadata metaData)
         {
-            var form = metaData as FormMetadata;
             var values = new[]
             {
                 new SqlParam("@id", KDDbType.String, metaData.Id), new SqlParam("@type", KDDbType.String, metaData.ModelTypeId),

@@ -70,8 +70,19 @@ namespace Kingdee.BOS.Core.Metadata
 
     public class Form
     {
+        public Form()
+        {
+            Name = new LocaleValue();
+        }
+
         [XmlAttribute]
         public string Id { get; set; }
+
+        public LocaleValue Name { get; set; }
+
+        /// <summary>1 when the form's operations are under permission control.</summary>
+        [XmlAttribute]
+        public int SupportPermissionControl { get; set; }
 
         [XmlAttribute]
         public string SubsysId { get; set; }
@@ -80,17 +91,53 @@ namespace Kingdee.BOS.Core.Metadata
         public int ElementType { get; set; }
     }
 
+    /// <summary>A text in each language, by LCID.</summary>
+    public class LocaleValue
+    {
+        public LocaleValue()
+        {
+            Texts = new List<LocaleText>();
+        }
+
+        [XmlElement("Text")]
+        public List<LocaleText> Texts { get; set; }
+
+        public string this[int lcid]
+        {
+            get { return Texts.Where(t => t.Lcid == lcid).Select(t => t.Value).FirstOrDefault(); }
+        }
+    }
+
+    public class LocaleText
+    {
+        [XmlAttribute]
+        public int Lcid { get; set; }
+
+        [XmlText]
+        public string Value { get; set; }
+    }
+
     public class BusinessInfo
     {
         public BusinessInfo()
         {
             Entities = new List<Entity>();
+            Operations = new List<FormOperation>();
         }
 
         public Form Form { get; set; }
 
         [XmlElement("Entity")]
         public List<Entity> Entities { get; set; }
+
+        [XmlElement("Operation")]
+        public List<FormOperation> Operations { get; set; }
+
+        /// <summary>The head entity: the one that belongs to no other.</summary>
+        internal Entity Head
+        {
+            get { return Entities.First(e => e.ParentKey == null); }
+        }
 
         public Form GetForm()
         {
@@ -107,8 +154,18 @@ namespace Kingdee.BOS.Core.Metadata
         /// <summary>The type of the form's records: its head entity's, with the entries' types under it.</summary>
         public DynamicObjectType GetDynamicObjectType()
         {
-            return GetEntity(Entities.First(e => e.ParentKey == null).Key).DynamicObjectType;
+            return GetEntity(Head.Key).DynamicObjectType;
         }
+    }
+
+    /// <summary>An operation of the form, and the status (of its BillStatus field) it leaves a bill in, if any.</summary>
+    public class FormOperation
+    {
+        [XmlAttribute]
+        public string Key { get; set; }
+
+        [XmlAttribute]
+        public string ToStatus { get; set; }
     }
 
     public class Entity
@@ -181,6 +238,12 @@ namespace Kingdee.BOS.Core.Metadata
         /// <summary>The object a base-data or lookup field refers to.</summary>
         [XmlAttribute]
         public string LookupObject { get; set; }
+
+        [XmlAttribute]
+        public string DefaultValue { get; set; }
+
+        [XmlAttribute]
+        public bool MustInput { get; set; }
     }
 
     public class SelectorItemInfo

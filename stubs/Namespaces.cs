@@ -32,3 +32,5 @@ namespace Kingdee.BOS.Core.ImportAndExport { internal static class NamespaceMark
 namespace Kingdee.BOS.Core.Metadata.FieldElement { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Validation { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Workflow.Contracts { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Metadata.FormElement { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Exceptions { internal static class NamespaceMarker { } }

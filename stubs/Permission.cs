@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Kingdee.BOS.BusinessEntity.Organizations;
+using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.NotePrint;
 using Kingdee.BOS.Core.Permission;
 using Kingdee.BOS.JSON;
@@ -34,6 +35,9 @@ namespace Kingdee.BOS.Core.Permission
     public class BusinessObject
     {
         public string Id { get; set; }
+
+        /// <summary>1 when the object is under permission control.</summary>
+        public int PermissionControl { get; set; }
     }
 
     public class PermissionAuthResult
@@ -122,6 +126,25 @@ namespace Kingdee.BOS.ServiceHelper
             return businessObjects.Select(o => FuncPermissionAuth(ctx, o, permissionItemId)).ToList();
         }
 
+        /// <summary>Whether the form's operations are under permission control, and its permission object (FPERMISSIONOBJECTID).</summary>
+        public static Tuple<bool, string> BizObjectSupportPermissionControl(Context ctx, string formId)
+        {
+            Form form = MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo.GetForm();
+            string permissionObject = HostDb.Query(ctx, "SELECT FPERMISSIONOBJECTID FROM T_SEC_OBJECTTYPEPERMISSION WHERE FOBJECTTYPEID=@form",
+                new[] { new SqlParam("@form", KDDbType.String, formId) }).Rows.Cast<DataRow>().Select(r => r[0] as string).FirstOrDefault();
+            return Tuple.Create(form != null && form.SupportPermissionControl == 1, permissionObject ?? "");
+        }
+
+        /// <summary>The organisations in which a role of the user grants the item on the object (an admin: every organisation).</summary>
+        public static List<long> GetPermissionOrg(Context ctx, BusinessObject businessObject, string permissionItemId)
+        {
+            string sql = AbtainUserType(ctx)[0] == UserType.Admin ? "SELECT FORGID FROM T_ORG_ORGANIZATIONS ORDER BY FORGID"
+                : "SELECT DISTINCT u.FORGID FROM T_SEC_ROLEUSER u INNER JOIN T_SEC_ROLEPERMISSION p ON u.FROLEID=p.FROLEID"
+                  + " WHERE u.FUSERID=@user AND p.FOBJECTTYPEID=@object AND p.FPERMISSIONITEMID=@item AND u.FORGID IS NOT NULL ORDER BY u.FORGID";
+            return HostDb.Query(ctx, sql, User(ctx).Concat(new[] { new SqlParam("@object", KDDbType.String, businessObject.Id), new SqlParam("@item", KDDbType.String, permissionItemId) }))
+                .Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).ToList();
+        }
+
         internal static SqlParam[] User(Context ctx)
         {
             return new[] { new SqlParam("@user", KDDbType.String, ctx.UserId), new SqlParam("@lcid", KDDbType.String, (ctx.UserLocale ?? System.Globalization.CultureInfo.CurrentCulture).LCID) };
@@ -159,6 +182,23 @@ namespace Kingdee.BOS.ServiceHelper
             return HostDb.Query(ctx, "SELECT DISTINCT FOBJECTTYPEID FROM T_SEC_OBJECTTYPEPERMISSION ORDER BY 1").Rows.Cast<DataRow>()
                 .Select(r => new BusinessObject { Id = Convert.ToString(r[0]) })
                 .Where(o => PermissionServiceHelper.FuncPermissionAuth(ctx, o, strPerItemId).Passed).ToList();
+        }
+
+        /// <summary>Grants the role each item whose status is "1" on the object type, and takes the others away.</summary>
+        public static void ImportFuncPermissionData(Context ctx, string roleId, string objectTypeId, Dictionary<string, string> permissionStatus)
+        {
+            foreach (var item in permissionStatus)
+            {
+                var values = new[]
+                {
+                    new SqlParam("@role", KDDbType.String, roleId), new SqlParam("@object", KDDbType.String, objectTypeId), new SqlParam("@item", KDDbType.String, item.Key)
+                };
+                HostDb.Execute(ctx, "DELETE FROM T_SEC_ROLEPERMISSION WHERE FROLEID=@role AND FOBJECTTYPEID=@object AND FPERMISSIONITEMID=@item", values);
+                if (item.Value == "1")
+                {
+                    HostDb.Execute(ctx, "INSERT INTO T_SEC_ROLEPERMISSION (FROLEID, FOBJECTTYPEID, FPERMISSIONITEMID) VALUES (@role, @object, @item)", values);
+                }
+            }
         }
 
         public static string GetPermissionObjectScript(Context ctx, string strPermissionObjectId)
@@ -214,6 +254,18 @@ namespace Kingdee.BOS.ServiceHelper
             object value = HostDb.Query(ctx, "SELECT FVALUE FROM T_BAS_USERPARAMETER WHERE FUSERID=@user AND FKEY=@key",
                 new[] { new SqlParam("@user", KDDbType.String, userId), new SqlParam("@key", KDDbType.String, key) }).Rows.Cast<DataRow>().Select(r => r[0]).FirstOrDefault();
             return value == null ? defaultValue : Convert.ToString(value);
+        }
+
+        /// <summary>Keeps the user's value of the key for the form.</summary>
+        public static void Save(Context ctx, string formId, long userId, string value, string key, bool isShared)
+        {
+            var values = new[]
+            {
+                new SqlParam("@user", KDDbType.String, userId), new SqlParam("@key", KDDbType.String, key),
+                new SqlParam("@form", KDDbType.String, formId), new SqlParam("@value", KDDbType.String, value)
+            };
+            HostDb.Execute(ctx, "DELETE FROM T_BAS_USERPARAMETER WHERE FUSERID=@user AND FKEY=@key AND FFORMID=@form", values);
+            HostDb.Execute(ctx, "INSERT INTO T_BAS_USERPARAMETER (FUSERID, FKEY, FVALUE, FFORMID) VALUES (@user, @key, @value, @form)", values);
         }
     }
 
