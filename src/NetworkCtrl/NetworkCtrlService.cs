@@ -75,7 +75,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.NetworkCtrl
 
         public void DelNetCtrlMutex(List<string> ids)
         {
-            NetworkCtrlServiceHelper.DelNetCtrl(this.KDContext.Session.AppContext, ids);
+            NetworkCtrlServiceHelper.DelNetCtrlMutex(this.KDContext.Session.AppContext, ids);
         }
 
         public List<NetworkCtrlMutexObject> GetNetCtrlMutexList(string filter)
