@@ -75,13 +75,13 @@ namespace Tests
         [Fact]
         public void Assistant_data_insert_scripts_in_both_forms()
         {
-            session.Sql("INSERT INTO T_BAS_ASSISTANTDATA VALUES ('A1','T1',0)", "INSERT INTO T_BAS_ASSISTANTDATA_L VALUES ('L1','A1',2052,'颜色')",
-                "INSERT INTO T_BAS_ASSISTANTDATAENTRY VALUES ('E1','A1','RED',0)", "INSERT INTO T_BAS_ASSISTANTDATAENTRY_L VALUES ('EL1','E1',2052,'红')");
+            session.Sql("INSERT INTO T_BAS_ASSISTANTDATA (FID, FTOPCLASSID, FISSYSPRESET) VALUES ('A1','T1',0)", "INSERT INTO T_BAS_ASSISTANTDATA_L VALUES ('L1','A1',2052,'颜色')",
+                "INSERT INTO T_BAS_ASSISTANTDATAENTRY (FENTRYID, FID, FNUMBER, FISSYSPRESET) VALUES ('E1','A1','RED',0)", "INSERT INTO T_BAS_ASSISTANTDATAENTRY_L VALUES ('EL1','E1',2052,'红')");
 
             List<Dictionary<string, string>> scripts = service.GetAssistantDataEntry("A1");
             Assert.Equal(new[] { "T_BAS_ASSISTANTDATA", "T_BAS_ASSISTANTDATA_L", "T_BAS_ASSISTANTDATAENTRY_L", "T_BAS_ASSISTANTDATAENTRY" },
                 scripts.Select(s => s.Keys.Single()));
-            Assert.Contains("INSERT INTO T_BAS_ASSISTANTDATAENTRY (FENTRYID,FID,FNUMBER,FISSYSPRESET) VALUES ('E1','A1','RED',0);", scripts[3].Values.Single());
+            Assert.Contains("INSERT INTO T_BAS_ASSISTANTDATAENTRY (FENTRYID,FID,FNUMBER,FISSYSPRESET,FSEQ) VALUES ('E1','A1','RED',0,NULL);", scripts[3].Values.Single());
 
             List<Dictionary<string, string>> chosen = service.GetAssistantDataEntry("A1", "FID", "FNAME", "FNUMBER", "FDATAVALUE");
             Assert.Equal("INSERT INTO T_BAS_ASSISTANTDATAENTRY_L (FDATAVALUE) VALUES ('红');", chosen[2].Values.Single().Trim());
@@ -106,7 +106,7 @@ namespace Tests
         [Fact]
         public void Bill_types_of_a_form()
         {
-            session.Sql("INSERT INTO T_BAS_BILLTYPE VALUES ('B1','SAL_ORDER'), ('B2','SAL_ORDER')");
+            session.Sql("INSERT INTO T_BAS_BILLTYPE (FBILLTYPEID, FBILLFORMID) VALUES ('B1','SAL_ORDER'), ('B2','SAL_ORDER')");
 
             Assert.Equal(2, service.GetBillType("SAL_ORDER").Rows.Count);
             Assert.Null(service.GetBillType("PUR_ORDER"));
@@ -116,8 +116,8 @@ namespace Tests
         public void Assistant_data_and_whether_it_is_preset()
         {
             Thread.CurrentThread.CurrentCulture = new CultureInfo(2052);
-            session.Sql("INSERT INTO T_BAS_ASSISTANTDATA VALUES ('OWN','T1',0), ('PRESET','T1',1), ('EDITED','T1',1)",
-                "INSERT INTO T_BAS_ASSISTANTDATAENTRY VALUES ('E1','PRESET','X',1), ('E2','EDITED','Y',0)",
+            session.Sql("INSERT INTO T_BAS_ASSISTANTDATA (FID, FTOPCLASSID, FISSYSPRESET) VALUES ('OWN','T1',0), ('PRESET','T1',1), ('EDITED','T1',1)",
+                "INSERT INTO T_BAS_ASSISTANTDATAENTRY (FENTRYID, FID, FNUMBER, FISSYSPRESET) VALUES ('E1','PRESET','X',1), ('E2','EDITED','Y',0)",
                 "INSERT INTO T_BAS_ASSISTANTDATA_L VALUES ('1','OWN',2052,'自有'), ('2','PRESET',2052,'预置'), ('3','EDITED',2052,'改过')",
                 "INSERT INTO T_META_TOPCLASS_L VALUES ('T1',2052,'基础')");
 
@@ -166,7 +166,7 @@ namespace Tests
         public void System_parameters_with_their_names_in_the_user_language()
         {
             Thread.CurrentThread.CurrentCulture = new CultureInfo(2052);
-            session.Sql("INSERT INTO T_BAS_SYSPARAMETER VALUES ('P1',1,0,'SAL_PARAM',0)", "INSERT INTO T_META_OBJECTTYPE (FID, FSUBSYSID) VALUES ('SAL_PARAM','SAL')",
+            session.Sql("INSERT INTO T_BAS_SYSPARAMETER (FID, FORGID, FACCTBOOKID, FPARAMETEROBJID, FACCTPOLICYID) VALUES ('P1',1,0,'SAL_PARAM',0)", "INSERT INTO T_META_OBJECTTYPE (FID, FSUBSYSID) VALUES ('SAL_PARAM','SAL')",
                 "INSERT INTO T_META_OBJECTTYPE_L VALUES ('SAL_PARAM',2052,'销售参数')", "INSERT INTO T_META_SUBSYSTEM VALUES ('SAL','SCM')",
                 "INSERT INTO T_META_SUBSYSTEM_L VALUES ('SAL',2052,'销售')", "INSERT INTO T_META_TOPCLASS_L VALUES ('SCM',2052,'供应链'), ('SCM',1033,'SCM')",
                 "INSERT INTO T_ORG_ORGANIZATIONS_L VALUES (1,2052,'总部')");

@@ -44,7 +44,7 @@ namespace Tests
         public void Reaches_each_overload_by_its_number_of_arguments_in_the_callers_session()
         {
             var session = new Session();
-            session.Sql("INSERT INTO T_BAS_ASSISTANTDATA VALUES ('A1','T1',0)");
+            session.Sql("INSERT INTO T_BAS_ASSISTANTDATA (FID, FTOPCLASSID, FISSYSPRESET) VALUES ('A1','T1',0)");
 
             JArray all = JArray.Parse(Call("AppDesigner.AppDesignerService.GetAssistantDataEntry", "[\"A1\"]", session.Service.SessionId));
             JArray chosen = JArray.Parse(Call("AppDesigner.AppDesignerService.GetAssistantDataEntry", "[\"A1\",\"FID\",\"FID\",\"FID\",\"FID\"]", session.Service.SessionId));

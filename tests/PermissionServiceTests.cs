@@ -19,7 +19,7 @@ namespace Tests
         {
             session.AddUser(7, "ann", "pw");
             session.AddUser(8, "root", "pw", "Admin");
-            session.Sql("INSERT INTO T_SEC_ROLEUSER VALUES ('R1', 7)",
+            session.Sql("INSERT INTO T_SEC_ROLEUSER (FROLEID, FUSERID) VALUES ('R1', 7)",
                 "INSERT INTO T_SEC_ROLEPERMISSION VALUES ('R1', 'SAL_ORDER', 'VIEW'), ('R2', 'PUR_ORDER', 'EDIT')",
                 "INSERT INTO T_SEC_OBJECTTYPEPERMISSION VALUES ('SAL_ORDER', 'P_SAL', 0, 1), ('PUR_ORDER', 'P_PUR', 0, 0), ('BD_UNIT', 'P_UNIT', 1, 0)");
         }

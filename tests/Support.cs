@@ -84,12 +84,34 @@ namespace Tests
         public static Kingdee.BOS.Core.Metadata.FormMetadata Make(string id, string table, params string[] fields)
         {
             var form = new Kingdee.BOS.Core.Metadata.FormMetadata { Id = id, Name = id };
+            form.BusinessInfo.Form = new Kingdee.BOS.Core.Metadata.Form { Id = id };
             var head = new Kingdee.BOS.Core.Metadata.Entity { Key = "FBillHead", TableName = table };
             foreach (string field in fields)
             {
                 head.Fields.Add(new Kingdee.BOS.Core.Metadata.Field { Key = field.Split(':')[0], FieldName = field.Split(':')[1] });
             }
             form.BusinessInfo.Entities.Add(head);
+            return form;
+        }
+    }
+
+    /// <summary>A sales order form saved in the session's data centre, its tables made: a head with a status and an entry.</summary>
+    internal static class SalesOrder
+    {
+        public static Kingdee.BOS.Core.Metadata.FormMetadata Save(Session session)
+        {
+            var form = Forms.Make("SAL_ORDER", "T_SAL_ORDER", "Number:FBILLNO", "Qty:FQTY", "Status:FSTATUS");
+            form.BusinessInfo.Form.Name.Texts.Add(new Kingdee.BOS.Core.Metadata.LocaleText { Lcid = 2052, Value = "销售订单" });
+            form.BusinessInfo.Entities[0].Fields[2].FieldType = "BillStatus";
+            form.BusinessInfo.Entities.Add(new Kingdee.BOS.Core.Metadata.Entity
+            {
+                Key = "FEntity", TableName = "T_SAL_ORDERENTRY", PrimaryKey = "FENTRYID", ParentKey = "FBillHead", ForeignKey = "FID", EntryProperty = "Entries",
+                Fields = { new Kingdee.BOS.Core.Metadata.Field { Key = "Material", FieldName = "FMATERIAL" } }
+            });
+            form.BusinessInfo.Operations.Add(new Kingdee.BOS.Core.Metadata.FormOperation { Key = "Forbid", ToStatus = "D" });
+            form.BusinessInfo.Operations.Add(new Kingdee.BOS.Core.Metadata.FormOperation { Key = "Print" });
+            new Kingdee.BOS.ServiceFacade.ServicesStub.Metadata.MetadataService(session.KDContext).Save(form);
+            session.Sql("CREATE TABLE T_SAL_ORDER (FID INTEGER PRIMARY KEY, FBILLNO, FQTY, FSTATUS)", "CREATE TABLE T_SAL_ORDERENTRY (FENTRYID INTEGER PRIMARY KEY, FID, FMATERIAL)");
             return form;
         }
     }

@@ -83,7 +83,7 @@ namespace Tests
             var web = new Session();
             web.Register("FCATEGORY, FHOST", "'Web', '127.0.0.1'");
             web.AddUser(3, "bob", "pw");
-            web.Sql("INSERT INTO T_BAS_USERPARAMETER VALUES (3, 'MobileCoreConsole', 'MOB_HOME')");
+            web.Sql("INSERT INTO T_BAS_USERPARAMETER (FUSERID, FKEY, FVALUE) VALUES (3, 'MobileCoreConsole', 'MOB_HOME')");
 
             LoginResult mobile = Login("User.UserService.ValidateUserForMobileAndBOS", new object[] { "", "any", "bob", "pw" });
 
