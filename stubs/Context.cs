@@ -98,6 +98,16 @@ namespace Kingdee.BOS
         }
 
         public string Code { get; private set; }
+
+        /// <summary>Whether the error is logged: so for every error but one the host raised itself.</summary>
+        public bool IsWriteLog { get; private set; }
+
+        /// <summary>The error as a KDException: its own, or one wrapping the innermost error of a reflected call.</summary>
+        public static KDException GetException(Exception ex)
+        {
+            while (ex is System.Reflection.TargetInvocationException && ex.InnerException != null) ex = ex.InnerException;
+            return ex as KDException ?? new KDException("####", ex.Message) { IsWriteLog = true };
+        }
     }
 
     public enum DatabaseType

@@ -15,6 +15,12 @@ namespace Kingdee.BOS.ServiceHelper
             return HostDb.Execute(ctx, sql, paramList);
         }
 
+        /// <summary>A reader over the query's rows (read whole, so the connection is closed at once).</summary>
+        public static IDataReader ExecuteReader(Context ctx, string sql, List<SqlParam> paramList)
+        {
+            return HostDb.Query(ctx, sql, paramList).CreateDataReader();
+        }
+
         public static DataSet ExecuteDataSet(Context ctx, string sql)
         {
             return HostDb.QuerySet(ctx, sql);

@@ -6,7 +6,8 @@ using Newtonsoft.Json.Linq;
 
 namespace Kingdee.BOS.JSON
 {
-    /// <summary>A JSON object; a missing key reads as null.</summary>
+    /// <summary>A JSON object; a missing key reads as null. Read from JSON, its objects and arrays are JSONObjects and JSONArrays.</summary>
+    [JsonConverter(typeof(JSONConverter))]
     public class JSONObject : Dictionary<string, object>
     {
         public new object this[string key]
@@ -31,6 +32,24 @@ namespace Kingdee.BOS.JSON
             if (value is JToken) value = FromToken((JToken)value);
             if (value == null) return defaultValue;
             return value is T ? (T)value : (T)System.Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The value of the key as a T when it is present, or the default.</summary>
+        public bool TryGetValue<T>(string key, T defaultValue, out T value)
+        {
+            bool present = ContainsKey(key);
+            value = present ? GetValue(key, defaultValue) : defaultValue;
+            return present;
+        }
+
+        public bool GetBool(string key)
+        {
+            return GetValue(key, false);
+        }
+
+        public string GetString(string key)
+        {
+            return GetValue(key, "");
         }
 
         public string ToJSONString()
@@ -87,8 +106,32 @@ namespace Kingdee.BOS.JSON
         }
     }
 
+    [JsonConverter(typeof(JSONConverter))]
     public class JSONArray : List<object>
     {
+    }
+
+    internal class JSONConverter : JsonConverter
+    {
+        public override bool CanWrite
+        {
+            get { return false; }
+        }
+
+        public override bool CanConvert(System.Type objectType)
+        {
+            return objectType == typeof(JSONObject) || objectType == typeof(JSONArray);
+        }
+
+        public override object ReadJson(JsonReader reader, System.Type objectType, object existingValue, JsonSerializer serializer)
+        {
+            return reader.TokenType == JsonToken.Null ? null : JSONObject.FromToken(JToken.Load(reader));
+        }
+
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        {
+            throw new System.NotSupportedException();
+        }
     }
 
     public static class KDObjectConverter
@@ -96,6 +139,23 @@ namespace Kingdee.BOS.JSON
         public static T DeserializeObject<T>(string json)
         {
             return JsonConvert.DeserializeObject<T>(json);
+        }
+
+        public static object DeserializeObject(string json, System.Type type)
+        {
+            return JsonConvert.DeserializeObject(json, type);
+        }
+
+        public static string SerializeObject(object value)
+        {
+            return JsonConvert.SerializeObject(value);
+        }
+
+        /// <summary>A value (as the client's JSON gave it) as the type a method's parameter has.</summary>
+        public static object ConvertObjectToType(object value, System.Type type, System.Web.Script.Serialization.JavaScriptSerializer serializer)
+        {
+            if (value == null) return type.IsValueType ? System.Activator.CreateInstance(type) : null;
+            return type.IsInstanceOfType(value) ? value : JsonConvert.DeserializeObject(JsonConvert.SerializeObject(value), type);
         }
     }
 }

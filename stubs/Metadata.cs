@@ -84,6 +84,10 @@ namespace Kingdee.BOS.Core.Metadata
         [XmlAttribute]
         public int SupportPermissionControl { get; set; }
 
+        /// <summary>The form's plug-ins: "type, assembly" names separated by ';'.</summary>
+        [XmlAttribute]
+        public string PlugIns { get; set; }
+
         [XmlAttribute]
         public string SubsysId { get; set; }
 
@@ -123,6 +127,8 @@ namespace Kingdee.BOS.Core.Metadata
         {
             Entities = new List<Entity>();
             Operations = new List<FormOperation>();
+            BarItems = new List<BarElement.BarItem>();
+            Controls = new List<FormControl>();
         }
 
         public Form Form { get; set; }
@@ -132,6 +138,14 @@ namespace Kingdee.BOS.Core.Metadata
 
         [XmlElement("Operation")]
         public List<FormOperation> Operations { get; set; }
+
+        /// <summary>The menu: each item runs an operation or opens a form.</summary>
+        [XmlElement("BarItem")]
+        public List<BarElement.BarItem> BarItems { get; set; }
+
+        /// <summary>The buttons, and the states of controls that are not enabled or not shown.</summary>
+        [XmlElement("Control")]
+        public List<FormControl> Controls { get; set; }
 
         /// <summary>The head entity: the one that belongs to no other.</summary>
         internal Entity Head
@@ -156,6 +170,24 @@ namespace Kingdee.BOS.Core.Metadata
         {
             return GetEntity(Head.Key).DynamicObjectType;
         }
+    }
+
+    public class FormControl
+    {
+        public FormControl()
+        {
+            Enabled = true;
+            Visible = true;
+        }
+
+        [XmlAttribute]
+        public string Key { get; set; }
+
+        [XmlAttribute]
+        public bool Enabled { get; set; }
+
+        [XmlAttribute]
+        public bool Visible { get; set; }
     }
 
     /// <summary>An operation of the form, and the status (of its BillStatus field) it leaves a bill in, if any.</summary>
@@ -330,9 +362,19 @@ namespace Kingdee.BOS.Core.Metadata.BarElement
 
     public class BarItem
     {
+        [XmlAttribute]
         public string Key { get; set; }
 
+        [XmlAttribute]
         public string Caption { get; set; }
+
+        /// <summary>The form operation the item runs (Save, Delete, Submit, Audit or one the form declares).</summary>
+        [XmlAttribute]
+        public string Operation { get; set; }
+
+        /// <summary>The form the item opens, as a child page.</summary>
+        [XmlAttribute]
+        public string OpenFormId { get; set; }
     }
 }
 

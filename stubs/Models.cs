@@ -1,7 +1,7 @@
 // Stand-in for the host platform: business-flow and workflow models (kept with every saved version in
 // T_BF_MODEL / T_BF_MODELVERSION and T_WF_MODEL / T_WF_MODELVERSION), the metadata health check (a
-// background task, in memory, that compares each form's metadata with its tables), and the web form
-// engine's metadata services, which build the client's JSON from the stored form metadata.
+// background task, in memory, that compares each form's metadata with its tables), and the mobile form
+// engine's metadata service.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -15,7 +15,6 @@ using Kingdee.BOS.JSON;
 using Kingdee.BOS.KDThread;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
-using Kingdee.BOS.Web.Core;
 using Kingdee.BOS.Workflow.Authoring;
 using Kingdee.BOS.Workflow.Models.Template;
 
@@ -337,71 +336,6 @@ namespace Kingdee.BOS.ServiceHelper
             {
                 return task.Details.Where(d => (string.IsNullOrEmpty(entryId) || d.EntryId == entryId) && (types == null || types.Contains(d.ResultType))).ToList();
             }
-        }
-    }
-}
-
-namespace Kingdee.BOS.Web.Core
-{
-    /// <summary>A controller of the web form engine, which the session manager creates by name.</summary>
-    public interface IWebFormService
-    {
-        void SetContext(SessionManager sessionManager, Context ctx);
-
-        string InitObject(string pageId, string methodName);
-    }
-}
-
-namespace Kingdee.BOS.Web.DynamicForm
-{
-    /// <summary>The form metadata the client renders a form (or its list) from, as JSON.</summary>
-    public class DynamicFormMetaDataService : IWebFormService
-    {
-        protected Context Context { get; private set; }
-
-        protected FormMetadata Metadata { get; private set; }
-
-        public void SetContext(SessionManager sessionManager, Context ctx)
-        {
-            Context = ctx;
-        }
-
-        /// <summary>Loads the form's metadata; the form's id, or empty when it has none.</summary>
-        public string InitObject(string pageId, string methodName)
-        {
-            Metadata = MetaDataServiceHelper.Load(Context, pageId, "", true) as FormMetadata;
-            return Metadata == null ? "" : Metadata.Id;
-        }
-
-        public JSONObject GetFormMetaData(string layoutId, string parameters)
-        {
-            JSONObject form = Head();
-            form["Entities"] = Array(Metadata.BusinessInfo.Entities.Select(e => (object)new JSONObject { { "Key", e.Key }, { "Fields", Fields(e.Fields) } }));
-            return form;
-        }
-
-        public JSONObject GetListMetadata()
-        {
-            JSONObject list = Head();
-            list["Columns"] = Fields(Metadata.BusinessInfo.Entities.First(e => e.ParentKey == null).Fields);
-            return list;
-        }
-
-        protected JSONObject Head()
-        {
-            return new JSONObject { { "FormId", Metadata.Id }, { "Name", Metadata.Name }, { "ModelTypeId", Metadata.ModelTypeId } };
-        }
-
-        protected static JSONArray Fields(IEnumerable<Field> fields)
-        {
-            return Array(fields.Select(f => (object)new JSONObject { { "Key", f.Key }, { "Name", f.Name }, { "FieldType", f.FieldType } }));
-        }
-
-        private static JSONArray Array(IEnumerable<object> items)
-        {
-            var array = new JSONArray();
-            array.AddRange(items);
-            return array;
         }
     }
 }

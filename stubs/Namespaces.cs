@@ -27,7 +27,6 @@ namespace Kingdee.BOS.Web.Metadata { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Localization { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.DynamicMobileForm { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Orm.DataEntity.Structure { internal static class NamespaceMarker { } }
-namespace Kingdee.BOS.Core.Bill { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.ImportAndExport { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Metadata.FieldElement { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Validation { internal static class NamespaceMarker { } }

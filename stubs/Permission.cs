@@ -154,6 +154,12 @@ namespace Kingdee.BOS.ServiceHelper
     /// <summary>The permission catalogue: groups and items (T_SEC_PERMISSIONGROUP, T_SEC_PERMISSIONITEM), the object types under control, and the roles' grants.</summary>
     public static class PermissionInnerServiceHelper
     {
+        /// <summary>The check of the licensed number of users before a page loads. The stand-in has no licence to check: it always refuses.</summary>
+        public static void LicControl(Context ctx, Core.DynamicForm.DynamicFormOpenParameter openParameter)
+        {
+            throw new KDException("LicenseControl", "No licence: the stand-in's check of the licensed number of users refuses every page.");
+        }
+
         public static DynamicObjectCollection GetPermissionItemGroup(Context ctx)
         {
             return HostDb.QueryObjects(ctx, "SELECT g.FGROUPID, g.FNUMBER, n.FNAME FROM T_SEC_PERMISSIONGROUP g LEFT JOIN T_SEC_PERMISSIONGROUP_L n ON g.FGROUPID=n.FGROUPID AND n.FLOCALEID=@lcid ORDER BY g.FNUMBER",

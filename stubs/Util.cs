@@ -25,6 +25,30 @@ namespace Kingdee.BOS.Util
             return !(text.Contains("--") || text.Contains("/*") || text.Contains(";"));
         }
 
+        /// <summary>The index-th piece (from 1) of the text split at the separator, or empty.</summary>
+        public static string GetString(string text, int index, string separator)
+        {
+            string[] pieces = (text ?? "").Split(new[] { separator }, StringSplitOptions.None);
+            return index >= 1 && index <= pieces.Length ? pieces[index - 1] : "";
+        }
+
+        /// <summary>The value of the key (any case) among the key=value pieces of the text, or empty.</summary>
+        public static string GetStringEx(string text, string key, string separator)
+        {
+            return (text ?? "").Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries)
+                .Where(p => p.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase)).Select(p => p.Substring(key.Length + 1)).FirstOrDefault() ?? "";
+        }
+
+        public static bool EqualsIgnoreCase(string a, string b)
+        {
+            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static bool IsIn(this string text, bool ignoreCase, params string[] values)
+        {
+            return values.Contains(text, ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+        }
+
         /// <summary>A configured URL as the caller can request it: a relative one is taken from the current request's site.</summary>
         public static string ConvertToRequestUrl(this string url)
         {

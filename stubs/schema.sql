@@ -109,6 +109,23 @@ CREATE TABLE T_BAS_RESTEXT (FID TEXT PRIMARY KEY, FTEXT TEXT);
 CREATE TABLE T_BAS_RESTEXT_L (FID TEXT, FLOCALEID INTEGER, FTEXT TEXT);
 CREATE TABLE T_BAS_MIGRATIONTEMP (FTABLENAME TEXT);
 
+-- automated form tests: a test entry's actions, and the results of the runs
+CREATE TABLE T_BAS_AUTOTESTENTRY (FENTRYID TEXT PRIMARY KEY, FUNITTESTID TEXT, FCHILDUNITTESTID TEXT);
+CREATE TABLE T_BAS_AUTOTESTENTRYACTION (FENTRYID TEXT, FUNITTESTID TEXT, FACTIONID TEXT, FSEQID INTEGER, FACTIONTYPE TEXT, FACTIONSOURCE INTEGER,
+    FENTITYNAME TEXT, FENTITYKEY TEXT, FFIELDNAME TEXT, FFIELDKEY TEXT, FROWNUM INTEGER, FFIELDCTLTYPE INTEGER, FFIELDVALUETYPE INTEGER,
+    FFIELDVALUE TEXT, FNOMATCHMSG TEXT, FDELAY INTEGER);
+CREATE TABLE T_BAS_UNITTESTDETAIL (FDETAILFUNCID TEXT PRIMARY KEY, FOBJECTID TEXT);
+CREATE TABLE T_BAS_UNITTESTRESULT (FID INTEGER PRIMARY KEY, FBILLNO TEXT, FOBJECTTYPEID TEXT, FALLNORMAL INTEGER, FDATETIME TEXT, FSUBSYSTEMID TEXT);
+CREATE TABLE T_BAS_UNITTESTRESULTENTRY (FENTRYID INTEGER PRIMARY KEY, FID INTEGER, FSTARTDATETIME TEXT, FENDDATETIME TEXT, FTIMECONSUME REAL,
+    FRESULT TEXT, FCOMPLETED INTEGER, FFUNCTION TEXT, FFUNCTIONNAME TEXT);
+CREATE TABLE T_BD_FLEXITEMPROPERTY (FID TEXT PRIMARY KEY, FFLEXNUMBER TEXT);
+CREATE TABLE T_BD_FLEXITEMPROPERTY_L (FID TEXT, FLOCALEID INTEGER, FNAME TEXT);
+
+-- user-experience counts, schedules, and (in the management centre) service routes (FMODE a RouterMode)
+CREATE TABLE T_BAS_UECOUNTER (FFUNCTIONKEY TEXT, FPAGEID TEXT, FPARENTPAGEID TEXT, FMILLISECONDS REAL);
+CREATE TABLE T_BAS_SCHEDULE (FID TEXT PRIMARY KEY, FNAME TEXT, FPROVIDER TEXT, FEXECUTORTYPE TEXT, FSTATUS TEXT, FLASTRUNTIME TEXT);
+CREATE TABLE T_BAS_SERVICEROUTE (FKEY TEXT, FPUBLISHER TEXT, FINTERFACE TEXT, FURI TEXT, FMODE INTEGER DEFAULT 0);
+
 -- the operation log, and the stored procedures' bodies
 CREATE TABLE T_BAS_OPERATELOG (FOPERATENAME TEXT, FDESCRIPTION TEXT, FSUBSYSTEMID TEXT, FDATETIME TEXT);
 CREATE TABLE T_BAS_STOREDPROC (FNAME TEXT PRIMARY KEY, FBODY TEXT);
@@ -122,4 +139,5 @@ INSERT INTO T_META_OBJECTTYPE (FID, FKERNELXML) VALUES
 ('BOS_ObjectType', '<FormMetadata Id="BOS_ObjectType" Name="BOS_ObjectType"><BusinessInfo><Form Id="BOS_ObjectType" /><Entity Key="FBillHead" TableName="T_META_OBJECTTYPE" PrimaryKey="FID"><Field Key="FSubSystemId" FieldName="FSUBSYSID" /><Field Key="FModelTypeId" FieldName="FMODELTYPEID" /><Field Key="FIsTempalte" FieldName="FISTEMPALTE" /><Field Key="FBaseObjectId" FieldName="FBASEOBJECTID" /><Field Key="FVersion" FieldName="FVERSION" /></Entity></BusinessInfo></FormMetadata>'),
 ('BOS_BFDesigner', '<FormMetadata Id="BOS_BFDesigner" Name="BOS_BFDesigner"><BusinessInfo><Form Id="BOS_BFDesigner" /><Entity Key="FBillHead" TableName="T_BF_MODEL" PrimaryKey="FID"><Field Key="Name" FieldName="FNAME" /><Field Key="VersionId" FieldName="FVERSIONID" /></Entity></BusinessInfo></FormMetadata>'),
 ('BOS_BFWriteBack', '<FormMetadata Id="BOS_BFWriteBack" Name="BOS_BFWriteBack"><BusinessInfo><Form Id="BOS_BFWriteBack" /><Entity Key="FBillHead" TableName="T_BF_WRITEBACK" PrimaryKey="FID"><Field Key="Name" FieldName="FNAME" /><Field Key="SourceFormId" FieldName="FSOURCEFORMID" /><Field Key="TargetFormId" FieldName="FTARGETFORMID" /></Entity></BusinessInfo></FormMetadata>'),
-('BOS_BillCodeRule', '<FormMetadata Id="BOS_BillCodeRule" Name="BOS_BillCodeRule"><BusinessInfo><Form Id="BOS_BillCodeRule" /><Entity Key="FBillHead" TableName="T_BAS_BILLCODERULE" PrimaryKey="FID"><Field Key="FBillFormID" FieldName="FBILLFORMID" /><Field Key="Prefix" FieldName="FPREFIX" /><Field Key="Length" FieldName="FLENGTH" /></Entity></BusinessInfo></FormMetadata>');
+('BOS_BillCodeRule', '<FormMetadata Id="BOS_BillCodeRule" Name="BOS_BillCodeRule"><BusinessInfo><Form Id="BOS_BillCodeRule" /><Entity Key="FBillHead" TableName="T_BAS_BILLCODERULE" PrimaryKey="FID"><Field Key="FBillFormID" FieldName="FBILLFORMID" /><Field Key="Prefix" FieldName="FPREFIX" /><Field Key="Length" FieldName="FLENGTH" /></Entity></BusinessInfo></FormMetadata>'),
+('BOS_UnitTestResult', '<FormMetadata Id="BOS_UnitTestResult" Name="BOS_UnitTestResult"><BusinessInfo><Form Id="BOS_UnitTestResult" /><Entity Key="FBillHead" TableName="T_BAS_UNITTESTRESULT" PrimaryKey="FID"><Field Key="BillNo" FieldName="FBILLNO" /><Field Key="ObjectTypeId_Id" FieldName="FOBJECTTYPEID" /><Field Key="AllNormal" FieldName="FALLNORMAL" /><Field Key="Datetime" FieldName="FDATETIME" /><Field Key="SubSystemId_Id" FieldName="FSUBSYSTEMID" /></Entity><Entity Key="FEntity" TableName="T_BAS_UNITTESTRESULTENTRY" PrimaryKey="FENTRYID" ParentKey="FBillHead" ForeignKey="FID" EntryProperty="UnitTestResultDetail"><Field Key="StartDatetime" FieldName="FSTARTDATETIME" /><Field Key="EndDatetime" FieldName="FENDDATETIME" /><Field Key="TimeConsume" FieldName="FTIMECONSUME" /><Field Key="Result" FieldName="FRESULT" /><Field Key="Completed" FieldName="FCOMPLETED" /><Field Key="Function" FieldName="FFUNCTION" /><Field Key="FunctionName" FieldName="FFUNCTIONNAME" /></Entity></BusinessInfo></FormMetadata>');
