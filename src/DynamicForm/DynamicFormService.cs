@@ -23,6 +23,8 @@ using Kingdee.BOS.Core;
 
 namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
 {
+    using SessionManager = Kingdee.BOS.Web.Core.SessionManager;
+
     public class DynamicFormService : KDBaseService
     {
         public DynamicFormService(KDServiceContext context)
@@ -345,7 +347,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
                         }
                         if (sActionName == "sendDynamicFormAction")
                         {
-                            JSONArray arrSend = ((Dictionary<string, object>)(jobj))["params"] as JSONArray;
+                            JSONArray arrSend;
                             if (jobj.TryGetValue("params", null, out arrSend))
                             {
                                 foreach (object sendActions in arrSend)
@@ -358,7 +360,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
                                         {
                                             JSONObject tmp = oAction as JSONObject;
                                             string sShowActName;
-                                            if (oAction != null && tmp.TryGetValue("actionname", string.Empty, out sShowActName) && sShowActName == "showDynamicForm")
+                                            if (tmp != null && tmp.TryGetValue("actionname", string.Empty, out sShowActName) && sShowActName == "showDynamicForm")
                                             {
                                                 JSONArray arrActValue;
                                                 if (tmp.TryGetValue("params", null, out arrActValue))

@@ -260,10 +260,10 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
                 JSONObject objAction = actions.FirstOrDefault(o => ((JSONObject)o)["actionname"].Equals("ShowErrMsg")) as JSONObject;
                 if (objAction != null)
                 {
-                    // Only the first params entry is read for errorInfo; the failure message is
+                    // Only the first params entry is read for errorTitle; the failure message is
                     // that entry's text.
                     var objParam = (JSONObject)((JSONArray)objAction["params"])[0];
-                    BuildTestResult(ActionName, false, (string)objParam["errorInfo"]);
+                    BuildTestResult(ActionName, false, (string)objParam["errorTitle"]);
                     return;
                 }
                 BuildTestResult(ActionName, true, "");

@@ -93,8 +93,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
                             {
                                 // Only the first key of each InitData object is kept. An object
                                 // such as {"a":"1","b":"2"} adds only ("a","1"). An empty object
-                                // throws at CopyTo, and a non-string value throws at the cast.
-                                string[] keys = new string[1];
+                                // throws at keys[0], and a non-string value throws at the cast.
+                                string[] keys = new string[jo1.Count];
                                 jo1.Keys.CopyTo(keys, 0);
                                 string ikey = keys[0];
                                 string ivalue = (string)jo1[keys[0]];

@@ -21,8 +21,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
     public class RequestService : DynamicFormService, IRequestService
     {
         /// <summary>
-        /// A single instance is shared by every caller. The context passed after the first call is
-        /// ignored.
+        /// A single instance is shared by the calls of one service context. A call with another
+        /// context gets a new instance, so it works in its own session.
         /// </summary>
         static RequestService _requestService;
         static string unittestUserToken = "unittestUserToken";
@@ -35,13 +35,13 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
 
         public static RequestService GetInstance(KDServiceContext context)
         {
-            if (_requestService == null)
+            if (_requestService == null || _requestService.KDContext != context)
             {
                 // The Mutex is unnamed and new on each call, so it does not exclude other threads.
                 // Only the null check runs before construction.
                 Mutex mut = new Mutex();
                 mut.WaitOne();
-                if (_requestService == null)
+                if (_requestService == null || _requestService.KDContext != context)
                 {
                     _requestService = new RequestService(context);
                 }

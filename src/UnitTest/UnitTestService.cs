@@ -315,6 +315,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
 					return null;
 				DFormConfig dformConfig = new DFormConfig(configResult, "2052");
 				_currentFormConfig = dformConfig;
+				_currentPageId = dformConfig.PageId;
 				if (TestLoadData(dformConfig.ServiceName, dformConfig.PageId))
 					return ViewManager.GetView(Kingdee.BOS.Web.Core.CommonSession.GetCurrent(unittestUserToken).SessionManager, dformConfig.PageId);
 			}
@@ -604,7 +605,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
 			if (AtAction.ActionType == "SWITCHCHILDVIEW")
 			{
 				RunAutoTestAction(true);
-				RequestService.CloseForm(_currentFormConfig.ServiceName, _currentChildFormConfig.PageId);
+				RequestService.CloseForm(_currentChildFormConfig.ServiceName, _currentChildFormConfig.PageId);
 				this.AddTestResult(AutoTestActionTypeConst.GetActionName("SWITCHCHILDVIEW"), true, ResManager.LoadKDString("已切换回原业务对象", "002099030026381", SubSystemType.BOS));
 				return;
 			}
@@ -637,6 +638,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
 						return view;
 					}
 				}
+				return view;
 			}
 			return null;
 		}
