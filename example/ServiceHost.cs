@@ -36,6 +36,9 @@ namespace ExampleHost
 
         public void Start(int port)
         {
+            // System.Web (its configuration, as JavaScriptSerializer reads it) finds the application where an ASP.NET host puts it
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
             listener.Start();
             new Thread(() =>
@@ -170,6 +173,7 @@ namespace ExampleHost
             }
 
             public override string GetHttpVerbName() { return request.HttpMethod; }
+            public override string MapPath(string virtualPath) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, virtualPath.TrimStart('/')); }
             public override byte[] GetPreloadedEntityBody() { return body; }
             public override bool IsEntireEntityBodyIsPreloaded() { return true; }
             public override string GetKnownRequestHeader(int index) { return request.Headers[GetKnownRequestHeaderName(index)]; }
