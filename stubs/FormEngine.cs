@@ -1,6 +1,6 @@
 // Stand-in for the host platform: its web form engine. A controller (created by name from a user's session
 // manager) opens a form's page: the page's open parameter and view live in the session manager. A view holds
-// one record of the form, whose fields can be set, read, enabled and shown; its entries' rows; its menu (bar
+// one record of the form, whose fields can be set (also through a field's flex dialog), read, enabled and shown; its entries' rows; its menu (bar
 // items, which run the form's operations or open another form) and its buttons, which fire the form's
 // plug-ins (the classes its Form names, told of an event through their method of the event's name, with
 // (IDynamicFormView view, string key, int row)). The view answers with JSON actions for the client.
@@ -375,6 +375,10 @@ namespace Kingdee.BOS.Web.DynamicForm
         private readonly JSONArray actions = new JSONArray();
         private readonly List<object> plugIns;
         private readonly DynamicObject record;
+        // the flex dialog open on a field (its key and row), with the values set on it by flex number
+        private string flexField;
+        private int flexRow;
+        private readonly Dictionary<string, object> flexValues = new Dictionary<string, object>();
 
         public DynamicFormView(Context ctx, FormMetadata metadata, DynamicFormOpenParameter openParameter, SessionManager session)
         {
@@ -459,6 +463,11 @@ namespace Kingdee.BOS.Web.DynamicForm
 
         public void SetValue(string key, object value, int row)
         {
+            if (flexField != null && key.StartsWith("$$" + flexField + "__", StringComparison.Ordinal))
+            {
+                flexValues[key.Substring(flexField.Length + 4)] = value;
+                return;
+            }
             Entity entity = FindField(key);
             Control control = GetControl(key);
             if (entity == null || !control.Enabled)
@@ -522,9 +531,16 @@ namespace Kingdee.BOS.Web.DynamicForm
             Fire("AfterConfirm", key, option);
         }
 
+        /// <summary>Fires the button's event; OK on the flex dialog gives its field the dialog's values ("number:value,...").</summary>
         public void ButtonClick(string key, string parameters)
         {
-            if (metadata.BusinessInfo.Controls.All(c => c.Key != key)) Error(string.Format("{0} has no button {1}.", metadata.Id, key));
+            if (flexField != null && key == "$$" + flexField + "__BD_ACCTITEMEDITMETA____BTNOK")
+            {
+                string field = flexField;
+                flexField = null;
+                SetValue(field, string.Join(",", flexValues.Select(p => p.Key + ":" + p.Value)), flexRow);
+            }
+            else if (metadata.BusinessInfo.Controls.All(c => c.Key != key)) Error(string.Format("{0} has no button {1}.", metadata.Id, key));
             else Fire("ButtonClick", key, 0);
         }
 
@@ -539,8 +555,17 @@ namespace Kingdee.BOS.Web.DynamicForm
             Fire("EntryButtonCellClick", fieldKey, row);
         }
 
+        /// <summary>Opens the flex dialog of the field, whose sub-fields are "$$field__number".</summary>
         public void FlexTriggerClick(string key, string parameters, int row)
         {
+            if (FindField(key) == null)
+            {
+                Error(string.Format("{0} is no field of {1}.", key, metadata.Id));
+                return;
+            }
+            flexField = key;
+            flexRow = row;
+            flexValues.Clear();
             Fire("FlexTriggerClick", key, row);
         }
 
