@@ -3,8 +3,6 @@ using System.Data.SqlClient;
 using Kingdee.BOS.Authentication;
 using Kingdee.BOS.CheckUpdVer.DbCheck;
 using Kingdee.BOS.CheckUpdVer.DbCheck.DbUpdate;
-using Kingdee.BOS.Context;
-using Kingdee.BOS.Organization;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceFacade.KDServiceFx;
 using Kingdee.BOS.ServiceHelper.DbUpdate;
