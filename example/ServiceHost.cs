@@ -39,6 +39,10 @@ namespace ExampleHost
             // System.Web (its configuration, as JavaScriptSerializer reads it) finds the application where an ASP.NET host puts it
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            // the services run in a web host, as under IIS (Mono's System.Web marks only a domain that it made itself)
+            typeof(HostingEnvironment).GetProperty("IsHosted").SetValue(null, true);
+            // the services look for their language packs on the domain's private bin path, as in an ASP.NET domain
+            AppDomain.CurrentDomain.AppendPrivatePath(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
             listener.Start();
             new Thread(() =>
