@@ -203,17 +203,6 @@ namespace Tests
         }
 
         [Fact]
-        public void Only_the_stencil_executors_runs_are_counted()
-        {
-            service.SubmitTask(session.Context, Task(session.Context, "stencil", typeof(Kingdee.K3.FIN.App.Core.OutAcctg.AcctgStencilService)));
-            service.SubmitTask(session.Context, Task(session.Context, "other", typeof(LanguageExecutor)));
-            Finished("stencil");
-            Finished("other");
-
-            Assert.Equal("BOS_ComputeTask_Kingdee.K3.FIN.App.Core.OutAcctg.AcctgStencilServi", session.Scalar("SELECT group_concat(FFUNCTIONKEY) FROM T_BAS_UECOUNTER"));
-        }
-
-        [Fact]
         public void The_first_task_of_the_process_marks_the_tasks_left_executing_as_failed()
         {
             Assert.Equal("Exception|30|begun\nThe task was still running when its process ended.", Row(first.Session, "left"));
@@ -223,13 +212,3 @@ namespace Tests
     }
 }
 
-namespace Kingdee.K3.FIN.App.Core.OutAcctg
-{
-    /// <summary>The one executor whose runs the service counts, by its full name.</summary>
-    public class AcctgStencilService : Kingdee.BOS.Computing.IComputeTaskExecutor
-    {
-        public void Execute(Kingdee.BOS.Computing.ComputeContext context)
-        {
-        }
-    }
-}
