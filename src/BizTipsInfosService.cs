@@ -1,5 +1,4 @@
 using Kingdee.BOS.BizTipsInfo;
-using Kingdee.BOS.Context;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.ServiceFacade.KDServiceFx;
 using Kingdee.BOS.ServiceHelper;

@@ -16,6 +16,8 @@ using Kingdee.BOS.ServiceFacade.KDServiceFx;
 
 namespace Kingdee.BOS.ServiceFacade.ServicesStub
 {
+    using DataCenterService = Kingdee.BOS.ServiceHelper.DataCenterService;
+
    public abstract class LightAppBaseService: KDBaseService
     {
         public LightAppBaseService(KDServiceContext context) : base(context)

@@ -50,6 +50,17 @@ namespace Kingdee.BOS.ServiceHelper
             return GetDataCenters(new DCListParam(curDBCategory, tenantId, null, null));
         }
 
+        public static List<DataCenter> GetDataCentersFromMCByParam(DCListParam param)
+        {
+            return GetDataCenters(param);
+        }
+
+        /// <summary>The enabled data centres for mobile clients (FMOBILEENABLED) of the site host.</summary>
+        public static List<DataCenter> GetMobileDataCenterList(string host)
+        {
+            return GetDataCenters(new DCListParam(Context.DataBaseCategory.Normal, null, null, host), "FMOBILEENABLED");
+        }
+
         /// <summary>The enabled data centres that the parameter picks; a data centre bound to no host serves every host.</summary>
         internal static List<DataCenter> GetDataCenters(DCListParam param, string flag = null)
         {

@@ -29,6 +29,8 @@ using Kingdee.BOS.Orm.DataEntity;
 
 namespace Kingdee.BOS.ServiceFacade.ServicesStub.QRCode
 {
+    using DataCenterService = Kingdee.BOS.ServiceHelper.DataCenterService;
+
     public class QRCodeService : KDBaseService
     {
 
