@@ -57,6 +57,12 @@ namespace Kingdee.BOS.JSON
             return JsonConvert.SerializeObject(this);
         }
 
+        /// <summary>The object as JSON text.</summary>
+        public override string ToString()
+        {
+            return ToJSONString();
+        }
+
         public T ConvertToObject<T>()
         {
             return JsonConvert.DeserializeObject<T>(ToJSONString());
