@@ -16,8 +16,6 @@ using Kingdee.BOS.ServiceFacade.KDServiceFx;
 
 namespace Kingdee.BOS.ServiceFacade.ServicesStub
 {
-    using DataCenterService = Kingdee.BOS.ServiceHelper.DataCenterService;
-
    public abstract class LightAppBaseService: KDBaseService
     {
         public LightAppBaseService(KDServiceContext context) : base(context)
@@ -38,7 +36,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             LoginInfo loginInfo = GetLoginInfoByXuntongToken(accId, openToken, username, pwd);
             UserService UserService = new UserService(this.KDContext);
             var result = UserService.ValidateLoginInfo("", loginInfo);
-            result.Context.ClientType = ClientType.MOBILE;
+            if (result.Context != null) result.Context.ClientType = ClientType.MOBILE;
 
 
             LightAppResult laResult = new LightAppResult();
@@ -59,8 +57,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         {
             if (string.IsNullOrWhiteSpace(accId))
             {
-                DataCenterService.GetManagementDataCenterContext("");
-                List<DataCenter> result = DataCenterService.GetDataCentersFromMCByParam(new DCListParam(BOS.Context.DataBaseCategory.XTOnly, null, null, HttpContext.Current.Request.Url.Host, true));
+                Kingdee.BOS.ServiceHelper.DataCenterService.GetManagementDataCenterContext("");
+                List<DataCenter> result = Kingdee.BOS.ServiceHelper.DataCenterService.GetDataCentersFromMCByParam(new DCListParam(BOS.Context.DataBaseCategory.XTOnly, null, null, HttpContext.Current.Request.Url.Host, true));
                 accId = result.Count > 0 ? result.First().Id : "";
             }
             if (string.IsNullOrWhiteSpace(pwd))

@@ -106,6 +106,9 @@ namespace Kingdee.BOS.Authentication
         public string ComputerName { get; set; }
 
         public string RequstIP { get; set; }
+
+        /// <summary>The mobile cloud's token (JSON); the stand-in's login checks the name and password.</summary>
+        public string OpenToken { get; set; }
     }
 
     [Serializable]

@@ -45,31 +45,31 @@ namespace Kingdee.BOS.ServiceHelper
         }
 
         /// <summary>The enabled data centres of a category, of the tenant when one is given.</summary>
-        public static List<DataCenter> GetDataCentersFromMC(string serverUrl, Context.DataBaseCategory curDBCategory, string tenantId = null)
+        public static List<DataCenterInfo.DataCenter> GetDataCentersFromMC(string serverUrl, Context.DataBaseCategory curDBCategory, string tenantId = null)
         {
             return GetDataCenters(new DCListParam(curDBCategory, tenantId, null, null));
         }
 
-        public static List<DataCenter> GetDataCentersFromMCByParam(DCListParam param)
+        public static List<DataCenterInfo.DataCenter> GetDataCentersFromMCByParam(DCListParam param)
         {
             return GetDataCenters(param);
         }
 
         /// <summary>The enabled data centres for mobile clients (FMOBILEENABLED) of the site host.</summary>
-        public static List<DataCenter> GetMobileDataCenterList(string host)
+        public static List<DataCenterInfo.DataCenter> GetMobileDataCenterList(string host)
         {
             return GetDataCenters(new DCListParam(Context.DataBaseCategory.Normal, null, null, host), "FMOBILEENABLED");
         }
 
         /// <summary>The enabled data centres that the parameter picks; a data centre bound to no host serves every host.</summary>
-        internal static List<DataCenter> GetDataCenters(DCListParam param, string flag = null)
+        internal static List<DataCenterInfo.DataCenter> GetDataCenters(DCListParam param, string flag = null)
         {
             string where = "FENABLED=1 AND FCATEGORY=@value AND (@tenant IS NULL OR FTENANTID=@tenant) AND (@id IS NULL OR FID=@id)"
                 + (param.Host == null ? "" : param.OnlyThisHost ? " AND FHOST=@host" : " AND (FHOST IS NULL OR FHOST=@host)")
                 + (flag == null ? "" : " AND " + flag + "=1");
             return DataCenters(where, param.Category.ToString(), new SqlParam("@tenant", KDDbType.String, param.TenantId),
                     new SqlParam("@id", KDDbType.String, param.DataCenterId), new SqlParam("@host", KDDbType.String, param.Host))
-                .Select(r => new DataCenter { Id = Convert.ToString(r["FID"]), Number = Convert.ToString(r["FNUMBER"]), Name = Convert.ToString(r["FNAME"]) }).ToList();
+                .Select(r => new DataCenterInfo.DataCenter { Id = Convert.ToString(r["FID"]), Number = Convert.ToString(r["FNUMBER"]), Name = Convert.ToString(r["FNAME"]) }).ToList();
         }
 
         private static IEnumerable<DataRow> DataCenters(string where, string value, params SqlParam[] more)

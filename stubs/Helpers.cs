@@ -88,6 +88,11 @@ namespace Kingdee.BOS.Log
             Console.Error.WriteLine("{0}: {1}", category, message);
         }
 
+        public static void Debug(string category, string message)
+        {
+            Info(category, message);
+        }
+
         public static void Error(string category, string message, Exception exception)
         {
             Console.Error.WriteLine("{0}: {1}{2}{3}", category, message, Environment.NewLine, exception);

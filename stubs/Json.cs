@@ -85,7 +85,8 @@ namespace Kingdee.BOS.JSON
             }
         }
 
-        internal static object FromToken(JToken token)
+        /// <summary>The token's objects as JSONObjects and arrays as JSONArrays; an object in an array stays a JObject when asked.</summary>
+        internal static object FromToken(JToken token, bool keepJObjectsInArrays = false)
         {
             switch (token.Type)
             {
@@ -93,12 +94,12 @@ namespace Kingdee.BOS.JSON
                     var result = new JSONObject();
                     foreach (JProperty property in ((JObject)token).Properties())
                     {
-                        result[property.Name] = FromToken(property.Value);
+                        result[property.Name] = FromToken(property.Value, keepJObjectsInArrays);
                     }
                     return result;
                 case JTokenType.Array:
                     var array = new JSONArray();
-                    array.AddRange(token.Select(FromToken));
+                    array.AddRange(token.Select(t => keepJObjectsInArrays && t is JObject ? t : FromToken(t, keepJObjectsInArrays)));
                     return array;
                 default:
                     return ((JValue)token).Value;
@@ -125,6 +126,9 @@ namespace Kingdee.BOS.JSON
 
         public override object ReadJson(JsonReader reader, System.Type objectType, object existingValue, JsonSerializer serializer)
         {
+            // a converter that the caller passes for the type reads it (as it would without this attribute's converter)
+            JsonConverter passed = serializer.Converters.FirstOrDefault(c => c.CanConvert(objectType));
+            if (passed != null) return passed.ReadJson(reader, objectType, existingValue, serializer);
             return reader.TokenType == JsonToken.Null ? null : JSONObject.FromToken(JToken.Load(reader));
         }
 
