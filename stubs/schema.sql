@@ -103,6 +103,13 @@ CREATE TABLE T_BAS_MOBILESTAT (FUSERNAME TEXT, FDATA TEXT);
 -- the CAS server's tickets (kept in the management centre)
 CREATE TABLE T_BAS_CASTICKET (FTICKET TEXT, FUSERNAME TEXT);
 
+-- the mobile cloud's QR tokens (FEXPIRETIME in epoch milliseconds, FTICKET once scanned), the official
+-- accounts, the menu items to publish, and the menus the remote servers hold (by owner and agent id)
+CREATE TABLE T_BAS_QRTOKEN (FTOKEN TEXT PRIMARY KEY, FAPPID TEXT, FCALLBACK TEXT, FEXPIRETIME INTEGER, FTICKET TEXT);
+CREATE TABLE T_BAS_WXOFFICIALACCOUNT (FACCTID TEXT PRIMARY KEY, FNAME TEXT, FSERVERURL TEXT);
+CREATE TABLE T_BAS_MOBILEMENU (FSEQ INTEGER, FNAME TEXT, FURL TEXT);
+CREATE TABLE T_BAS_PUBLISHEDMENU (FOWNER TEXT, FAGENTID INTEGER, FSEQ INTEGER, FNAME TEXT, FURL TEXT);
+
 -- sequences, multi-language resource texts, and the temporary tables of data migration
 CREATE TABLE T_BAS_SEQUENCE (FKEY TEXT PRIMARY KEY, FVALUE INTEGER);
 CREATE TABLE T_BAS_RESTEXT (FID TEXT PRIMARY KEY, FTEXT TEXT);
@@ -138,7 +145,8 @@ CREATE TABLE T_BAS_DEVREPORT (FID TEXT PRIMARY KEY, FNAME TEXT, FSUBSYSID TEXT, 
 CREATE TABLE T_BAS_OPERATELOG (FOPERATENAME TEXT, FDESCRIPTION TEXT, FSUBSYSTEMID TEXT, FDATETIME TEXT);
 CREATE TABLE T_BAS_STOREDPROC (FNAME TEXT PRIMARY KEY, FBODY TEXT);
 
--- the host's built-in forms: their metadata (as the metadata store keeps it) names their tables
+-- the host's built-in forms: their metadata (as the metadata store keeps it) names their tables; the
+-- parameter form BOS_XunTongConfig (the mobile cloud's settings) has none, its values are T_BAS_SYSPARAMETER's
 INSERT INTO T_META_OBJECTTYPE (FID, FKERNELXML) VALUES
 ('BOS_TopClass', '<FormMetadata Id="BOS_TopClass" Name="BOS_TopClass"><BusinessInfo><Form Id="BOS_TopClass" /><Entity Key="FBillHead" TableName="T_META_TOPCLASS" PrimaryKey="FTOPCLASSID"><Field Key="Number" FieldName="FNUMBER" /><Field Key="Seq" FieldName="FSEQ" /></Entity></BusinessInfo></FormMetadata>'),
 ('BOS_SubSystem', '<FormMetadata Id="BOS_SubSystem" Name="BOS_SubSystem"><BusinessInfo><Form Id="BOS_SubSystem" /><Entity Key="FBillHead" TableName="T_META_SUBSYSTEM" PrimaryKey="FID"><Field Key="TopClassId" FieldName="FTOPCLASSID" /></Entity></BusinessInfo></FormMetadata>'),
@@ -148,4 +156,5 @@ INSERT INTO T_META_OBJECTTYPE (FID, FKERNELXML) VALUES
 ('BOS_BFDesigner', '<FormMetadata Id="BOS_BFDesigner" Name="BOS_BFDesigner"><BusinessInfo><Form Id="BOS_BFDesigner" /><Entity Key="FBillHead" TableName="T_BF_MODEL" PrimaryKey="FID"><Field Key="Name" FieldName="FNAME" /><Field Key="VersionId" FieldName="FVERSIONID" /></Entity></BusinessInfo></FormMetadata>'),
 ('BOS_BFWriteBack', '<FormMetadata Id="BOS_BFWriteBack" Name="BOS_BFWriteBack"><BusinessInfo><Form Id="BOS_BFWriteBack" /><Entity Key="FBillHead" TableName="T_BF_WRITEBACK" PrimaryKey="FID"><Field Key="Name" FieldName="FNAME" /><Field Key="SourceFormId" FieldName="FSOURCEFORMID" /><Field Key="TargetFormId" FieldName="FTARGETFORMID" /></Entity></BusinessInfo></FormMetadata>'),
 ('BOS_BillCodeRule', '<FormMetadata Id="BOS_BillCodeRule" Name="BOS_BillCodeRule"><BusinessInfo><Form Id="BOS_BillCodeRule" /><Entity Key="FBillHead" TableName="T_BAS_BILLCODERULE" PrimaryKey="FID"><Field Key="FBillFormID" FieldName="FBILLFORMID" /><Field Key="Prefix" FieldName="FPREFIX" /><Field Key="Length" FieldName="FLENGTH" /></Entity></BusinessInfo></FormMetadata>'),
-('BOS_UnitTestResult', '<FormMetadata Id="BOS_UnitTestResult" Name="BOS_UnitTestResult"><BusinessInfo><Form Id="BOS_UnitTestResult" /><Entity Key="FBillHead" TableName="T_BAS_UNITTESTRESULT" PrimaryKey="FID"><Field Key="BillNo" FieldName="FBILLNO" /><Field Key="ObjectTypeId_Id" FieldName="FOBJECTTYPEID" /><Field Key="AllNormal" FieldName="FALLNORMAL" /><Field Key="Datetime" FieldName="FDATETIME" /><Field Key="SubSystemId_Id" FieldName="FSUBSYSTEMID" /></Entity><Entity Key="FEntity" TableName="T_BAS_UNITTESTRESULTENTRY" PrimaryKey="FENTRYID" ParentKey="FBillHead" ForeignKey="FID" EntryProperty="UnitTestResultDetail"><Field Key="StartDatetime" FieldName="FSTARTDATETIME" /><Field Key="EndDatetime" FieldName="FENDDATETIME" /><Field Key="TimeConsume" FieldName="FTIMECONSUME" /><Field Key="Result" FieldName="FRESULT" /><Field Key="Completed" FieldName="FCOMPLETED" /><Field Key="Function" FieldName="FFUNCTION" /><Field Key="FunctionName" FieldName="FFUNCTIONNAME" /></Entity></BusinessInfo></FormMetadata>');
+('BOS_UnitTestResult', '<FormMetadata Id="BOS_UnitTestResult" Name="BOS_UnitTestResult"><BusinessInfo><Form Id="BOS_UnitTestResult" /><Entity Key="FBillHead" TableName="T_BAS_UNITTESTRESULT" PrimaryKey="FID"><Field Key="BillNo" FieldName="FBILLNO" /><Field Key="ObjectTypeId_Id" FieldName="FOBJECTTYPEID" /><Field Key="AllNormal" FieldName="FALLNORMAL" /><Field Key="Datetime" FieldName="FDATETIME" /><Field Key="SubSystemId_Id" FieldName="FSUBSYSTEMID" /></Entity><Entity Key="FEntity" TableName="T_BAS_UNITTESTRESULTENTRY" PrimaryKey="FENTRYID" ParentKey="FBillHead" ForeignKey="FID" EntryProperty="UnitTestResultDetail"><Field Key="StartDatetime" FieldName="FSTARTDATETIME" /><Field Key="EndDatetime" FieldName="FENDDATETIME" /><Field Key="TimeConsume" FieldName="FTIMECONSUME" /><Field Key="Result" FieldName="FRESULT" /><Field Key="Completed" FieldName="FCOMPLETED" /><Field Key="Function" FieldName="FFUNCTION" /><Field Key="FunctionName" FieldName="FFUNCTIONNAME" /></Entity></BusinessInfo></FormMetadata>'),
+('BOS_XunTongConfig', '<FormMetadata Id="BOS_XunTongConfig" Name="BOS_XunTongConfig"><BusinessInfo><Form Id="BOS_XunTongConfig" /><Entity Key="FBillHead"><Field Key="FCloudServiceHost" FieldName="FCLOUDSERVICEHOST" /></Entity></BusinessInfo></FormMetadata>');

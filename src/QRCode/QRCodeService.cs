@@ -182,6 +182,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.QRCode
                 ctx = DataCenterService.GetDataCenterContextByID(dbList[0].Id);
 
                 YunZhiJiaServiceHelper.QRCodeCallback(ctx, ticket, token);
+                result.success = true;
             }
             catch (Exception ex)
             {
