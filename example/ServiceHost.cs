@@ -4,6 +4,10 @@
 // ASP.NET session of its own).
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -14,9 +18,12 @@ using System.Web;
 using System.Web.Hosting;
 using System.Web.SessionState;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.ServiceFacade.KDServiceFx;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 
 namespace ExampleHost
 {
@@ -28,7 +35,7 @@ namespace ExampleHost
         private readonly JsonSerializerSettings json = new JsonSerializerSettings
         {
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
-            Converters = { new DynamicObjectConverter() }
+            Converters = { new DynamicObjectConverter(), new TableConverter(), new DataSetConverter() }
         };
         private readonly HttpListener listener = new HttpListener();
         // each KD session's ASP.NET session, by the KD session's id
@@ -143,12 +150,30 @@ namespace ExampleHost
                 SessionStateUtility.AddHttpSessionStateToContext(httpContext, webSession);
             }
             var service = (KDBaseService)Activator.CreateInstance(type, new KDServiceContext(httpContext, session));
-            JsonSerializer serializer = JsonSerializer.Create(json);
-            object[] values = method.GetParameters().Select((p, i) => i < args.Count ? args[i].ToObject(p.ParameterType, serializer)
+            // an argument may name its class with "$type": one of the project's or the stand-in's that fits the parameter
+            JsonSerializer serializer = JsonSerializer.Create(new JsonSerializerSettings { Converters = json.Converters, TypeNameHandling = TypeNameHandling.Auto,
+                MetadataPropertyHandling = MetadataPropertyHandling.ReadAhead, SerializationBinder = new ProjectTypes() });
+            object[] values = method.GetParameters().Select((p, i) => i < args.Count ? args[i].ToObject(p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType, serializer)
                 : p.HasDefaultValue ? p.DefaultValue
                 : p.ParameterType.IsArray ? Array.CreateInstance(p.ParameterType.GetElementType(), 0)
                 : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray();
-            return method.Invoke(service, values);
+            // the request runs in the user's culture
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture, uiCulture = Thread.CurrentThread.CurrentUICulture;
+            if (session.AppContext != null && session.AppContext.UserLocale != null)
+            {
+                Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = session.AppContext.UserLocale;
+            }
+            object result;
+            try { result = method.Invoke(service, values); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; Thread.CurrentThread.CurrentUICulture = uiCulture; }
+            // an image goes out as the bytes of its PNG
+            var image = result as Image;
+            if (image == null) return result;
+            using (var png = new MemoryStream())
+            {
+                image.Save(png, ImageFormat.Png);
+                return png.ToArray();
+            }
         }
 
         private static KDServiceSession GetSession(HttpListenerContext context)
@@ -200,19 +225,111 @@ namespace ExampleHost
             }
         }
 
-        /// <summary>A record goes out as a JSON object of its values.</summary>
+        /// <summary>
+        /// A record is a JSON object of its values by property name, its entries' records in arrays, and its type as
+        /// "DynamicObjectType" (a record without one takes the type of the entry that holds it).
+        /// </summary>
         private class DynamicObjectConverter : JsonConverter
         {
-            public override bool CanRead { get { return false; } }
+            private const string TypeName = "DynamicObjectType";
 
             public override bool CanConvert(Type objectType) { return typeof(DynamicObject).IsAssignableFrom(objectType); }
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
-                serializer.Serialize(writer, ((DynamicObject)value).Values);
+                var record = (DynamicObject)value;
+                var values = new Dictionary<string, object>(record.Values);
+                if (record.DynamicObjectType != null) values.Add(TypeName, record.DynamicObjectType);
+                serializer.Serialize(writer, values);
             }
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                return reader.TokenType == JsonToken.Null ? null : Read(JObject.Load(reader), null, serializer);
+            }
+
+            private static DynamicObject Read(JObject json, DynamicObjectType type, JsonSerializer serializer)
+            {
+                type = json[TypeName] == null ? type : json[TypeName].ToObject<DynamicObjectType>(serializer);
+                DynamicObject record = type == null ? new DynamicObject() : new DynamicObject(type);
+                foreach (JProperty value in json.Properties().Where(p => p.Name != TypeName))
+                {
+                    DynamicObjectType entry = null;
+                    if (value.Value is JArray)
+                    {
+                        if (type != null) type.Entries.TryGetValue(value.Name, out entry);
+                        var rows = new DynamicObjectCollection();
+                        foreach (JObject row in value.Value) rows.Add(Read(row, entry, serializer));
+                        record[value.Name] = rows;
+                    }
+                    else
+                    {
+                        record[value.Name] = value.Value is JObject ? Read((JObject)value.Value, null, serializer) : ((JValue)value.Value).Value;
+                    }
+                }
+                return record;
+            }
+        }
+
+        /// <summary>A table goes out with its columns (name and type) beside its rows, and comes in so or as its rows alone.</summary>
+        private class TableConverter : DataTableConverter
+        {
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
+                writer.WriteStartObject();
+                writer.WritePropertyName("Columns");
+                serializer.Serialize(writer, ((DataTable)value).Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => c.DataType.FullName));
+                writer.WritePropertyName("Rows");
+                base.WriteJson(writer, value, serializer);
+                writer.WriteEndObject();
+            }
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                if (reader.TokenType != JsonToken.StartObject) return base.ReadJson(reader, objectType, existingValue, serializer);
+                JObject json = JObject.Load(reader);
+                var table = new DataTable();
+                foreach (JProperty column in json["Columns"]) table.Columns.Add(column.Name, Type.GetType((string)column.Value));
+                JsonReader rows = json["Rows"].CreateReader();
+                rows.Read();
+                return base.ReadJson(rows, objectType, table, serializer);
+            }
+        }
+
+        /// <summary>A data set is a JSON object of its tables by name.</summary>
+        private class DataSetConverter : JsonConverter
+        {
+            public override bool CanConvert(Type objectType) { return typeof(DataSet).IsAssignableFrom(objectType); }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
+                serializer.Serialize(writer, ((DataSet)value).Tables.Cast<DataTable>().ToDictionary(t => t.TableName));
+            }
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                if (reader.TokenType == JsonToken.Null) return null;
+                var set = (DataSet)Activator.CreateInstance(objectType);
+                foreach (KeyValuePair<string, DataTable> table in serializer.Deserialize<Dictionary<string, DataTable>>(reader))
+                {
+                    table.Value.TableName = table.Key;
+                    set.Tables.Add(table.Value);
+                }
+                return set;
+            }
+        }
+
+        /// <summary>The classes that a "$type" may name: the project's and the stand-in's.</summary>
+        private class ProjectTypes : ISerializationBinder
+        {
+            public Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = services.GetType(typeName) ?? typeof(KDBaseService).Assembly.GetType(typeName);
+                if (type == null) throw new JsonSerializationException("No class " + typeName + " in the project or the stand-in");
+                return type;
+            }
+
+            public void BindToName(Type serializedType, out string assemblyName, out string typeName)
             {
                 throw new NotSupportedException();
             }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Kingdee.BOS;
 using Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -64,9 +65,9 @@ namespace Tests
         {
             session.Sql("INSERT INTO T_SEC_ROLE VALUES ('R1','N1',1), ('R2','N2',0), ('R3',NULL,0)");
 
-            DataTable schema = service.GetExportData("T_SEC_ROLE");
-            Assert.Empty(schema.Rows.Cast<DataRow>());
-            Assert.Equal(new[] { "FROLEID", "FNUMBER", "FISDEFAULT" }, schema.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            JToken schema = session.Call("AppDesigner.AppDesignerService.GetExportData", "T_SEC_ROLE");
+            Assert.Empty(schema["Rows"]);
+            Assert.Equal(new[] { "FROLEID", "FNUMBER", "FISDEFAULT" }, ((JObject)schema["Columns"]).Properties().Select(c => c.Name));
             Assert.Equal(new[] { "N2" }, service.GetInsertScriptID("T_SEC_ROLE", "FNUMBER", "FISDEFAULT=0"));
             Assert.Equal("N1", service.GetFieldContent("T_SEC_ROLE", "FROLEID", "R1", "FNUMBER"));
             Assert.Equal("", service.GetFieldContent("T_SEC_ROLE", "FROLEID", "R9", "FNUMBER"));
@@ -115,7 +116,7 @@ namespace Tests
         [Fact]
         public void Assistant_data_and_whether_it_is_preset()
         {
-            Thread.CurrentThread.CurrentCulture = new CultureInfo(2052);
+            session.Context.UserLocale = new CultureInfo(2052);
             session.Sql("INSERT INTO T_BAS_ASSISTANTDATA (FID, FTOPCLASSID, FISSYSPRESET) VALUES ('OWN','T1',0), ('PRESET','T1',1), ('EDITED','T1',1)",
                 "INSERT INTO T_BAS_ASSISTANTDATAENTRY (FENTRYID, FID, FNUMBER, FISSYSPRESET) VALUES ('E1','PRESET','X',1), ('E2','EDITED','Y',0)",
                 "INSERT INTO T_BAS_ASSISTANTDATA_L VALUES ('1','OWN',2052,'自有'), ('2','PRESET',2052,'预置'), ('3','EDITED',2052,'改过')",
@@ -123,7 +124,7 @@ namespace Tests
 
             Assert.Equal("OWN", service.GetAssistantDataID("OWN"));
             Assert.Null(service.GetAssistantDataID("NONE"));
-            Assert.Equal(new[] { "EDITED", "OWN" }, service.GetAssistantDataUnSysPreset().Select(o => (string)o["FID"]).OrderBy(i => i));
+            Assert.Equal(new[] { "EDITED", "OWN" }, session.Call("AppDesigner.AppDesignerService.GetAssistantDataUnSysPreset").Select(o => (string)o["FID"]).OrderBy(i => i));
             Assert.True(service.IsSystemPresetAssistantData("PRESET"));
             Assert.False(service.IsSystemPresetAssistantData("EDITED"));
         }
@@ -165,15 +166,15 @@ namespace Tests
         [Fact]
         public void System_parameters_with_their_names_in_the_user_language()
         {
-            Thread.CurrentThread.CurrentCulture = new CultureInfo(2052);
+            session.Context.UserLocale = new CultureInfo(2052);
             session.Sql("INSERT INTO T_BAS_SYSPARAMETER (FID, FORGID, FACCTBOOKID, FPARAMETEROBJID, FACCTPOLICYID) VALUES ('P1',1,0,'SAL_PARAM',0)", "INSERT INTO T_META_OBJECTTYPE (FID, FSUBSYSID) VALUES ('SAL_PARAM','SAL')",
                 "INSERT INTO T_META_OBJECTTYPE_L VALUES ('SAL_PARAM',2052,'销售参数')", "INSERT INTO T_META_SUBSYSTEM VALUES ('SAL','SCM')",
                 "INSERT INTO T_META_SUBSYSTEM_L VALUES ('SAL',2052,'销售')", "INSERT INTO T_META_TOPCLASS_L VALUES ('SCM',2052,'供应链'), ('SCM',1033,'SCM')",
                 "INSERT INTO T_ORG_ORGANIZATIONS_L VALUES (1,2052,'总部')");
 
-            var parameter = service.GetSysParamList().Single();
-            Assert.Equal(new object[] { "销售参数", "销售", "供应链", "总部", null },
-                new[] { "BILLNAME", "SUBNAME", "TOPNAME", "ORGNAME", "BOOKNAME" }.Select(k => parameter[k]));
+            JToken parameter = session.Call("AppDesigner.AppDesignerService.GetSysParamList").Single();
+            Assert.Equal(new[] { "销售参数", "销售", "供应链", "总部", null },
+                new[] { "BILLNAME", "SUBNAME", "TOPNAME", "ORGNAME", "BOOKNAME" }.Select(k => (string)parameter[k]));
             Assert.Equal("SAL_PARAM", service.GetSysParam("P1").Single()["FPARAMETEROBJID"]);
         }
 

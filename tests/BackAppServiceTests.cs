@@ -123,7 +123,7 @@ namespace Tests
         [Fact]
         public void Runs_the_task_in_the_background_in_the_users_language_and_saves_it_completed()
         {
-            service.SubmitTask(session.Context, Task(session.Context, "run", typeof(LanguageExecutor)));
+            session.Call("Computing.BackAppService.SubmitTask", session.Context, Session.Typed(Task(session.Context, "run", typeof(LanguageExecutor))));
 
             SimpleComputeTask done = Finished("run");
             Assert.Equal(ComputeStatus.Completed + "|100|zh-CN", done.Status + "|" + done.Progress + "|" + done.ProgressDescri);

@@ -11,7 +11,8 @@ namespace Tests
 {
     public class BizTipsInfosServiceTests
     {
-        private readonly BizTipsInfosService tips = new BizTipsInfosService(new Session().LogIn().KDContext);
+        private static readonly Session session = new Session().LogIn();
+        private readonly BizTipsInfosService tips = new BizTipsInfosService(session.KDContext);
         private readonly string host = Guid.NewGuid().ToString("N");
 
         [Fact]
@@ -20,11 +21,11 @@ namespace Tests
             DateTime before = DateTime.Now.AddSeconds(-1);
             Assert.Equal(DateTime.MinValue, tips.GetBizTipsLastDate(host));
 
-            var saved = tips.SaveBizTipsInfos(host, new List<IBizTipsInfos> { new KDBizTipsInfos { Id = "t1", Title = "Backup" }, new KDBizTipsInfos { Id = "t2", Title = "Upgrade" } });
+            JToken saved = session.Call("BizTipsInfosService.SaveBizTipsInfos", host, new[] { Session.Typed(new KDBizTipsInfos { Id = "t1", Title = "Backup" }), Session.Typed(new KDBizTipsInfos { Id = "t2", Title = "Upgrade" }) });
             bool read = tips.UpdateBizTipsInfosField(host, new KDBatchUpdateParameter { Ids = new List<string> { "t1" }, Field = "IsRead", Value = "true" });
             IDictionary<string, IBizTipsInfos> all = tips.GetBizTipsInfos(host, new KDBizTipsQueryParameter());
 
-            Assert.Equal(new[] { true, true }, saved.Values);
+            Assert.Equal("{\"t1\":true,\"t2\":true}", saved.ToString(Newtonsoft.Json.Formatting.None));
             Assert.True(read);
             Assert.True(tips.GetBizTipsLastDate(host) >= before);
             Assert.Equal(new[] { "t1:True", "t2:False" }, all.Values.OrderBy(t => t.Id).Select(t => t.Id + ":" + t.IsRead));

@@ -10,6 +10,7 @@ using Kingdee.BOS.Core.SqlBuilder;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.ServiceFacade.ServicesStub.BusinessData;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -53,30 +54,28 @@ namespace Tests
         public void Bill_numbers_follow_the_forms_bill_code_rule()
         {
             session.Sql("INSERT INTO T_BAS_BILLCODERULE VALUES (1, 'SAL_ORDER', 'SO', 3), (2, 'PUR_ORDER', 'PO', 5)");
-            DynamicObject[] orders = service.BatchLoad(new object[] { 1, 2 }, type);
+            JToken orders = session.Call("BusinessData.BusinessDataService.BatchLoad", new object[] { 1, 2 }, type);
 
             Assert.Equal(new object[] { "SO" }, service.LoadBillCodeRuleList("BOS_BillCodeRule", null, "SAL_ORDER").Select(r => r["Prefix"]));
-            Assert.Equal(new[] { "SO001", "SO002" }, service.GetBillNo("SAL_ORDER", orders).Select(b => b.BillNo));
-            Assert.Equal("SO003", service.GetBillNo("SAL_ORDER", orders.Take(1).ToArray()).Single().BillNo);
-            Assert.Equal("AR_BILL0001", service.GetBillNo("AR_BILL", orders.Take(1).ToArray()).Single().BillNo);
+            Assert.Equal("SO001:1,SO002:2", string.Join(",", session.Call("BusinessData.BusinessDataService.GetBillNo", "SAL_ORDER", orders).Select(b => b["BillNo"] + ":" + b["PKValue"])));
+            Assert.Equal("SO003", service.GetBillNo("SAL_ORDER", service.BatchLoad(new object[] { 1 }, type)).Single().BillNo);
+            Assert.Equal("AR_BILL0001", service.GetBillNo("AR_BILL", service.BatchLoad(new object[] { 1 }, type)).Single().BillNo);
         }
 
         [Fact]
         public void Saving_inserts_new_records_and_replaces_their_entries()
         {
-            var order = new DynamicObject(type);
-            order["Number"] = "SO4";
-            ((DynamicObjectCollection)order["Entries"]).Add(new DynamicObject(form.BusinessInfo.GetEntity("FEntity").DynamicObjectType) { ["Material"] = "Pin" });
-            DynamicObject saved = service.BatchSave(form.BusinessInfo, new[] { order }).Single();
-            DynamicObject first = service.Load("1", type);
-            ((DynamicObjectCollection)first["Entries"]).RemoveAt(0);
+            var order = new JObject { ["DynamicObjectType"] = JObject.FromObject(type), ["Number"] = "SO4", ["Entries"] = new JArray(new JObject { ["Material"] = "Pin" }) };
+            JToken saved = session.Call("BusinessData.BusinessDataService.BatchSave", form.BusinessInfo, new[] { order })[0];
+            JToken first = session.Call("BusinessData.BusinessDataService.Load", "1", type);
+            ((JArray)first["Entries"]).RemoveAt(0);
             first["Qty"] = 50;
 
-            service.Save(first);
-            IOperationResult result = service.SaveData(form.BusinessInfo, saved);
+            session.Call("BusinessData.BusinessDataService.Save", first);
+            JToken result = session.Call("BusinessData.BusinessDataService.SaveData", form.BusinessInfo, saved);
 
-            Assert.Equal(4L, saved["Id"]);
-            Assert.Equal(4L, result.OperateResult.Single().PKValue);
+            Assert.Equal(4L, (long)saved["Id"]);
+            Assert.Equal(4L, (long)result["OperateResult"].Single()["PKValue"]);
             Assert.Equal("Pin", session.Scalar("SELECT FMATERIAL FROM T_SAL_ORDERENTRY WHERE FID=4"));
             Assert.Equal("Nut", session.Scalar("SELECT GROUP_CONCAT(FMATERIAL) FROM T_SAL_ORDERENTRY WHERE FID=1"));
             Assert.Equal(50L, session.Scalar("SELECT FQTY FROM T_SAL_ORDER WHERE FID=1"));

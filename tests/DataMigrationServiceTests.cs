@@ -12,6 +12,7 @@ using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.ServiceFacade.ServicesStub;
 using Kingdee.BOS.ServiceFacade.ServicesStub.DataMigration;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -53,10 +54,10 @@ namespace Tests
         {
             new Kingdee.BOS.ServiceFacade.ServicesStub.Metadata.MetadataService(session.KDContext).Save(Forms.Make("SAL_ORDER_COPY", "T_SAL_ORDER_COPY", "Number:FBILLNO", "Qty:FQTY", "Status:FSTATUS"));
             session.Sql("CREATE TABLE T_SAL_ORDER_COPY (FID INTEGER PRIMARY KEY, FBILLNO, FQTY, FSTATUS)");
-            DynamicObject[] records = service.LoadEntityList(ctx, type, new QueryBuilderParemeter());
+            JToken records = session.Call("DataMigration.DataMigrationService.LoadEntityList", ctx, type, new QueryBuilderParemeter());
 
-            FormMetadata temporary = service.BuildTempTable(ctx, records, form, 2, 1);
-            string table = temporary.BusinessInfo.GetEntity("FBillHead").TableName;
+            JToken temporary = session.Call("DataMigration.DataMigrationService.BuildTempTable", ctx, records, form, 2, 1);
+            string table = (string)temporary["BusinessInfo"]["Entities"][0]["TableName"];
             DataMigrationOperationResult result = service.ImportDataFromTempTable(ctx, new ImportDataFromTempTableEventArg { FormId = "SAL_ORDER_COPY", TempTableName = table });
             service.ClearDataMigrationTempTable(ctx);
 
@@ -72,9 +73,9 @@ namespace Tests
             new Kingdee.BOS.ServiceFacade.ServicesStub.Metadata.MetadataService(session.KDContext).Save(form);
             session.Sql("INSERT INTO T_BAS_BILLTYPE VALUES ('B1', 'SAL_ORDER', 'XSDD01', 'Standard', 'P1'), ('B2', 'SAL_ORDER', 'XSDD02', 'Return', 'P2'), ('B3', 'PUR_ORDER', 'CGDD01', 'Standard', 'P1')");
 
-            DynamicObject record = service.LoadTemplateWithDefault(ctx, "SAL_ORDER");
+            JToken record = session.Call("DataMigration.DataMigrationService.LoadTemplateWithDefault", ctx, "SAL_ORDER");
             record["Number"] = "SO3";
-            service.Save(ctx, new[] { record });
+            session.Call("DataMigration.DataMigrationService.Save", ctx, new[] { record });
 
             Assert.Equal("A", session.Scalar("SELECT FSTATUS FROM T_SAL_ORDER WHERE FBILLNO='SO3'"));
             Assert.True(service.Delete(ctx, new object[] { 1, 3 }, type));
@@ -90,11 +91,11 @@ namespace Tests
             FormMetadata parameters = Forms.Make("SAL_PARAM", "T_SAL_PARAM", "Credit:FCREDIT", "Days:FDAYS");
             parameters.BusinessInfo.Entities[0].Fields[1].DefaultValue = "30";
             new Kingdee.BOS.ServiceFacade.ServicesStub.Metadata.MetadataService(session.KDContext).Save(parameters);
-            DynamicObject values = service.LoadSystemParamter(ctx, 100, 0, "SAL_PARAM");
+            JToken values = session.Call("DataMigration.DataMigrationService.LoadSystemParamter", ctx, 100, 0, "SAL_PARAM");
             values["Credit"] = "Strict";
 
-            Assert.Equal("30", values["Days"]);
-            Assert.True(service.SaveSystemParamter(ctx, parameters.BusinessInfo, values, 100, 0, true).IsSuccess);
+            Assert.Equal("30", (string)values["Days"]);
+            Assert.True((bool)session.Call("DataMigration.DataMigrationService.SaveSystemParamter", ctx, parameters.BusinessInfo, values, 100, 0, true)["IsSuccess"]);
             Assert.Equal("Strict", service.LoadSystemParamter(ctx, 100, 0, "SAL_PARAM")["Credit"]);
             Assert.Null(service.LoadSystemParamter(ctx, 200, 0, "SAL_PARAM")["Credit"]);
 
@@ -121,21 +122,18 @@ namespace Tests
         public void A_data_set_is_checked_built_into_records_and_imported()
         {
             form.BusinessInfo.Entities[0].Fields[0].MustInput = true;
-            DataSet data = service.GetImportTemplateData(ctx, form.BusinessInfo);
-            data.Tables[0].Rows.Add("SO7", 7, "A");
-            data.Tables[0].Rows.Add(null, 8, "A");
-            IOperationResult result = new ImportDataOperationResult();
-            var wrong = new DataSet();
-            wrong.Tables.Add().Columns.Add("Colour");
+            JToken data = session.Call("DataMigration.DataMigrationService.GetImportTemplateData", ctx, form.BusinessInfo);
+            data["FBillHead"]["Rows"] = new JArray(new JObject { ["Number"] = "SO7", ["Qty"] = 7, ["Status"] = "A" }, new JObject { ["Qty"] = 8, ["Status"] = "A" });
+            JObject result = Session.Typed(new ImportDataOperationResult());
+            var wrong = new JObject { ["Table1"] = new JObject { ["Columns"] = new JObject { ["Colour"] = "System.String" }, ["Rows"] = new JArray() } };
 
-            Assert.Equal(new[] { "Number", "Qty", "Status" }, data.Tables[0].Columns.Cast<DataColumn>().Select(c => c.ColumnName));
-            Assert.False(service.CheckDataTable(wrong, form.BusinessInfo, ref result, ctx));
-            result = new ImportDataOperationResult();
-            Assert.True(service.CheckDataTable(data, form.BusinessInfo, ref result, ctx));
-            ExtendedDataEntitySet records = service.BuildDynamicFromDataSet(ctx, (int)BuildType.New, form, data);
-            Assert.False(service.CheckDynamicObject(records, form.BusinessInfo, ref result, ctx));
-            records.DataEntities.RemoveAt(1);
-            Assert.True(service.ImportData(records, form.BusinessInfo, ctx, null).IsSuccess);
+            Assert.Equal(new[] { "Number", "Qty", "Status" }, ((JObject)data["FBillHead"]["Columns"]).Properties().Select(c => c.Name));
+            Assert.False((bool)session.Call("DataMigration.DataMigrationService.CheckDataTable", wrong, form.BusinessInfo, result, ctx));
+            Assert.True((bool)session.Call("DataMigration.DataMigrationService.CheckDataTable", data, form.BusinessInfo, result, ctx));
+            JToken records = session.Call("DataMigration.DataMigrationService.BuildDynamicFromDataSet", ctx, (int)BuildType.New, form, data);
+            Assert.False((bool)session.Call("DataMigration.DataMigrationService.CheckDynamicObject", records, form.BusinessInfo, result, ctx));
+            ((JArray)records["DataEntities"]).RemoveAt(1);
+            Assert.True((bool)session.Call("DataMigration.DataMigrationService.ImportData", records, form.BusinessInfo, ctx, null)["IsSuccess"]);
             Assert.Equal("7", session.Scalar("SELECT FQTY FROM T_SAL_ORDER WHERE FBILLNO='SO7'"));
         }
 

@@ -7,6 +7,7 @@ using Kingdee.BOS.Core.CommonFilter;
 using Kingdee.BOS.Core.Enums;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.ServiceFacade.ServicesStub;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -112,12 +113,12 @@ namespace Tests
         [Fact]
         public void A_forms_schema_is_an_empty_table_an_entity_and_the_entity_of_each_field()
         {
-            Tuple<DataSet, Dictionary<string, string>> schema = service.GetSchemaData("SAL_ORDER");
+            JToken schema = session.Call("DevReportService.GetSchemaData", "SAL_ORDER");
 
-            Assert.Equal(new[] { "Id", "Number", "Qty", "Status" }, schema.Item1.Tables["FBillHead"].Columns.Cast<DataColumn>().Select(c => c.ColumnName));
-            Assert.Equal(new[] { "Id", "ParentId", "Material" }, schema.Item1.Tables["FEntity"].Columns.Cast<DataColumn>().Select(c => c.ColumnName));
-            Assert.All(schema.Item1.Tables.Cast<DataTable>(), t => Assert.Empty(t.Rows));
-            Assert.Equal("FBillHead,FBillHead,FBillHead,FEntity", string.Join(",", new[] { "Number", "Qty", "Status", "Material" }.Select(k => schema.Item2[k])));
+            Assert.Equal(new[] { "Id", "Number", "Qty", "Status" }, ((JObject)schema["Item1"]["FBillHead"]["Columns"]).Properties().Select(c => c.Name));
+            Assert.Equal(new[] { "Id", "ParentId", "Material" }, ((JObject)schema["Item1"]["FEntity"]["Columns"]).Properties().Select(c => c.Name));
+            Assert.All(schema["Item1"].Values(), t => Assert.Empty(t["Rows"]));
+            Assert.Equal("FBillHead,FBillHead,FBillHead,FEntity", string.Join(",", new[] { "Number", "Qty", "Status", "Material" }.Select(k => schema["Item2"][k])));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Linq;
 using Kingdee.BOS.Core.InputOutput;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.ServiceFacade.ServicesStub;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -38,11 +39,13 @@ namespace Tests
         public void Records_export_in_the_import_templates_shape()
         {
             session.Sql("INSERT INTO T_SAL_ORDER VALUES (1, 'SO1', 5, 'A')");
-            var records = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(session.Context, "SAL_ORDER");
+            JToken records = session.Call("BusinessData.BusinessDataService.BatchLoad", new object[] { 1 }, form.BusinessInfo.GetDynamicObjectType());
 
-            DataTable exported = service.GetImportOutData(form.BusinessInfo, records).Tables[0];
+            JToken exported = session.Call("InOutDataService.GetImportOutData", form.BusinessInfo, records)["FBillHead"];
 
-            Assert.Equal(new object[] { "SO1", "5", "A", "1" }, exported.Rows[0].ItemArray);
+            Assert.Equal("{\"Number\":\"SO1\",\"Qty\":\"5\",\"Status\":\"A\",\"Id\":\"1\"}", exported["Rows"].Single().ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal("{\"FBillHead\":{\"Columns\":{\"Number\":\"System.String\",\"Qty\":\"System.String\",\"Status\":\"System.String\"},\"Rows\":[]}}",
+                session.Call("InOutDataService.GetImportTemplateData", form.BusinessInfo).ToString(Newtonsoft.Json.Formatting.None));
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace Tests
             FormMetadata form = SaveForm("SAL_ORDER", "Number:FBILLNO");
             form.IsvId = "ISV1";
             string first = service.GetFormMetaDataVerion("SAL_ORDER");
-            service.Save(form);
+            session.Call("Metadata.MetadataService.Save", Session.Typed(form));
 
             Assert.NotEqual(first, service.GetFormMetaDataVerion("SAL_ORDER"));
             Assert.Equal("FBILLNO", ((FormMetadata)service.Load("SAL_ORDER")).BusinessInfo.GetEntity("FBillHead").Fields.Single().FieldName);
@@ -154,10 +154,10 @@ namespace Tests
             FormMetadata form = SaveForm("BD_UNIT", "Number:FNUMBER");
             new SQLScriptService(session.KDContext).CheckOutBusinessObject("BD_UNIT", "bob");
 
-            Assert.False(service.SaveForIDE(form).Successful);
-            Assert.True(service.SaveForIDE(SaveForm("BD_SIZE", "Number:FNUMBER")).Successful);
+            Assert.False((bool)session.Call("Metadata.MetadataService.SaveForIDE", Session.Typed(form))["Successful"]);
+            Assert.True((bool)session.Call("Metadata.MetadataService.SaveForIDE", Session.Typed(SaveForm("BD_SIZE", "Number:FNUMBER")))["Successful"]);
 
-            service.SaveLookupclass(form, "UNITS");
+            session.Call("Metadata.MetadataService.SaveLookupclass", Session.Typed(form), "UNITS");
             Assert.Equal(new[] { "BD_UNIT" }, service.GetLookupObjects(new LookUpObjectFilter { LookupClassId = "UNITS" }).Select(o => o.Id));
             Assert.Empty(service.GetLookupObjects(new LookUpObjectFilter { LookupClassId = "OTHER" }));
         }

@@ -63,11 +63,7 @@ namespace Tests
             string first = service.SaveWorkflowModel(model);
             model.Name = "Approve twice";
             service.SaveWorkflowModel(model);
-            var data = new DynamicObject();
-            data["Id"] = "P2";
-            data["Name"] = "Pay";
-            data["FormId"] = "AP_BILL";
-            string procedure = service.SaveWorkflowProcdefData(data);
+            var procedure = (string)session.Call("Workflow.WorkflowModelService.SaveWorkflowProcdefData", new { Id = "P2", Name = "Pay", FormId = "AP_BILL" });
 
             Assert.Equal("Approve twice", ((WorkflowModel)service.GetWorkflowModelById(model.Id)).Name);
             Assert.Equal("Approve", ((WorkflowModel)service.GetDummyWorkflowModel(model.Id, first)).Name);

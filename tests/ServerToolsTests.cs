@@ -66,8 +66,10 @@ namespace Tests
             var barcodes = new BarcodeService(session.KDContext);
             var parameter = new BarcodeParameter { Height = 40 };
 
-            Image image = barcodes.CreateBarcode(parameter, "ORDER-0001");
+            JToken png = session.Call("Print.BarcodeService.CreateBarcode", parameter, "ORDER-0001");
+            var image = new Bitmap(new MemoryStream((byte[])png));
 
+            Assert.Equal("ORDER-0001", new ZXing.BarcodeReader().Decode(image).Text);
             Assert.Equal(barcodes.CalculateBarcodeWidth(parameter, "ORDER-0001"), image.Width);
             Assert.Equal(40, image.Height);
             Assert.True(barcodes.CalculateBarcodeWidth(parameter, "ORDER-0001-A") > image.Width);

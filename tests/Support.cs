@@ -7,6 +7,9 @@ using ExampleHost;
 using Kingdee.BOS;
 using Kingdee.BOS.ServiceFacade.KDServiceFx;
 using Kingdee.BOS.ServiceHelper;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
 
 namespace Tests
 {
@@ -70,6 +73,23 @@ namespace Tests
             Context.UserLocale = new System.Globalization.CultureInfo(2052);
             Kingdee.BOS.Web.Core.CommonSession.AddOrUpdateContext(Context.UserToken, Context);
             return this;
+        }
+
+        /// <summary>Calls a service's method through the example host in this session, with the arguments as JSON; the answer's JSON.</summary>
+        public JToken Call(string serviceAndMethod, params object[] args)
+        {
+            string text;
+            HttpStatusCode status = Host.Post("Kingdee.BOS.ServiceFacade.ServicesStub." + serviceAndMethod, JsonConvert.SerializeObject(args), out text, Service.SessionId);
+            Assert.True(status == HttpStatusCode.OK, text);
+            return JToken.Parse(text);
+        }
+
+        /// <summary>An argument's JSON that names its class with "$type".</summary>
+        public static JObject Typed(object value)
+        {
+            JObject json = JObject.FromObject(value);
+            json.AddFirst(new JProperty("$type", value.GetType().FullName));
+            return json;
         }
 
         public static void Management(string sql)
