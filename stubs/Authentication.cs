@@ -214,10 +214,11 @@ namespace Kingdee.BOS.ServiceHelper
             return HostDb.Query(ctx, "SELECT FUSERID FROM T_SEC_USER WHERE FNAME=@name", new[] { new SqlParam("@name", KDDbType.String, cpUserName) }).Rows.Count > 0;
         }
 
-        /// <summary>Notes the logout in the operation log.</summary>
+        /// <summary>Notes the logout in the operation log and ends the login of the user's token.</summary>
         public static void Logout(Context ctx)
         {
             LogServiceHelper.WriteLog(ctx, new Core.Log.LogObject { OperateName = "Logout", Description = ctx.UserName, SubSystemId = "BOS" });
+            ServiceFacade.KDServiceFx.SessionManager.LogOut(ctx.UserToken);
         }
     }
 

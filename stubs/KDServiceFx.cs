@@ -121,6 +121,7 @@ namespace Kingdee.BOS.ServiceFacade.KDServiceFx
     public static class SessionManager
     {
         private static readonly Dictionary<string, KDServiceSession> sessions = new Dictionary<string, KDServiceSession>();
+        private static readonly HashSet<string> loggedOut = new HashSet<string>();
 
         internal static void Add(KDServiceSession session)
         {
@@ -135,7 +136,9 @@ namespace Kingdee.BOS.ServiceFacade.KDServiceFx
             lock (sessions)
             {
                 KDServiceSession session;
-                return sessions.TryGetValue(sessionId, out session) ? session : null;
+                if (!sessions.TryGetValue(sessionId, out session)) return null;
+                if (session.Token != null && loggedOut.Contains(session.Token)) session.AppContext = null;
+                return session;
             }
         }
 
@@ -143,8 +146,14 @@ namespace Kingdee.BOS.ServiceFacade.KDServiceFx
         {
             lock (sessions)
             {
-                return sessions.Values.FirstOrDefault(s => s.AppContext != null && s.AppContext.UserToken == userToken);
+                return loggedOut.Contains(userToken) ? null : sessions.Values.FirstOrDefault(s => s.AppContext != null && s.AppContext.UserToken == userToken);
             }
+        }
+
+        /// <summary>Ends the login of the user token: the sessions that hold its context hold none from their next use on.</summary>
+        internal static void LogOut(string userToken)
+        {
+            lock (sessions) loggedOut.Add(userToken);
         }
     }
 

@@ -153,6 +153,7 @@ namespace Kingdee.BOS.Web.Core
             }
         }
 
+        /// <summary>Takes the user offline: the token's web session keeps its objects, but no context.</summary>
         public static void KickOffUser(Context ctx, string userToken, bool notify)
         {
             lock (online)
@@ -160,6 +161,7 @@ namespace Kingdee.BOS.Web.Core
                 online.Remove(userToken);
                 kicked.Add(userToken);
             }
+            CommonSession.AddOrUpdateContext(userToken, null);
         }
 
         /// <summary>Whether the user's session has ended (it was kicked off), with the message for the client.</summary>

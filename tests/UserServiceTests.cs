@@ -153,13 +153,15 @@ namespace Tests
         {
             var session = new Session().LogIn(5, "root");
             session.AddUser(5, "root", "pw", "Admin");
-            var service = new UserService(session.KDContext);
+            string token = session.Context.UserToken, text;
 
-            Assert.Equal(Kingdee.BOS.Core.Permission.UserType.Admin, service.AbtainUserType().Single());
-            Assert.True(service.Logout());
+            Assert.Equal("[1]", session.Call("User.UserService.AbtainUserType").ToString(Formatting.None));
+            Assert.True((bool)session.Call("User.UserService.Logout"));
             Assert.Equal("root", session.Scalar("SELECT FDESCRIPTION FROM T_BAS_OPERATELOG WHERE FOPERATENAME='Logout'"));
-            session.Service.AppContext = null;
-            Assert.False(service.Logout());
+            Assert.Equal(HttpStatusCode.InternalServerError, Host.Post("Kingdee.BOS.ServiceFacade.ServicesStub.User.UserService.AbtainUserType", "", out text, session.Service.SessionId));
+            Assert.Equal(LoginResultType.Failure, Login("User.UserService.ValidateUserByToken", new object[] { token, false }, session.Service.SessionId).LoginResultType);
+            Assert.False((bool)session.Call("User.UserService.BuildSession", token));
+            Assert.False((bool)session.Call("User.UserService.Logout"));
         }
 
         [Fact]
