@@ -93,6 +93,9 @@ namespace Kingdee.BOS.Core.BosCheck.Dto
 
         public string Status { get; set; }
 
+        /// <summary>Why the check failed.</summary>
+        public string Message { get; set; }
+
         /// <summary>The number of findings, by result type.</summary>
         public Dictionary<string, int> ResultCounts { get; set; }
     }
@@ -248,12 +251,13 @@ namespace Kingdee.BOS.ServiceHelper
             public Context Context;
             public volatile bool Stopped;
             public volatile int Progress;
+            public volatile string Error;
             public readonly List<CheckResultDetail> Details = new List<CheckResultDetail>();
         }
 
         private static readonly Dictionary<string, CheckTask> tasks = new Dictionary<string, CheckTask>();
 
-        /// <summary>Starts comparing each form's entities and fields with the database's tables and columns, in the background.</summary>
+        /// <summary>Starts comparing each form's entities (those with a table) and fields with the database's tables and columns, in the background.</summary>
         public static ResponseDto BeginCheck(Context ctx, MetadataCheckSettings checkSettings)
         {
             List<string> forms = checkSettings.FormIds != null && checkSettings.FormIds.Count > 0 ? checkSettings.FormIds
@@ -266,7 +270,7 @@ namespace Kingdee.BOS.ServiceHelper
                 for (int i = 0; i < forms.Count && !task.Stopped; i++)
                 {
                     var form = MetaDataServiceHelper.Load(ctx, forms[i], "", true) as FormMetadata;
-                    foreach (Entity entity in form == null ? new List<Entity>() : form.BusinessInfo.Entities)
+                    foreach (Entity entity in form == null ? new List<Entity>() : form.BusinessInfo.Entities.Where(e => !string.IsNullOrEmpty(e.TableName)))
                     {
                         List<string> columns = HostDb.Query(ctx, "PRAGMA table_info(" + entity.TableName + ")").Rows.Cast<DataRow>().Select(r => Convert.ToString(r["name"])).ToList();
                         IEnumerable<string> missing = columns.Count == 0 ? new[] { entity.TableName }
@@ -283,7 +287,7 @@ namespace Kingdee.BOS.ServiceHelper
                     task.Progress = 100 * (i + 1) / forms.Count;
                 }
                 task.Progress = 100;
-            }, result => { });
+            }, result => task.Error = result.Exception == null ? null : result.Exception.Message);
             return new ResponseDto { Success = true, Message = "", TaskId = taskId };
         }
 
@@ -302,7 +306,8 @@ namespace Kingdee.BOS.ServiceHelper
             {
                 TaskId = taskId,
                 Progress = task.Progress,
-                Status = task.Progress == 100 ? "Completed" : task.Stopped ? "Stopped" : "Running",
+                Status = task.Error != null ? "Failed" : task.Progress == 100 ? "Completed" : task.Stopped ? "Stopped" : "Running",
+                Message = task.Error,
                 ResultCounts = Details(task, "", checkResultTypes).GroupBy(d => d.ResultType).ToDictionary(g => g.Key, g => g.Count())
             };
         }

@@ -9,6 +9,7 @@ using Kingdee.BOS.ServiceFacade.ServicesStub.BusinessFlow;
 using Kingdee.BOS.ServiceFacade.ServicesStub.Workflow;
 using Kingdee.BOS.Workflow.Authoring;
 using Kingdee.BOS.Workflow.Models.Template;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using FlowMetadataService = Kingdee.BOS.ServiceFacade.ServicesStub.BusinessFlow.MetadataService;
 
@@ -79,16 +80,23 @@ namespace Tests
             session.Sql("CREATE TABLE T_SAL_ORDER (FID)");
             var service = new MetadataCheckService(session.KDContext);
 
-            string task = service.BeginCheck(new MetadataCheckSettings { FormIds = new List<string> { "SAL_ORDER" } }).TaskId;
-            for (int i = 0; i < 50 && service.GetTaskProgress(task).Progress < 100; i++) Thread.Sleep(100);
+            System.Func<string, string> finish = id =>
+            {
+                for (int i = 0; i < 50 && service.GetTaskProgress(id).Status == "Running"; i++) Thread.Sleep(100);
+                return service.GetTaskProgress(id).Status + ":" + service.GetTaskProgress(id).Message;
+            };
 
-            Assert.Equal("Completed", service.GetTaskProgress(task).Status);
+            var task = (string)session.Call("MetadataCheckService.BeginCheck", new JObject())["TaskId"];
+
+            Assert.Equal("Completed:", finish(task));
             Assert.Equal(1, service.GetTaskProgress(task, new[] { "Column" }).ResultCounts["Column"]);
             Assert.Equal("SAL_ORDER", service.GetCheckResultDetail(task, "SAL_ORDER").Details.Single().EntryId);
             Assert.Equal(1, service.AutoRepair(task).RepairedCount);
             Assert.Null(session.Scalar("SELECT FBILLNO FROM T_SAL_ORDER"));
             Assert.True(service.StopCheck(task).Success);
             Assert.False(service.StopCheck("none").Success);
+            new Kingdee.BOS.ServiceFacade.ServicesStub.Metadata.MetadataService(session.KDContext).Save(Forms.Make("BAD", "T;BAD", "Number:FBILLNO"));
+            Assert.StartsWith("Failed:", finish(service.BeginCheck(new MetadataCheckSettings { FormIds = new List<string> { "BAD" } }).TaskId));
         }
     }
 }
