@@ -83,13 +83,16 @@ namespace Kingdee.BOS.ServiceHelper.Report
         }
 
         /// <summary>Writes each row of the DataSet's table by its FID (a row without one gets a new id), with the columns that
-        /// T_BAS_DEVREPORT has, and stamps FMODIFYDATE with the time of the save. False when there is no row.</summary>
+        /// T_BAS_DEVREPORT has, and stamps FMODIFYDATE with the time of the save. False when there is no row. A text for a
+        /// BLOB column (the file) is its base-64.</summary>
         public static bool SaveReport(Context ctx, DataSet ds)
         {
             var type = new DynamicObjectType("DevReport") { TableName = "T_BAS_DEVREPORT" };
+            var blobs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (DataRow column in HostDb.Query(ctx, "PRAGMA table_info(T_BAS_DEVREPORT)").Rows)
             {
                 type.Properties[(string)column["name"]] = (string)column["name"];
+                if ((string)column["type"] == "BLOB") blobs.Add((string)column["name"]);
             }
             DataTable table = ds.Tables[0];
             string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff");
@@ -98,7 +101,8 @@ namespace Kingdee.BOS.ServiceHelper.Report
                 var record = new DynamicObject(type);
                 foreach (DataColumn column in table.Columns.Cast<DataColumn>().Where(c => type.Properties.ContainsKey(c.ColumnName)))
                 {
-                    record[column.ColumnName] = row.IsNull(column) ? null : row[column];
+                    object value = row.IsNull(column) ? null : row[column];
+                    record[column.ColumnName] = value is string && blobs.Contains(column.ColumnName) ? Convert.FromBase64String((string)value) : value;
                 }
                 record["Id"] = table.Columns.Contains("FID") ? record["FID"] : null;
                 record["FMODIFYDATE"] = now;

@@ -47,10 +47,14 @@ namespace Tests
         [Fact]
         public void A_saved_report_reads_back_with_its_file_and_lists_by_subsystem_and_type_without_it()
         {
-            Assert.True(service.SaveReport(Reports(Columns, new object[] { "R1", "Order", "S1", 0, "SAL_ORDER", new byte[] { 1, 2 } },
-                new object[] { "R2", "Orders", "S1", 1, "SAL_ORDER", new byte[] { 3 } }, new object[] { "R3", "Other", "S2", 1, "PUR_ORDER", null })));
+            var sent = new JObject { ["Table1"] = new JArray(new JObject { ["FID"] = "R1", ["FNAME"] = "Order", ["FSUBSYSID"] = "S1", ["FREPORTTYPE"] = 0, ["FBILLFORMID"] = "SAL_ORDER", ["FFILEDATA"] = "AQID" }) };
+            Assert.True((bool)session.Call("DevReportService.SaveReport", sent));
+            Assert.True(service.SaveReport(Reports(Columns, new object[] { "R2", "Orders", "S1", 1, "SAL_ORDER", new byte[] { 3 } }, new object[] { "R3", "Other", "S2", 1, "PUR_ORDER", null })));
 
-            Assert.Equal(new byte[] { 1, 2 }, service.GetReportDetail("R1").Tables[0].Rows[0]["FFILEDATA"]);
+            JToken read = session.Call("DevReportService.GetReportDetail", "R1");
+            Assert.Equal("AQID", (string)read["Table"]["Rows"][0]["FFILEDATA"]);
+            Assert.True((bool)session.Call("DevReportService.SaveReport", read));
+            Assert.Equal(new byte[] { 1, 2, 3 }, service.GetReportDetail("R1").Tables[0].Rows[0]["FFILEDATA"]);
             DataTable lists = service.GetReports(new[] { "S1", "S2" }, BOSEnums.Enu_DevReportType.List).Tables[0];
             Assert.Equal("R2,R3", Values(lists, "FID"));
             Assert.False(lists.Columns.Contains("FFILEDATA"));
