@@ -21,7 +21,7 @@ namespace Kingdee.BOS.Core.DynamicForm
 {
     public interface IOperationResult
     {
-        bool IsSuccess { get; set; }
+        bool IsSuccess { get; }
 
         List<OperateResult> OperateResult { get; }
     }
@@ -30,11 +30,14 @@ namespace Kingdee.BOS.Core.DynamicForm
     {
         public OperationResult()
         {
-            IsSuccess = true;
             OperateResult = new List<OperateResult>();
         }
 
-        public bool IsSuccess { get; set; }
+        /// <summary>Whether every item succeeded: false when the result holds a failed one.</summary>
+        public bool IsSuccess
+        {
+            get { return OperateResult.All(r => r.SuccessStatus); }
+        }
 
         public List<OperateResult> OperateResult { get; private set; }
     }
@@ -252,7 +255,6 @@ namespace Kingdee.BOS.ServiceHelper
                     MessageType = next != null ? MessageType.Normal : MessageType.FatalError
                 });
             }
-            result.IsSuccess = result.OperateResult.All(r => r.SuccessStatus);
             return result;
         }
 

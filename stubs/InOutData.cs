@@ -112,7 +112,6 @@ namespace Kingdee.BOS.Business.DynamicForm.PlugIn.Import
                 DataRow failed = failDataSet.Tables[0].Rows.Add(parameter.Source.Tables[0].Rows[i].ItemArray.Concat(new object[] { null }).ToArray());
                 failed["Error"] = string.Join("; ", check.OperateResult.Select(r => r.Message));
             }
-            result.IsSuccess = result.OperateResult.All(r => r.SuccessStatus);
             return result;
         }
 
@@ -126,9 +125,10 @@ namespace Kingdee.BOS.Lang.ServiceHelper
 {
     public static class MulLangGetDataServiceHelper
     {
-        /// <summary>The id of the resource text, which is added when it is new.</summary>
+        /// <summary>The id of the resource text, which is added when it is new; an empty text has an empty id.</summary>
         public static string GetResTextTranID(Context ctx, string resText)
         {
+            if (string.IsNullOrEmpty(resText)) return "";
             var text = new[] { new SqlParam("@text", KDDbType.String, resText), new SqlParam("@id", KDDbType.String, Guid.NewGuid().ToString("N")) };
             HostDb.Execute(ctx, "INSERT INTO T_BAS_RESTEXT (FID, FTEXT) SELECT @id, @text WHERE NOT EXISTS (SELECT 1 FROM T_BAS_RESTEXT WHERE FTEXT=@text)", text);
             return Convert.ToString(HostDb.Query(ctx, "SELECT FID FROM T_BAS_RESTEXT WHERE FTEXT=@text", text).Rows[0][0]);
@@ -241,7 +241,6 @@ namespace Kingdee.BOS.ServiceHelper
             {
                 result.OperateResult.Add(new OperateResult { Name = column.ColumnName, SuccessStatus = false, MessageType = MessageType.FatalError, Message = string.Format("{0} is no field of the form.", column.ColumnName) });
             }
-            result.IsSuccess = result.OperateResult.All(r => r.SuccessStatus);
             return result.IsSuccess;
         }
 
@@ -255,7 +254,6 @@ namespace Kingdee.BOS.ServiceHelper
                     result.OperateResult.Add(new OperateResult { Name = field.Key, SuccessStatus = false, MessageType = MessageType.FatalError, Message = string.Format("{0} is required.", field.Key) });
                 }
             }
-            result.IsSuccess = result.OperateResult.All(r => r.SuccessStatus);
             return result.IsSuccess;
         }
 

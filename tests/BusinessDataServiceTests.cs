@@ -112,8 +112,9 @@ namespace Tests
         {
             Assert.Equal(new[] { 1, 2, 3 }, service.GetSequenceInt32("orders", 3));
             Assert.Equal(new[] { 4 }, service.GetSequenceInt32("orders", 1));
-            string id = service.GetResTextTranID("保存");
+            var id = (string)session.Call("BusinessData.BusinessDataService.GetResTextTranID", "保存");
             Assert.Equal(id, service.GetResTextTranID("保存"));
+            Assert.Equal("", (string)session.Call("BusinessData.BusinessDataService.GetResTextTranID", ""));
             Assert.True(service.IsSuccInserted(new TextMulEntity { TextId = id, Lcid = 1033, Text = "Save" }));
             Assert.False(service.IsSuccInserted(new TextMulEntity { TextId = id, Lcid = 1033, Text = "Keep" }));
         }

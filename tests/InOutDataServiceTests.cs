@@ -51,9 +51,10 @@ namespace Tests
         [Fact]
         public void An_import_needs_the_import_permission_of_a_user_who_is_no_admin()
         {
-            InputOutputRetParameter refused = service.ImportData(Rows());
+            JToken refused = session.Call("InOutDataService.ImportData", Rows())["Result"];
 
-            Assert.Equal("没有“销售订单”的引入权限。", refused.Result.OperateResult.Single().Message);
+            Assert.False((bool)refused["IsSuccess"]);
+            Assert.Equal("没有“销售订单”的引入权限。", (string)refused["OperateResult"].Single()["Message"]);
             Assert.True(service.ImportFuncPermissionData("R1", "SAL_ORDER", new Dictionary<string, string> { { ImportItem, "1" }, { "VIEW", "0" } }));
             session.Sql("INSERT INTO T_SEC_ROLEUSER VALUES ('R1', 7, NULL)");
 
