@@ -21,6 +21,28 @@ namespace Tests
             service = new AccountService(session.KDContext);
         }
 
+        /// <summary>The host of a management site: a domain of its own, whose settings say so, with the management centre 998.</summary>
+        private static readonly Lazy<int> managementSite = new Lazy<int>(() =>
+        {
+            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "managementsite.config");
+            File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)
+                .Replace("\"isManagementSite\" value=\"false\"", "\"isManagementSite\" value=\"true\"").Replace("\"ManagementDBId\" value=\"999\"", "\"ManagementDBId\" value=\"998\""));
+            AppDomain site = AppDomain.CreateDomain("management site", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            site.DoCallBack(() => AppDomain.CurrentDomain.SetData("port", Host.Serve()));
+            return (int)site.GetData("port");
+        });
+
+        [Fact]
+        public void On_the_management_site_the_cp_and_srm_data_centres_come_from_its_own_service()
+        {
+            new Session("998").Sql("INSERT INTO T_BAS_DATACENTER (FID, FNUMBER, FCPENABLED, FSRMENABLED) VALUES ('CP1', '2', 1, 0), ('SRM1', '3', 0, 1), ('OFF', '1', 1, 1)",
+                "UPDATE T_BAS_DATACENTER SET FENABLED = 0 WHERE FID = 'OFF'");
+            string url = "http://127.0.0.1:" + managementSite.Value + "/Kingdee.BOS.ServiceFacade.ServicesStub.Account.AccountService.";
+
+            Assert.Equal("\"CP1\"", new System.Net.WebClient().UploadString(url + "GetCPEnabledAcctId.common.kdsvc", ""));
+            Assert.Equal("\"SRM1\"", new System.Net.WebClient().UploadString(url + "GetSRMEnabledAcctId.common.kdsvc", ""));
+        }
+
         [Fact]
         public void The_organisations_of_another_data_centre_leave_the_session_context_alone()
         {

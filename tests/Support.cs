@@ -139,7 +139,10 @@ namespace Tests
     /// <summary>The example host, serving on a free port of 127.0.0.1.</summary>
     internal static class Host
     {
-        private static readonly Lazy<int> port = new Lazy<int>(() =>
+        private static readonly Lazy<int> port = new Lazy<int>(Serve);
+
+        /// <summary>Starts a host in this domain on a free port; the port.</summary>
+        public static int Serve()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -147,7 +150,7 @@ namespace Tests
             probe.Stop();
             new ServiceHost().Start(free);
             return free;
-        });
+        }
 
         public static HttpStatusCode Post(string service, string body, out string text, string sessionId = null, params string[] headers)
         {
