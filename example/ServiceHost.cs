@@ -254,9 +254,9 @@ namespace ExampleHost
                 DynamicObject record = type == null ? new DynamicObject() : new DynamicObject(type);
                 foreach (JProperty value in json.Properties().Where(p => p.Name != TypeName))
                 {
-                    DynamicObjectType entry = null;
                     if (value.Value is JArray)
                     {
+                        DynamicObjectType entry = null;
                         if (type != null) type.Entries.TryGetValue(value.Name, out entry);
                         var rows = new DynamicObjectCollection();
                         foreach (JObject row in value.Value) rows.Add(Read(row, entry, serializer));

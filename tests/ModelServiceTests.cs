@@ -82,8 +82,9 @@ namespace Tests
 
             System.Func<string, string> finish = id =>
             {
-                for (int i = 0; i < 50 && service.GetTaskProgress(id).Status == "Running"; i++) Thread.Sleep(100);
-                return service.GetTaskProgress(id).Status + ":" + service.GetTaskProgress(id).Message;
+                var progress = service.GetTaskProgress(id);
+                for (int i = 0; i < 50 && progress.Status == "Running"; i++, progress = service.GetTaskProgress(id)) Thread.Sleep(100);
+                return progress.Status + ":" + progress.Message;
             };
 
             var task = (string)session.Call("MetadataCheckService.BeginCheck", new JObject())["TaskId"];
