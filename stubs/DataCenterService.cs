@@ -233,7 +233,7 @@ namespace Kingdee.BOS.ServiceHelper
             });
         }
 
-        /// <summary>Creates each object's tables, or adds their missing columns: an element with a TableName is a table, and the elements under it with a FieldName are its columns.</summary>
+        /// <summary>Creates each object's tables, or adds their missing columns: an element with a TableName is a table, and its PrimaryKey and ForeignKey (integers, as the keys that records get) and the elements under it with a FieldName are its columns.</summary>
         public static bool AlterTableByMetas(Context ctx, List<string> objsIds)
         {
             foreach (string id in objsIds)
@@ -243,16 +243,18 @@ namespace Kingdee.BOS.ServiceHelper
                 foreach (XElement table in XElement.Parse(Convert.ToString(xml.Rows[0][0])).DescendantsAndSelf().Where(e => e.Attribute("TableName") != null))
                 {
                     string name = table.Attribute("TableName").Value;
-                    List<string> fields = table.Descendants().Where(e => e.Attribute("FieldName") != null
+                    List<string> fields = new[] { table.Attribute("PrimaryKey"), table.Attribute("ForeignKey") }.Where(a => a != null).Select(a => a.Value + " INTEGER")
+                        .Concat(table.Descendants().Where(e => e.Attribute("FieldName") != null
                             && e.Ancestors().First(a => a.Attribute("TableName") != null) == table)
-                        .Select(e => e.Attribute("FieldName").Value).ToList();
+                        .Select(e => e.Attribute("FieldName").Value))
+                        .GroupBy(f => f.Split(' ')[0], StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
                     if (!DBServiceHelper.IsExistTable(ctx, name))
                     {
                         HostDb.Execute(ctx, string.Format("CREATE TABLE {0} ({1})", name, string.Join(",", fields)));
                         continue;
                     }
                     var existing = HostDb.Query(ctx, "PRAGMA table_info(" + name + ")").Rows.Cast<DataRow>().Select(r => Convert.ToString(r["name"]));
-                    foreach (string field in fields.Where(f => !existing.Contains(f, StringComparer.OrdinalIgnoreCase)))
+                    foreach (string field in fields.Where(f => !existing.Contains(f.Split(' ')[0], StringComparer.OrdinalIgnoreCase)))
                     {
                         HostDb.Execute(ctx, string.Format("ALTER TABLE {0} ADD COLUMN {1}", name, field));
                     }

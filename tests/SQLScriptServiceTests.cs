@@ -6,6 +6,7 @@ using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.ServiceFacade.ServicesStub.Metadata;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -127,12 +128,26 @@ namespace Tests
 
             Assert.Equal(true, service.DoParseAndRunMetaDataScript(".dym", file)["RESULT"]);
             Assert.True(service.AlterTableByMetas(new List<string> { "SAL_ORDER" }));
-            Assert.Equal(true, service.DoParseAndRunScriptByPackageId(".dym", "<Form><Entity TableName=\"T_SAL_ORDER\"><Field FieldName=\"FBILLNO\"/><Field FieldName=\"FDATE\"/></Entity></Form>", "PKG1", "SAL_ORDER.dym")["RESULT"]);
+            Assert.Equal(true, service.DoParseAndRunScriptByPackageId(".dym", "<Form><Entity TableName=\"T_SAL_ORDER\" PrimaryKey=\"FID\"><Field FieldName=\"FBILLNO\"/><Field FieldName=\"FDATE\"/></Entity></Form>", "PKG1", "SAL_ORDER.dym")["RESULT"]);
             Assert.True(service.AlterTableByMetas(new List<string> { "SAL_ORDER" }));
 
-            session.Sql("INSERT INTO T_SAL_ORDER (FBILLNO, FDATE) VALUES ('SO1', '2026-12-13')", "INSERT INTO T_SAL_ORDERENTRY (FQTY) VALUES (2)");
+            session.Sql("INSERT INTO T_SAL_ORDER (FID, FBILLNO, FDATE) VALUES (1, 'SO1', '2026-12-13')", "INSERT INTO T_SAL_ORDERENTRY (FQTY) VALUES (2)");
             Assert.Equal("SO1", session.Scalar("SELECT FBILLNO FROM T_SAL_ORDER"));
             Assert.False(service.AlterTableByMetas(new List<string> { "NONE" }));
+
+            // a new form with an entry: its tables get their key columns, and its records save and load through them
+            FormMetadata form = Forms.Make("PR", "T_PR", "Number:FBILLNO");
+            form.BusinessInfo.Entities.Add(new Entity { Key = "FLines", TableName = "T_PRLINE", PrimaryKey = "FLINEID", ParentKey = "FBillHead", ForeignKey = "FID", EntryProperty = "Lines",
+                Fields = { new Field { Key = "Item", FieldName = "FITEM" } } });
+            new MetadataService(session.KDContext).Save(form);
+            JObject type = JObject.FromObject(form.BusinessInfo.GetDynamicObjectType());
+
+            Assert.True((bool)session.Call("Metadata.SQLScriptService.AlterTableByMetas", new List<string> { "PR" }));
+            JToken saved = session.Call("BusinessData.BusinessDataService.Save", new JObject { ["DynamicObjectType"] = type, ["Number"] = "PR1", ["Lines"] = new JArray(new JObject { ["Item"] = "Pen" }) });
+            JToken loaded = session.Call("BusinessData.BusinessDataService.Load", (string)saved["Id"], type);
+
+            Assert.Equal("PR1", (string)loaded["Number"]);
+            Assert.Equal("Pen", (string)loaded["Lines"].Single()["Item"]);
         }
 
         [Fact]
