@@ -74,11 +74,11 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             foreach (string item in pairs)
             {
                 string[] pair = item.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-                if (pair.Length == 2)
+                if (pair.Length == 2 && item == pair[0] + ":" + pair[1])
                 {
                     paramsobj[pair[0]] = pair[1];
                 }
-                else if (pair.Length > 2) {
+                else if (pair.Length >= 2) {
                     paramsobj[pair[0]] = item.Substring(pair[0].Length+1,item.Length- pair[0].Length-1);
                 }
             }

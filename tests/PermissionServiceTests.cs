@@ -37,8 +37,9 @@ namespace Tests
             Assert.Equal(new[] { "EDIT" }, service.GetAuthorizePermissionItems(new List<string> { "R2" }).Select(o => (string)o["FPERMISSIONITEMID"]));
             Assert.Equal(new[] { "SAL_ORDER" }, service.GetAuthorisedObjectTypes("VIEW").Select(o => o.Id));
             Assert.Equal(UserType.Normal, service.AbtainUserType().Single());
-            var checks = service.FuncPermissionAuth(session.Context, new List<BusinessObject> { new BusinessObject { Id = "SAL_ORDER" }, new BusinessObject { Id = "PUR_ORDER" } }, "VIEW");
-            Assert.Equal(new[] { true, false }, checks.Select(c => c.Passed));
+            var asRoot = new { DBId = session.Context.DBId, UserId = 8 };
+            var checks = session.Call("Permission.PermissionService.FuncPermissionAuth", asRoot, new[] { new BusinessObject { Id = "SAL_ORDER" }, new BusinessObject { Id = "PUR_ORDER" } }, "VIEW");
+            Assert.Equal(new[] { true, false }, checks.Select(c => (bool)c["Passed"]));
             Assert.Equal("INSERT INTO T_SEC_OBJECTTYPEPERMISSION (FOBJECTTYPEID,FPERMISSIONOBJECTID,FSCOPE,FFIELDCONTROL) VALUES ('PUR_ORDER','P_PUR',0,0);", service.GetPermissionObjectScript("P_PUR").Trim());
             Assert.Contains("VALUES ('VIEW',2052,'查看');", service.GetPermissionItemScript("VIEW"));
         }

@@ -114,7 +114,7 @@ namespace Tests
 
             Assert.Equal(new object[] { "XT", "d1", "u 1", 1033, "a1" }, new object[] { sapp.origintype, sapp.dbid, sapp.username, sapp.lcid, sapp.appid });
             Assert.Equal("http://site.example/?appid=a1&ticket=t%3D1&lcid=1033", sapp.ClientInfo.EntryPageUrl);
-            Assert.Equal("t%3D1", (string)JObject.Parse(sapp.opentoken)["ticket"]);
+            Assert.Equal("t=1", (string)JObject.Parse(sapp.opentoken)["ticket"]);
         }
     }
 }

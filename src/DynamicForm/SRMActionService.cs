@@ -93,9 +93,9 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
                 result = SetLoginInfoAndValidateUser(info);
             }
 
-            if (info.Username.Equals(C_DefUserName))//微协作接口认证错误的不友好提示，平台管理员，没有黑名单的用户名密码，同（defuser）
+            if (info.Username.Equals(C_DefUserName))//默认用户（defuser）无需修改密码，同CP版
             {
-                if (result.LoginResultType == LoginResultType.NameOrPasswordError_NoMultiAccount || result.LoginResultType == LoginResultType.NameOrPasswordError_Account)
+                if (result.LoginResultType == LoginResultType.ChangePassword || result.LoginResultType == LoginResultType.PasswordExpiration)
                 {
                     result.LoginResultType = LoginResultType.Success;
                 }

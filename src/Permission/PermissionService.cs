@@ -47,7 +47,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Permission
 
         public List<Kingdee.BOS.Core.Permission.PermissionAuthResult> FuncPermissionAuth(Context ctx, List<BusinessObject> lstBizObjects, string strPermissionItemId)
         {
-            return PermissionServiceHelper.FuncPermissionAuth(ctx, lstBizObjects, strPermissionItemId);
+            return PermissionServiceHelper.FuncPermissionAuth(this.KDContext.Session.AppContext, lstBizObjects, strPermissionItemId);
         }
 
         public string GetPermissionObjectScript(string strPermissionObjectId)

@@ -33,10 +33,10 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
             JSONObject jsosn = new JSONObject();
             foreach (var i in ary)
             {
-                var tempary = i.Split('=');
+                var tempary = i.Split(new char[] { '=' }, 2);
                 if (tempary.Length > 1)
                 {
-                    jsosn.Put(tempary[0], tempary[1]);
+                    jsosn.Put(tempary[0], System.Web.HttpUtility.UrlDecode(tempary[1]));
                 }
             }
             var entryrole = jsosn.GetValue("entryrole", "");
@@ -93,9 +93,9 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                         ClientInfo = sapp.ClientInfo,
                         AcctID = sapp.dbid,
 
-                        Username = "demo",//需与开盘演数据一致
+                        Username = KDConfiguration.Current.GetAppSettingItemValue("ThirdSysUserName"),//需与开盘演数据一致
                         PasswordIsEncrypted = false,
-                        Password = "888888",//需与开盘演数据一致
+                        Password = KDConfiguration.Current.GetAppSettingItemValue("ThirdSysPassword"),//需与开盘演数据一致
 
                         EntryRole = sapp.entryrole,
                         Lcid = sapp.lcid,

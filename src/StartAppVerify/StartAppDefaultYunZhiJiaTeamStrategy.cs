@@ -33,10 +33,10 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
             JSONObject jsosn = new JSONObject();
             foreach (var i in ary)
             {
-                var tempary = i.Split('=');
+                var tempary = i.Split(new char[] { '=' }, 2);
                 if (tempary.Length > 1)
                 {
-                    jsosn.Put(tempary[0], tempary[1]);
+                    jsosn.Put(tempary[0], System.Web.HttpUtility.UrlDecode(tempary[1]));
                 }
             }
             var entryrole = jsosn.GetValue("entryrole", "");

@@ -57,6 +57,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
                 // client receives {"2052": {key: value, ...}}.
                 lans.Add(entry.Key.ToString(), entry.Value);
             }
+            properties.Close();
             jsons.Add(lcid.ToString(), lans);
             return jsons;
         }

@@ -239,7 +239,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
             //检查用户是否存在
             Context ctx = this.KDContext.Session.AppContext;
             Kingdee.BOS.BusinessEntity.Organizations.Organization org = OrganizationServiceHelper.ReadOrgInfoByOrgId(ctx, ctx.CurrentOrganizationInfo.ID);
-            if (org.Number == orgNumber)
+            if (org.Number == orgNumber || PermissionServiceHelper.GetUserOrg(ctx).Any(p => OrganizationServiceHelper.ReadOrgInfoByOrgId(ctx, p.Id).Number == orgNumber))
             {
                 return rs;
             }
@@ -724,7 +724,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
             {
                 if (HttpContext.Current == null) return string.Empty;
 
-                if (HttpContext.Current.Request.ServerVariables["HTTP_VIA"] != null) // using proxy  
+                if (HttpContext.Current.Request.ServerVariables["HTTP_VIA"] != null && HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"] != null) // using proxy  
                 {
                     realIP = HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"].ToString().Split(',')[0].Trim();
                 }
