@@ -101,7 +101,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                             JSONArray textBlockRules = GetTextBlockRules(type);
                             new JsonSerializerProxy(System.Text.Encoding.UTF8).Serialize(textBlockRules);
                             {
-                                JSONArray urlBlockRules = GetTextBlockRules(type);
+                                JSONArray urlBlockRules = GetUrlBlockRules(type);
                                 new JsonSerializerProxy(System.Text.Encoding.UTF8).Serialize(urlBlockRules);
 
                                 configstr.Append("'clientcontrolplugins':" + srializedata + ",");

@@ -114,9 +114,9 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         public string GetMrgUrl()
         {
             string str;
-            Uri uri = new Uri(KDConfiguration.Current.ManagementSiteUrl);
             try
             {
+                Uri uri = new Uri(KDConfiguration.Current.ManagementSiteUrl);
                 System.Net.IPHostEntry iphostentry = System.Net.Dns.GetHostEntry(uri.Host);
                 string mrgip = "";
                 foreach (System.Net.IPAddress ipaddress in iphostentry.AddressList)

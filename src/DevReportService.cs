@@ -169,8 +169,10 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         /// <returns>字体</returns>
         public string[] GetServerInstalledFonts()
         {
-            InstalledFontCollection collection = new InstalledFontCollection();
-            return collection.Families.Select(f => f.Name).ToArray();
+            using (InstalledFontCollection collection = new InstalledFontCollection())
+            {
+                return collection.Families.Select(f => f.Name).ToArray();
+            }
         }
 
         /// <summary>

@@ -18,7 +18,8 @@ namespace Kingdee.BOS
             Supplier,
             Management,
             XTOnly,
-            Web
+            Web,
+            MultiLanguage
         }
 
         /// <summary>The data centre's id; its database is the file named after it.</summary>

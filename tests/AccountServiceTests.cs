@@ -66,11 +66,15 @@ namespace Tests
             supplier.Register("FCATEGORY", "'Supplier'");
             var management = new Session();
             management.Register("FCATEGORY", "'Management'");
+            var multiLanguage = new Session();
+            multiLanguage.Register("FCATEGORY", "'MultiLanguage'");
+            var multiLanguageList = session.Call("Account.AccountService.GetMultiLanguageDataCenterList").Select(d => (string)d["Id"]).ToList();
 
             Assert.Equal(new[] { normal.Context.DBId }, service.GetDataCenterListByTenanID(tenant, Context.DataBaseCategory.Normal).Select(d => d.Id));
             Assert.Contains(normal.Context.DBId, service.GetDataCenterListByTenanID(" ", Context.DataBaseCategory.Normal).Select(d => d.Id));
             Assert.Contains(normal.Context.DBId, service.GetDataCenterList().Select(d => d.Id));
-            Assert.Contains(supplier.Context.DBId, service.GetMultiLanguageDataCenterList().Select(d => d.Id));
+            Assert.Contains(multiLanguage.Context.DBId, multiLanguageList);
+            Assert.DoesNotContain(supplier.Context.DBId, multiLanguageList);
             Assert.Contains(supplier.Context.DBId, service.LoadDataCenterList(Context.DataBaseCategory.Supplier).Select(d => d.Id));
             Assert.Contains(management.Context.DBId, service.GetManagementDataCenterList().Select(d => d.Id));
             Assert.DoesNotContain(management.Context.DBId, service.GetDataCenterList().Select(d => d.Id));

@@ -67,8 +67,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Account
         /// </summary>
         public System.Collections.Generic.List<DataCenter> GetMultiLanguageDataCenterList()
         {
-            // This multi-language list uses the Supplier category.
-            return DataCenterService.GetDataCentersFromMC("", Context.DataBaseCategory.Supplier);
+            return DataCenterService.GetDataCentersFromMC("", Context.DataBaseCategory.MultiLanguage);
         }
          /// <summary>
         /// 获取管理中心数据中心列表

@@ -208,13 +208,13 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
             var strSQL = string.Format(
                   @"select e.FID, f.FNAME, g.FNAME as TOPCLASSNAME  from T_BAS_ASSISTANTDATA e 
                 inner join T_BAS_ASSISTANTDATA_L f on e.FID=f.FID 
-                left join T_META_TOPCLASS_L g on g.FTOPCLASSID=e.FTOPCLASSID
+                left join T_META_TOPCLASS_L g on g.FTOPCLASSID=e.FTOPCLASSID and g.FLOCALEID={0}
                 where e.FID 
                 in (select distinct FID from T_BAS_ASSISTANTDATA where FISSYSPRESET=0
                 union
                 select distinct a.FID from T_BAS_ASSISTANTDATA a inner join T_BAS_ASSISTANTDATAENTRY b
                 on a.FID=b.FID and a.FISSYSPRESET=1 and b.FISSYSPRESET=0)
-                and  f.FLOCALEID= {0} and g.FLOCALEID={0}  order by TOPCLASSNAME", ctx.CurrentThread.CurrentCulture.LCID);
+                and  f.FLOCALEID= {0}  order by TOPCLASSNAME", ctx.CurrentThread.CurrentCulture.LCID);
             DynamicObjectCollection dynamicObjects = DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
             return dynamicObjects;
         }

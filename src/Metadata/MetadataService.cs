@@ -34,6 +34,9 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Metadata
     public class MetadataService : KDBaseService
     {
         public MetadataService(KDServiceContext context) : base(context) { }
+
+        /// <summary>Held from the setting of the shared AbstractElement._bUpdateIdToKey to the end of the save that reads it.</summary>
+        private static readonly object updateIdToKeyLock = new object();
         
         /// <summary>
         /// 获取当前服务器上缓存的元数据版本号
@@ -304,10 +307,13 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Metadata
         public void Save(AbstractBusinessMetadata metaData)
         {
             // The static flag is copied from the incoming metadata before saving. It is shared by
-            // every AbstractElement, so it must be set before the save call reads it. Concurrent
-            // saves on the same process can overwrite each other's setting.
-            AbstractElement._bUpdateIdToKey = metaData._bUpdateIdToKey;
-            Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.Save(this.KDContext.Session.AppContext, metaData);
+            // every AbstractElement, so it must be set before the save call reads it, and concurrent
+            // saves on the same process wait for each other to keep their own setting.
+            lock (updateIdToKeyLock)
+            {
+                AbstractElement._bUpdateIdToKey = metaData._bUpdateIdToKey;
+                Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.Save(this.KDContext.Session.AppContext, metaData);
+            }
         }
 
         /// <summary>
@@ -318,8 +324,11 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Metadata
         public IDEOperateResult SaveForIDE(AbstractBusinessMetadata metaData)
         {
             // Sets the shared static flag first, for the same reason as Save.
-            AbstractElement._bUpdateIdToKey = metaData._bUpdateIdToKey;
-            return Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.SaveForIDE(this.KDContext.Session.AppContext, metaData);
+            lock (updateIdToKeyLock)
+            {
+                AbstractElement._bUpdateIdToKey = metaData._bUpdateIdToKey;
+                return Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.SaveForIDE(this.KDContext.Session.AppContext, metaData);
+            }
         }
 
         /// <summary>
@@ -330,8 +339,11 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Metadata
         public void SaveLookupclass(AbstractBusinessMetadata metaData, string LookupClassID)
         {
             // Sets the shared static flag first, for the same reason as Save.
-            AbstractElement._bUpdateIdToKey = metaData._bUpdateIdToKey;
-            Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.SaveLookupclass(this.KDContext.Session.AppContext, metaData, LookupClassID);
+            lock (updateIdToKeyLock)
+            {
+                AbstractElement._bUpdateIdToKey = metaData._bUpdateIdToKey;
+                Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.SaveLookupclass(this.KDContext.Session.AppContext, metaData, LookupClassID);
+            }
         }
 
         /// <summary>
