@@ -73,12 +73,14 @@ namespace Tests
         public void Answers_logout_without_a_session_an_error_for_a_missing_page_and_the_exception_otherwise()
         {
             JToken loggedOut = Call("Call", new JArray("service100", "p1", "LoadData", new JArray()), null);
+            JToken noWebSession = Call("Call", new JArray("service100", "p1", "LoadData", new JArray()), new Session().Service.SessionId);
             JToken closed = Call("Call", new JArray("service100", "p1", "CloseForm", new JArray()), null);
             JToken missing = Call("service100", "gone", "MainBarItemClick", "tbSave");
             JToken unknown = Call("NoSuchService", "p1", "LoadData");
             JToken licence = Call("service100", Open(), "LoadData");
 
             Assert.Equal("logout", (string)loggedOut["actionname"]);
+            Assert.Equal("logout", (string)noWebSession["actionname"]);
             Assert.Null(closed);
             Assert.Equal("ShowErrMsg", (string)missing["actionname"]);
             Assert.StartsWith("当前页面已失效", (string)missing["params"][0]["errorTitle"]);

@@ -58,7 +58,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
         protected virtual IWebFormService GetService(string servicename)
         {
             if (KDContext.Session.AppContext == null
-                || ObjectUtils.IsNullOrEmptyOrWhiteSpace(servicename))
+                || ObjectUtils.IsNullOrEmptyOrWhiteSpace(servicename)
+                || CommonSession.GetCurrent(KDContext.Session.AppContext.UserToken) == null)
             {
                 return null;
             }
@@ -333,7 +334,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
                             }
                             if (arrAction == null || arrAction.Count == 0)
                             {
-                                return;
+                                continue;
                             }
                             foreach (object innerAction in arrAction)
                             {
@@ -367,7 +368,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
                                                 {
                                                     if (arrActValue == null || arrActValue.Count == 0)
                                                     {
-                                                        return;
+                                                        continue;
                                                     }
                                                     foreach (object showAction in arrActValue)
                                                     {

@@ -25,6 +25,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
         /// context gets a new instance, so it works in its own session.
         /// </summary>
         static RequestService _requestService;
+        static readonly Mutex mut = new Mutex();
         static string unittestUserToken = "unittestUserToken";
         private static string metadataServiceName = "FormMetaDataService";
         private static string formControllerServiceName = "service100";
@@ -37,15 +38,13 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
         {
             if (_requestService == null || _requestService.KDContext != context)
             {
-                // The Mutex is unnamed and new on each call, so it does not exclude other threads.
-                // Only the null check runs before construction.
-                Mutex mut = new Mutex();
+                // One mutex for every call, so only one thread at a time checks and constructs.
                 mut.WaitOne();
                 if (_requestService == null || _requestService.KDContext != context)
                 {
                     _requestService = new RequestService(context);
                 }
-                mut.Close();
+                mut.ReleaseMutex();
             }
             return _requestService;
         }

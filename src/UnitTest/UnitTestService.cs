@@ -605,7 +605,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
 			if (AtAction.ActionType == "SWITCHCHILDVIEW")
 			{
 				RunAutoTestAction(true);
-				RequestService.CloseForm(_currentChildFormConfig.ServiceName, _currentChildFormConfig.PageId);
+				if (_currentChildFormConfig != null)
+					RequestService.CloseForm(_currentChildFormConfig.ServiceName, _currentChildFormConfig.PageId);
 				this.AddTestResult(AutoTestActionTypeConst.GetActionName("SWITCHCHILDVIEW"), true, ResManager.LoadKDString("已切换回原业务对象", "002099030026381", SubSystemType.BOS));
 				return;
 			}
