@@ -37,7 +37,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
 		/// <returns>返回数据中心的版本信息</returns>
         public Kingdee.BOS.ServiceFacade.KDServiceEntity.DataCenterProductInfo GetDataCenterProductInfo()
         {
-            Kingdee.BOS.Core.DataCenter.DataCenterProductInfo info = Kingdee.BOS.ServiceHelper.DataCenterService.GetDataCenterProductInfo(this.KDContext.Session.AppContext as Kingdee.BOS.Context);
+            Kingdee.BOS.Core.DataCenter.DataCenterProductInfo info = Kingdee.BOS.ServiceHelper.DataCenterService.GetDataCenterProductInfo(this.KDContext.Session.AppContext);
             return new Kingdee.BOS.ServiceFacade.KDServiceEntity.DataCenterProductInfo()
             {
                 AccountType = info.AccountType,
@@ -54,13 +54,13 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         public Kingdee.BOS.ServiceFacade.KDServiceEntity.ResultInfo SetDataCenterProductInfo(System.Version basedBOSVersion)
         {
             Kingdee.BOS.ServiceFacade.KDServiceEntity.ResultInfo result = null;
-            Kingdee.BOS.Core.DataCenter.DataCenterProductInfo info = Kingdee.BOS.ServiceHelper.DataCenterService.GetDataCenterProductInfo(this.KDContext.Session.AppContext as Kingdee.BOS.Context);
+            Kingdee.BOS.Core.DataCenter.DataCenterProductInfo info = Kingdee.BOS.ServiceHelper.DataCenterService.GetDataCenterProductInfo(this.KDContext.Session.AppContext);
             info.CurrentAccountBasedBOSVersion = basedBOSVersion == null ? "0.0" : basedBOSVersion.ToString();
-            bool isSuccess = Kingdee.BOS.ServiceHelper.DataCenterService.SetDataCenterProductInfo(this.KDContext.Session.AppContext as Kingdee.BOS.Context, info);
+            bool isSuccess = Kingdee.BOS.ServiceHelper.DataCenterService.SetDataCenterProductInfo(this.KDContext.Session.AppContext, info);
             result = new Kingdee.BOS.ServiceFacade.KDServiceEntity.ResultInfo(isSuccess ? ResManager.LoadKDString("数据中心版本信息设置成功！", "002099030015541", Kingdee.BOS.Resource.SubSystemType.BOS) : ResManager.LoadKDString("数据中心版本信息设置失败！", "002099030015544", Kingdee.BOS.Resource.SubSystemType.BOS), isSuccess);
             if (result.Successful)
             {
-                var syncResult = Kingdee.BOS.ServiceHelper.DataCenterService.SynchronousProductInfoFromBC(this.KDContext.Session.AppContext as Kingdee.BOS.Context);
+                var syncResult = Kingdee.BOS.ServiceHelper.DataCenterService.SynchronousProductInfoFromBC(this.KDContext.Session.AppContext);
                 result.Successful = syncResult.Successful;
                 result.Message += syncResult.Message;
             }
@@ -75,7 +75,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         public Kingdee.BOS.ServiceFacade.KDServiceEntity.ResultInfo UpgradeDataCenter(string datacenterId)
         {
             var bcinfo = Kingdee.BOS.ServiceHelper.DataCenterService.GetBusinessDataCenterInfo(datacenterId);
-            var result = Kingdee.BOS.ServiceHelper.DataCenterService.UpgradeDataCenter(bcinfo as Kingdee.BOS.DataCenterInfo.IUpgradeDataCenter);
+            var result = Kingdee.BOS.ServiceHelper.DataCenterService.UpgradeDataCenter(bcinfo);
             return new KDServiceEntity.ResultInfo(result.Message, result.Successful);
         }
 

@@ -40,7 +40,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 return null;
             }
-            return DevReportServiceHelper.GetReportDetail(this.KDContext.Session.AppContext as Context, reportID);
+            return DevReportServiceHelper.GetReportDetail(this.KDContext.Session.AppContext, reportID);
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 return null;
             }
-            return DevReportServiceHelper.GetReports(this.KDContext.Session.AppContext as Context, SubSystemIDs,ReporType);
+            return DevReportServiceHelper.GetReports(this.KDContext.Session.AppContext, SubSystemIDs,ReporType);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 return false;
             }
-            return DevReportServiceHelper.SaveReport(this.KDContext.Session.AppContext as Context, ds);
+            return DevReportServiceHelper.SaveReport(this.KDContext.Session.AppContext, ds);
         }
 
 
@@ -84,7 +84,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 return false;
             }
-            return DevReportServiceHelper.DeleteReport(this.KDContext.Session.AppContext as Context, reportId);
+            return DevReportServiceHelper.DeleteReport(this.KDContext.Session.AppContext, reportId);
         }
 
 
@@ -100,7 +100,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 return null;
             }
-            return DevReportServiceHelper.GetBusinessObjectData(this.KDContext.Session.AppContext as Context, info, billId);
+            return DevReportServiceHelper.GetBusinessObjectData(this.KDContext.Session.AppContext, info, billId);
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 return null;
             }
-            return DevReportServiceHelper.GetSchemaData(this.KDContext.Session.AppContext as Context, formId);
+            return DevReportServiceHelper.GetSchemaData(this.KDContext.Session.AppContext, formId);
         }
         
     
@@ -131,7 +131,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 return null;
             }
-            return DevReportServiceHelper.GetBillData(this.KDContext.Session.AppContext as Context, formId, reportId, pkArray);
+            return DevReportServiceHelper.GetBillData(this.KDContext.Session.AppContext, formId, reportId, pkArray);
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 return null;
             }
-            return DevReportServiceHelper.GetReportIdByBillFormId(this.KDContext.Session.AppContext as Context, BillFormId);
+            return DevReportServiceHelper.GetReportIdByBillFormId(this.KDContext.Session.AppContext, BillFormId);
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 return null;
             }
-            return DevReportServiceHelper.TranslateKSQL(this.KDContext.Session.AppContext as Context, kSQL, targetDbTypes);
+            return DevReportServiceHelper.TranslateKSQL(this.KDContext.Session.AppContext, kSQL, targetDbTypes);
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 return null;
             }
-            return DevReportServiceHelper.GetSelectRefFieldsMap(this.KDContext.Session.AppContext as Context, formId);
+            return DevReportServiceHelper.GetSelectRefFieldsMap(this.KDContext.Session.AppContext, formId);
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 return null;
             }
-            return DevReportServiceHelper.GetListReportData(this.KDContext.Session.AppContext as Context, FormId, ColumnInfo, strOrderByClauseWihtKey,strFilterClauseWihtKey);
+            return DevReportServiceHelper.GetListReportData(this.KDContext.Session.AppContext, FormId, ColumnInfo, strOrderByClauseWihtKey,strFilterClauseWihtKey);
         }
     }
 }

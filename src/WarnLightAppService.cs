@@ -59,7 +59,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 variableItems = new JSONArray();
             }
-            bool needGenerated = ((List< object>)variableItems).Count == 0;//是否需要保存
+            bool needGenerated = variableItems.Count == 0;//是否需要保存
             JSONArray savevariableitem = new JSONArray();
             if (needGenerated)
             {
@@ -69,7 +69,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             Dictionary<string, string> foreColor = new Dictionary<string, string>();
             string key;
             string color;
-            foreach (Newtonsoft.Json.Linq.JObject item in ((List<object>)variableItems))
+            foreach (Newtonsoft.Json.Linq.JObject item in variableItems)
             {
                key= GetValue(item, "Key");
                 color = GetValue(item, "ForeColor");
@@ -80,10 +80,10 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                 foreColor[key] = color;
             }
           
-                foreach (BOS.Orm.DataEntity.DynamicObject item in (System.Collections.ObjectModel.Collection<BOS.Orm.DataEntity.DynamicObject>)datas)
+                foreach (BOS.Orm.DataEntity.DynamicObject item in datas)
                 {
                     JSONObject itemObj = new JSONObject();
-                    ((List<object>)details).Add(itemObj);
+                    details.Add(itemObj);
                     itemObj["Id"] = ((item)["FID"]).ToString();//预警消息主键
                     itemObj["IsProcess"] = ((item["FProcessStatus"] ?? "").ToString())=="1";
                     itemObj["KeyValue"] = ((item["FKEYVALUE"]).ToString());//预警消息主键
@@ -95,7 +95,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                         JSONObject formats = (JSONObject)JsonConvert.DeserializeObject(format, typeof(JSONObject), new List<JSONObjectConverter>() { new JSONObjectConverter() }.ToArray());
                         JSONArray fs = formats["Styles"] as JSONArray;
                     int index=0;
-                        foreach (Newtonsoft.Json.Linq.JObject style in ((List<object>)fs))
+                        foreach (Newtonsoft.Json.Linq.JObject style in fs)
                         {
                             //样式项
                             JSONObject newStyle = new JSONObject();
@@ -134,10 +134,10 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                             {
                                 newStyle["StyleKey"] = newColor;
                             }
-                            ((List<object>)itemStyles).Add(newStyle);
+                            itemStyles.Add(newStyle);
                             if (needGenerated)
                             {
-                                if (((List<object>)savevariableitem).Count < 6)
+                                if (savevariableitem.Count < 6)
                                 {
                                     Newtonsoft.Json.Linq.JObject saveitem = new Newtonsoft.Json.Linq.JObject();
                                     saveitem["Key"] = GetValue(style, "Key");
@@ -147,7 +147,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                                     index++;
                                     if (index > 2) { index = 100;
                                     }
-                                    ((List<object>)savevariableitem).Add(saveitem);
+                                    savevariableitem.Add(saveitem);
                                 }
                                 
                             }
@@ -169,7 +169,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             msgitem.MsgId = msgid;
             msgitem.WarnSolutionName = warnName;
             msgitem.CreateTimeString = timeString;
-            foreach (BOS.Orm.DataEntity.DynamicObject item in (System.Collections.ObjectModel.Collection<BOS.Orm.DataEntity.DynamicObject>)datas)
+            foreach (BOS.Orm.DataEntity.DynamicObject item in datas)
             {
                 WarnMsgItemDetail msg = new WarnMsgItemDetail()
                 {
@@ -209,7 +209,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 JSONObject formats = (JSONObject)JsonConvert.DeserializeObject(value, typeof(JSONObject), new List<JSONObjectConverter>() { new JSONObjectConverter() }.ToArray());
                 JSONArray fs = formats["Styles"] as JSONArray;
-                foreach (Newtonsoft.Json.Linq.JObject style in ((List<object>)fs))
+                foreach (Newtonsoft.Json.Linq.JObject style in fs)
                 {
                     WarnMobileMessageStyle newStyle = new WarnMobileMessageStyle();
                     newStyle.Key = GetValue(style, "Key");

@@ -31,7 +31,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DB
         /// <returns>存在返回true</returns>
         public bool IsExistTable(string tableName)
         {
-            return DBServiceHelper.IsExistTable(this.KDContext.Session.AppContext as Context, tableName);
+            return DBServiceHelper.IsExistTable(this.KDContext.Session.AppContext, tableName);
         }
         
         #region 表的相关服务

@@ -35,7 +35,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Print
         /// <returns>图片</returns>
         public Image CreateBarcode(BarcodeParameter s, string text)
         {
-            Image img = BarcodeServiceHelper.CreateBarcode(s, (object)text);
+            Image img = BarcodeServiceHelper.CreateBarcode(s, text);
             return img;
         }
 
@@ -47,7 +47,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Print
         /// <returns>宽度</returns>
         public decimal CalculateBarcodeWidth(BarcodeParameter s, string text)
         {
-            return BarcodeServiceHelper.CalculateBarcodeWidth(s, (object)text);
+            return BarcodeServiceHelper.CalculateBarcodeWidth(s, text);
 
         }
 

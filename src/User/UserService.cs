@@ -354,7 +354,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
                 ExtrenalPlugInSetLoginResult(null, loginInfo, result);
                 return result;
             }
-            Context ctxnew = (Context)result.Context;
+            Context ctxnew = result.Context;
             if (ctxnew != null)
             {
                 ctxnew.ServiceType = WebType.ServiceCenter;
