@@ -438,18 +438,6 @@ namespace Kingdee.BOS.ServiceFacade.KDServiceClientFx
         WcfServiceMode
     }
 
-    public enum MessageFormats
-    {
-        Json
-    }
-
-    public class SerializerProxy
-    {
-        public SerializerProxy(MessageFormats format, System.Text.Encoding encoding, bool compress)
-        {
-        }
-    }
-
     /// <summary>Where a service of a publisher is: the class that serves it, its URI and its mode.</summary>
     public class ServiceRouteItem
     {

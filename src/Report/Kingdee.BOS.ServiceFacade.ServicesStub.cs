@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Data;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using Kingdee.BOS;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.UnitTest;
@@ -169,8 +168,6 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             }
             else
             {
-                var serializer = new SerializerProxy(MessageFormats.Json, Encoding.UTF8, false);
-
                 return parameter.Invoke<String>(method, args);
             }
             
