@@ -465,8 +465,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
 
                 //已经验证过了，则放进当前Session中
                 this.KDContext.Session.AppContext = ctxnew;
-                bool flag3 = BusinessObjectUsers.AddLogging(ctxnew, loginInfo, result);
-                if (flag3 && result.LoginResultType != LoginResultType.Original)
+                bool onlineElsewhere = BusinessObjectUsers.AddLogging(ctxnew, loginInfo, result);
+                if (onlineElsewhere && result.LoginResultType != LoginResultType.Original)
                 {
                     result.LoginResultType = LoginResultType.OtherClientLoginOut;
                     result.MessageCode = "002099030028464";
@@ -776,15 +776,15 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
         /// <returns></returns>
         public bool CheckCPUserExists(string acctId, string ServerUrl, string cpUserName)
         {
-            bool flag = false;
+            bool exists = false;
 
             Context dbCtx = DataCenterService.GetDataCenterContextByID(acctId);
             if (dbCtx != null)
             {
-                flag = LoginServiceHelper.CheckCPUserExists(dbCtx, ServerUrl, cpUserName);
+                exists = LoginServiceHelper.CheckCPUserExists(dbCtx, ServerUrl, cpUserName);
             }
 
-            return flag;
+            return exists;
         }
 
 
@@ -873,7 +873,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
         /// <returns></returns>
         public bool BuildSessionWithClient(string userToken, ClientInfo clientInfo)
         {
-            bool flag = false;
+            bool built = false;
             try
             {
                 var ctx = CommonSession.GetContext(userToken);
@@ -885,13 +885,13 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
                     ctx.ClientInfo = clientInfo;
                 }
                 this.KDContext.Session.AppContext = ctx;
-                flag = true;
+                built = true;
             }
             catch
             {
-                flag = false;
+                built = false;
             }
-            return flag;
+            return built;
         }
 
         /// <summary>
