@@ -156,19 +156,19 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             // The proxy is looked up by the assembly-qualified name of the routed interface type,
             // so Type.GetType(router.Interface) must resolve in this process; if it returns null,
             // the call fails before any request is sent.
-            var parameter = KDServiceClientFx.AbstractClientProxyFactory.GetService(Type.GetType(router.Interface).AssemblyQualifiedName, publiser);
+            var proxy = KDServiceClientFx.AbstractClientProxyFactory.GetService(Type.GetType(router.Interface).AssemblyQualifiedName, publiser);
             // The host URL is taken from the route item on every call, so a route change takes
             // effect on the next invocation without rebuilding the proxy.
-            parameter.HostURL = router.Uri;
+            proxy.HostURL = router.Uri;
             // WCF mode forwards the service, method and publisher names unchanged; any other mode
             // calls the method by name and expects a string result.
-            if (parameter.Mode == Kingdee.BOS.ServiceFacade.KDServiceClientFx.RouterMode.WcfServiceMode)
+            if (proxy.Mode == Kingdee.BOS.ServiceFacade.KDServiceClientFx.RouterMode.WcfServiceMode)
             {
-                return parameter.AgentInvoke(service, method, publiser, args);
+                return proxy.AgentInvoke(service, method, publiser, args);
             }
             else
             {
-                return parameter.Invoke<String>(method, args);
+                return proxy.Invoke<String>(method, args);
             }
             
         }
@@ -561,12 +561,12 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
             var currModel = _view.Model;
             if (currModel is SysReportModel)
             {
-                var Model = currModel as SysReportModel;
+                var reportModel = currModel as SysReportModel;
                 if (_actionItem.EntityKey == "FBillHead")
                 {
                     // First throws InvalidOperationException when no title has the key.
-                    ReportTitle reportTitles = Model.ReportTitles.First(p => p.TitleKey == _actionItem.FieldKey);
-                    var str = reportTitles.TitleValue;
+                    ReportTitle reportTitle = reportModel.ReportTitles.First(p => p.TitleKey == _actionItem.FieldKey);
+                    var str = reportTitle.TitleValue;
                     CheckValueEqual(_actionItem.ActionName, str, _actionItem.FieldValue);
                     return;
                 }
@@ -575,11 +575,11 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
                     // A dynamic column is found by caption, and the key that was found replaces
                     // FieldKey on the shared action item, so later reads of this item see the real
                     // key.
-                    ListHeader listHeader = (Model.ReportHeader as ListHeader).GetChilds().First(p => p.Caption.ToString() == _actionItem.FieldName);
+                    ListHeader listHeader = (reportModel.ReportHeader as ListHeader).GetChilds().First(p => p.Caption.ToString() == _actionItem.FieldName);
                     _actionItem.FieldKey = listHeader.Key;
                 }
                 //获取原DataTable的值，再在子类中进行比较
-                object sourceReportValue = Model.DataSource.Rows[_actionItem.RowNum][_actionItem.FieldKey];
+                object sourceReportValue = reportModel.DataSource.Rows[_actionItem.RowNum][_actionItem.FieldKey];
                 CheckValueEqual(_actionItem.ActionName, sourceReportValue, _actionItem.FieldValue);
             }
             else
