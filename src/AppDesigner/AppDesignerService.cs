@@ -48,8 +48,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
         {
             var ctx = this.KDContext.Session.AppContext;
             var strSQL = @"select a.fpkgid as fieldkey,b.fname as fieldname,a.fversion as fieldversion,a.fisvid,a.fdevcode from t_bos_installedpackage a left join t_bos_installedpackage_l b on a.fpkgid=b.fpkgid and b.flocaleid=2052 order by a.fdate desc"; 
-            DataTable dynamicObjects = DBServiceHelper.ExecuteDataSet(ctx, strSQL).Tables[0];
-            return dynamicObjects;
+            return DBServiceHelper.ExecuteDataSet(ctx, strSQL).Tables[0];
         }
 
         /// <summary>
@@ -60,8 +59,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
         {
             var ctx = this.KDContext.Session.AppContext; 
             var strSQL = @"select a.FID,b.FNAME from T_MDL_ELEMENTTYPE a left join T_MDL_ELEMENTTYPE_L b on a.FID=b.FID and b.FLOCALEID=2052";
-            DynamicObjectCollection dynamicObjects = DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
-            return dynamicObjects;
+            return DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
         }
 
         /// <summary>
@@ -73,8 +71,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
         {
             var ctx = this.KDContext.Session.AppContext;
             var strSQL = string.Format(@"SELECT * FROM {0} WHERE 1>2", tableName);
-            DataTable dataTable = DBServiceHelper.ExecuteDataSet(ctx, strSQL).Tables[0];
-            return dataTable;
+            return DBServiceHelper.ExecuteDataSet(ctx, strSQL).Tables[0];
         }
         /// <summary>
         /// 根据对象类型ID，取权限类型
@@ -161,8 +158,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
         {
             var ctx = this.KDContext.Session.AppContext;
             var strSQL = string.Format(@"select a.fdetailfuncid,b.fname as detailsname,a.fsubfuncid,c.fname as subname from t_meta_consoledetail a inner join t_meta_consoledetail_l b on a.fdetailfuncid=b.fdetailfuncid inner join t_meta_consolesubfunc_l c on a.fsubfuncid=c.fsubfuncid where  a.fobjectid='{0}' and b.flocaleid=2052 and c.flocaleid=2052", EscapeSqlValue(metaItemId));
-            DataTable dataTable = DBServiceHelper.ExecuteDataSet(ctx, strSQL).Tables[0];
-            return dataTable;
+            return DBServiceHelper.ExecuteDataSet(ctx, strSQL).Tables[0];
         }
 
          /// <summary>
@@ -215,8 +211,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
                 select distinct a.FID from T_BAS_ASSISTANTDATA a inner join T_BAS_ASSISTANTDATAENTRY b
                 on a.FID=b.FID and a.FISSYSPRESET=1 and b.FISSYSPRESET=0)
                 and  f.FLOCALEID= {0}  order by TOPCLASSNAME", ctx.CurrentThread.CurrentCulture.LCID);
-            DynamicObjectCollection dynamicObjects = DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
-            return dynamicObjects;
+            return DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
         }
         /// <summary>
         /// 是否系统预置的基础资料表
@@ -305,8 +300,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
                 @"SELECT A.FSCHEMEID, B.FDESCRIPTION, A.FISDEFAULT, C.FNAME, A.FSCHEME FROM T_BAS_FILTERSCHEME  A
                 INNER JOIN T_BAS_FILTERSCHEME_L B ON A.FSCHEMEID=B.FSCHEMEID
                 INNER JOIN T_META_OBJECTTYPE_L C ON A.FFORMID=C.FID";
-            DynamicObjectCollection dynamicObjects = DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
-            return dynamicObjects;
+            return DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
         }
 
         public DynamicObjectCollection GetFilterPlanByFormID(string fid)
@@ -317,8 +311,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
                 INNER JOIN T_BAS_FILTERSCHEME_L B ON A.FSCHEMEID=B.FSCHEMEID
                 INNER JOIN T_META_OBJECTTYPE_L C ON A.FFORMID=C.FID 
                 WHERE A.FFORMID='{0}' AND B.FLOCALEID=2052 AND C.FLOCALEID=2052", EscapeSqlValue(fid));
-            DynamicObjectCollection dynamicObjects = DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
-            return dynamicObjects;
+            return DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
         }
 
         /// <summary>
@@ -332,8 +325,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
                 @"select a.FITEMID, a.FNUMBER, a.FISDEFAULT, c.FNAME, b.FNAME as FOBJECTNAME from T_SEC_DATARULE a 
              inner join T_META_OBJECTTYPE_L b on a.FOBJECTTYPEID=b.FID
 　　　   inner join T_SEC_DATARULE_L c  on a.FITEMID=c.FITEMID where b.FLOCALEID=2052 and c.FLOCALEID=2052";
-            DynamicObjectCollection dynamicObjects = DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
-            return dynamicObjects;
+            return DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
         }
 
         public string GetRoleDataID(string fid)
@@ -357,8 +349,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
             var ctx = this.KDContext.Session.AppContext;
             var strSQL =
                 @"select a.FROLEID, a.FNUMBER, b.FNAME, a.FISDEFAULT from T_SEC_ROLE a inner join T_SEC_ROLE_L b on a.FROLEID=b.FROLEID";
-            DynamicObjectCollection dynamicObjects = DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
-            return dynamicObjects;
+            return DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
         }
         /// <summary>
         /// 是否系统预置的角色
@@ -380,20 +371,19 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
 
         public string GetFieldContent(string tableName, string fidFieldName,string fid, string lookupFieldName)
         {
-            string str = "";
+            string fieldValue = "";
             var ctx = this.KDContext.Session.AppContext;
             var strSQL = string.Format(@"SELECT {0} FROM {1} WHERE {2}='{3}'",  lookupFieldName, tableName, fidFieldName ,EscapeSqlValue(fid));
             DynamicObjectCollection dynamicObjects = DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
             if (dynamicObjects != null && dynamicObjects.Count > 0)
             {
-                foreach (var dyc in dynamicObjects)
+                foreach (var row in dynamicObjects)
                 {
-                    str = dyc[lookupFieldName].ToString();
+                    fieldValue = row[lookupFieldName].ToString();
                     break;
                 }
-                dynamicObjects = null;
             }
-            return str;
+            return fieldValue;
         }
 
         public bool SynAppDev(string oldCode, string devCodeId, string devCodeName)
@@ -412,8 +402,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
         {
             var ctx = this.KDContext.Session.AppContext;
             var strSQL = string.Format(@"select a.FID,a.FORGID,a.FACCTBOOKID,a.FPARAMETEROBJID,a.FACCTPOLICYID,c.FNAME as BILLNAME,e.FNAME as SUBNAME,f.FNAME as TOPNAME,g.FNAME as ORGNAME,h.FNAME as BOOKNAME from T_BAS_SYSPARAMETER a inner join T_META_OBJECTTYPE b on a.FPARAMETEROBJID=b.FID inner join T_META_OBJECTTYPE_L c on b.FID=c.FID inner join T_META_SUBSYSTEM d on b.FSUBSYSID=d.FID inner join T_META_SUBSYSTEM_L e on d.FID=e.FID inner join T_META_TOPCLASS_L f on d.FTOPCLASSID=f.FTOPCLASSID left join T_ORG_ORGANIZATIONS_L g on a.FORGID=g.FORGID and g.FLOCALEID={0} left join T_BD_ACCOUNTBOOK_L h on a.FACCTBOOKID =h.FBOOKID and h.FLOCALEID={0}  where c.FLOCALEID={0} and e.FLOCALEID={0} and f.FLOCALEID={0}", ctx.CurrentThread.CurrentCulture.LCID);
-            DynamicObjectCollection dynamicObjects = DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
-            return dynamicObjects;
+            return DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
         }
         /// <summary>
         /// 取系统参数
@@ -423,8 +412,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
         {
             var ctx = this.KDContext.Session.AppContext;
             var strSQL = string.Format(@"select a.FID,a.FORGID,a.FACCTBOOKID,a.FPARAMETEROBJID,a.FACCTPOLICYID from T_BAS_SYSPARAMETER a where a.FID='{0}'", EscapeSqlValue(fid));
-            DynamicObjectCollection dynamicObjects = DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
-            return dynamicObjects;
+            return DBServiceHelper.ExecuteDynamicObject(ctx, strSQL);
         }
 
         public string GetMobileConsleGroup(string consoleId)
@@ -442,8 +430,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
         public DynamicObjectCollection GetConvertPath(string fid)
         {
             Context ctx = KDContext.Session.AppContext;
-            string str = string.Format("select FSOURCEFORMID,FTARGETFORMID from  T_META_CONVERTRULE where FID='{0}'", EscapeSqlValue(fid));
-            return DBServiceHelper.ExecuteDynamicObject(ctx, str, null, null, CommandType.Text, new SqlParam[0]);
+            string strSQL = string.Format("select FSOURCEFORMID,FTARGETFORMID from  T_META_CONVERTRULE where FID='{0}'", EscapeSqlValue(fid));
+            return DBServiceHelper.ExecuteDynamicObject(ctx, strSQL, null, null, CommandType.Text, new SqlParam[0]);
         }
 
         public List<string> GetInhertFormID(string fid)
@@ -456,14 +444,14 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.AppDesigner
 
         private void GetInhert(Context ctx, List<string> ids, string baseId)
         {
-            string str = string.Format("select FID from  T_META_OBJECTTYPE  where fbaseobjectid='{0}'", EscapeSqlValue(baseId));
-            DynamicObjectCollection dys = DBServiceHelper.ExecuteDynamicObject(ctx, str, null, null, CommandType.Text, new SqlParam[0]);
-            ids.AddRange(dys.Select(c => c["FID"].ToString()));
-            if (dys.Count() > 0)
+            string strSQL = string.Format("select FID from  T_META_OBJECTTYPE  where fbaseobjectid='{0}'", EscapeSqlValue(baseId));
+            DynamicObjectCollection rows = DBServiceHelper.ExecuteDynamicObject(ctx, strSQL, null, null, CommandType.Text, new SqlParam[0]);
+            ids.AddRange(rows.Select(c => c["FID"].ToString()));
+            if (rows.Count() > 0)
             {
-                foreach (DynamicObject dy in dys)
+                foreach (DynamicObject row in rows)
                 {
-                    GetInhert(ctx, ids, dy["FID"].ToString());
+                    GetInhert(ctx, ids, row["FID"].ToString());
                 }
             }
         }
