@@ -31,29 +31,29 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
             : base(context)
         {
         }
-        private static Dictionary<string, Type> serviceType;
+        private static Dictionary<string, Type> serviceTypes;
         static DynamicFormService()
         {
-            serviceType = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
-            serviceType["service500"] = typeof(Kingdee.BOS.Web.DynamicForm.DynamicWebFormController);
-            serviceType["ListFilterService"] = typeof(Kingdee.BOS.Web.ListFilter.ListFilterController);
-            serviceType["FilterMetaDataService"] = typeof(Kingdee.BOS.Web.Filter.CommonFilterMetaDataService);
-            serviceType["NotePrintService"] = typeof(Kingdee.BOS.Web.Printing.NotePrintService);
-            serviceType["ParameterService"] = typeof(Kingdee.BOS.Web.SystemParameter.ParameterService);
-            serviceType[FormConst.FORM_METADATASERVICE] = typeof(Kingdee.BOS.Web.DynamicForm.DynamicFormMetaDataService);
-            serviceType["MobileFormMetaDataService"] = Type.GetType("Kingdee.BOS.Mobile.Web.MobileDynamicFormMetaDataService,Kingdee.BOS.Mobile.Web");
-            serviceType["service1400"] = typeof(Kingdee.BOS.Mobile.Web.MobileController);
-            serviceType["MobileService"] = typeof(Kingdee.BOS.Mobile.Web.MobileController);
-            serviceType["MobileListService"] = typeof(Kingdee.BOS.Mobile.Web.MobileListController);
-            serviceType[FormConst.FORM_MOVEREPORTSERVICE] = typeof(Kingdee.BOS.Web.Report.MoveReportController);
-            serviceType["ListService"] = typeof(Kingdee.BOS.Web.List.ListController);
-            serviceType[FormConst.FORM_SQLREPORTSERVICE] = typeof(Kingdee.BOS.Web.Report.SQLReport.SQLReportController);
-            serviceType[FormConst.FORM_SYSREPORTSERVICE] = typeof(Kingdee.BOS.Web.Report.SysReportController);
-            serviceType[FormConst.FORM_PIVOTREPORTSERVICE] = typeof(Kingdee.BOS.Web.Report.CrossReport.CrossReportController);
-            serviceType[FormConst.FORM_TREEREPORTSERVICE] = typeof(Kingdee.BOS.Web.Report.TreeReportController);
-            serviceType["SQLReportFilterService"] = typeof(Kingdee.BOS.Web.ReportFilter.SQLReportFilterController);
-            serviceType["SysReportFilterService"] = typeof(Kingdee.BOS.Web.ReportFilter.SysReportFilterController);
-            serviceType["OutlookAddInService"] = typeof(Kingdee.BOS.Web.Integration.OutlookAddInDataService);
+            serviceTypes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+            serviceTypes["service500"] = typeof(Kingdee.BOS.Web.DynamicForm.DynamicWebFormController);
+            serviceTypes["ListFilterService"] = typeof(Kingdee.BOS.Web.ListFilter.ListFilterController);
+            serviceTypes["FilterMetaDataService"] = typeof(Kingdee.BOS.Web.Filter.CommonFilterMetaDataService);
+            serviceTypes["NotePrintService"] = typeof(Kingdee.BOS.Web.Printing.NotePrintService);
+            serviceTypes["ParameterService"] = typeof(Kingdee.BOS.Web.SystemParameter.ParameterService);
+            serviceTypes[FormConst.FORM_METADATASERVICE] = typeof(Kingdee.BOS.Web.DynamicForm.DynamicFormMetaDataService);
+            serviceTypes["MobileFormMetaDataService"] = Type.GetType("Kingdee.BOS.Mobile.Web.MobileDynamicFormMetaDataService,Kingdee.BOS.Mobile.Web");
+            serviceTypes["service1400"] = typeof(Kingdee.BOS.Mobile.Web.MobileController);
+            serviceTypes["MobileService"] = typeof(Kingdee.BOS.Mobile.Web.MobileController);
+            serviceTypes["MobileListService"] = typeof(Kingdee.BOS.Mobile.Web.MobileListController);
+            serviceTypes[FormConst.FORM_MOVEREPORTSERVICE] = typeof(Kingdee.BOS.Web.Report.MoveReportController);
+            serviceTypes["ListService"] = typeof(Kingdee.BOS.Web.List.ListController);
+            serviceTypes[FormConst.FORM_SQLREPORTSERVICE] = typeof(Kingdee.BOS.Web.Report.SQLReport.SQLReportController);
+            serviceTypes[FormConst.FORM_SYSREPORTSERVICE] = typeof(Kingdee.BOS.Web.Report.SysReportController);
+            serviceTypes[FormConst.FORM_PIVOTREPORTSERVICE] = typeof(Kingdee.BOS.Web.Report.CrossReport.CrossReportController);
+            serviceTypes[FormConst.FORM_TREEREPORTSERVICE] = typeof(Kingdee.BOS.Web.Report.TreeReportController);
+            serviceTypes["SQLReportFilterService"] = typeof(Kingdee.BOS.Web.ReportFilter.SQLReportFilterController);
+            serviceTypes["SysReportFilterService"] = typeof(Kingdee.BOS.Web.ReportFilter.SysReportFilterController);
+            serviceTypes["OutlookAddInService"] = typeof(Kingdee.BOS.Web.Integration.OutlookAddInDataService);
         }
         protected virtual IWebFormService GetService(string servicename)
         {
@@ -68,7 +68,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
             Type serviceType = mgr.GetService(servicename);
             if (serviceType == null)
             {
-                DynamicFormService.serviceType.TryGetValue(servicename, out serviceType);
+                serviceTypes.TryGetValue(servicename, out serviceType);
                 if (serviceType == null)
                 {
                     throw new Exception("service not found,servicename:" + servicename);
@@ -86,7 +86,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
             string mUrl = StringUtils.GetString(url, 2, "?");
             string serviceName = StringUtils.GetStringEx(mUrl, "servicename", "&");
             string methodName = StringUtils.GetStringEx(mUrl, "methodname", "&");
-            string pageId = StringUtils.GetStringEx(mUrl, "pageid", "&"); ;
+            string pageId = StringUtils.GetStringEx(mUrl, "pageid", "&");
             string layoutId = StringUtils.GetStringEx(mUrl, "layoutID", "&");
             string sParam = StringUtils.GetStringEx(mUrl, "paramdata", "&");
             JavaScriptSerializer js = new JavaScriptSerializer();
@@ -154,9 +154,9 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
                         }
                         if (KDContext.WebContext != null && KDContext.WebContext.Context != null)
                         {
-                            var tp = GetClientInfo(KDContext.WebContext.Context);
-                            strSessionInfo += ",IP:" + tp.Item1;
-                            strSessionInfo += ",MachineName:" + tp.Item2;
+                            var clientInfo = GetClientInfo(KDContext.WebContext.Context);
+                            strSessionInfo += ",IP:" + clientInfo.Item1;
+                            strSessionInfo += ",MachineName:" + clientInfo.Item2;
                         }
                         if (!string.IsNullOrEmpty(KDContext.Session.Token))
                         {
@@ -195,18 +195,17 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
                     {
                         string title = ResManager.LoadKDString("下线通知", "002099000002618", SubSystemType.WEBCLIENT);
 
-                        JSONObject showi6OffObj = new JSONObject();
-                        showi6OffObj["title"] = title;
-                        showi6OffObj["msg"] = msg;
-                        showi6OffObj["msgType"] = 1;
-                        showi6OffObj["isclient"] = 1;
+                        JSONObject offlineNotice = new JSONObject();
+                        offlineNotice["title"] = title;
+                        offlineNotice["msg"] = msg;
+                        offlineNotice["msgType"] = 1;
+                        offlineNotice["isclient"] = 1;
                         JSONObject showAction = ActionsUtil.CreateAction("ShowNotificationMsg", new JSONArray
                         {
-                            showi6OffObj
+                            offlineNotice
                         });
                         JSONObject logoutAction = ActionsUtil.CreateLogoutAction(showAction);
-                        string logoutstr = Newtonsoft.Json.JsonConvert.SerializeObject(logoutAction);
-                        return logoutstr;
+                        return Newtonsoft.Json.JsonConvert.SerializeObject(logoutAction);
 
                     }
                     SessionManager mgr = CommonSession.GetCurrent(ctx.UserToken).SessionManager;
@@ -255,7 +254,6 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
                         ueCountInfo.FunctionKey = formId + "." + name;
                         if (countParaIndex != null)
                         {
-                            ueCountInfo.FunctionKey = ueCountInfo.FunctionKey;
                             foreach (int index in countParaIndex)
                             {
                                 string sTemp = pparams[index] == null ? "" : pparams[index].ToString();//如果为Null则不可转JSON
@@ -398,10 +396,10 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
 
         private bool IsCount(MethodInfo TheMethod, out int[] paraIndex, out string name, out Kingdee.BOS.Log.CollectPerfDataMode collectPerfDataMode)
         {
-            object[] oArr = TheMethod.GetCustomAttributes(typeof(ServiceCounterAttribute), true);
-            if (0 < oArr.Length)
+            object[] attributes = TheMethod.GetCustomAttributes(typeof(ServiceCounterAttribute), true);
+            if (0 < attributes.Length)
             {
-                ServiceCounterAttribute attr = (ServiceCounterAttribute)oArr[0];
+                ServiceCounterAttribute attr = (ServiceCounterAttribute)attributes[0];
                 paraIndex = attr.CountParaIndex;
                 name = attr.Name;
                 collectPerfDataMode = attr.CollectPerfDataMode;
@@ -433,10 +431,9 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
         {
 
             JSONArray arr = new JSONArray();
-            JSONObject a = new JSONObject();
-            a = ExceptionHandler.HandlerErr(ex);
-            AddKeyToDetail(a, key);
-            arr.Add(a);
+            JSONObject errorAction = ExceptionHandler.HandlerErr(ex);
+            AddKeyToDetail(errorAction, key);
+            arr.Add(errorAction);
             return arr;
 
         }
