@@ -72,11 +72,11 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
             string orgId = param.GetValue<string>("domain", "");
             string dbName = param.GetValue<string>("dbname", "");
             string demoUser = param.GetValue<string>("demoUser", "");
-            long t = param.GetValue<long>("t", 0);
+            long ticks = param.GetValue<long>("t", 0);
             string strToken = param.GetValue<string>("token", "");
 
-            string endToken = string.Format("{0}{1}{2}{3}", orgId, dbName, demoUser, t);
-            DateTime date = new DateTime(t);
+            string endToken = string.Format("{0}{1}{2}{3}", orgId, dbName, demoUser, ticks);
+            DateTime date = new DateTime(ticks);
             if ((DateTime.Now - date).TotalHours > 24)
             {
                 strMessage = string.Format(ResManager.LoadKDString("登陆时间 {0} 超期，请重新登录。", "002130030007318", SubSystemType.WEBCLIENT), date);
@@ -99,9 +99,9 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
             }
             else
             {
-                string mdpwd = MD5Compute.GetMD5UPString(endToken);
-                string endWord2 = MD5Compute.GetMD5UPString(mdpwd + "YOUR_CDP_DEMO_TOKEN_SALT");
-                if (!endWord2.Equals(strToken, StringComparison.OrdinalIgnoreCase))
+                string tokenHash = MD5Compute.GetMD5UPString(endToken);
+                string expectedToken = MD5Compute.GetMD5UPString(tokenHash + "YOUR_CDP_DEMO_TOKEN_SALT");
+                if (!expectedToken.Equals(strToken, StringComparison.OrdinalIgnoreCase))
                 {
                     strMessage = ResManager.LoadKDString("加密校验失败！", "002130030007321", SubSystemType.WEBCLIENT);
                     loginResult = new Authentication.LoginResult()
@@ -129,8 +129,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
 
         public override LoginResult ValidateLoginInfo(LoginInfo info)
         {
-            LoginResult result = DoLogin(info);
-            return result;
+            return DoLogin(info);
         }
 
         /// <summary>
@@ -140,7 +139,6 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
         {
             LoginResult loginResult = null;
             string strUser = info.Username;
-            string strPwd = C_DefPassword;
 
             //查找对应的数据中心
             AccountService service = new AccountService(base.KDContext);
@@ -218,9 +216,6 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
         /// <returns>登录结果</returns>
         public override LoginResult AutoLogin(JSONObject param)
         {
-            LoginResult result = null;
-
-
             string strUser = param.GetValue<string>("user", C_DefUserName);
             string strPwd = param.GetValue<string>("pwd", C_DefPassword);
             bool pwdEcy = param.GetValue<bool>("pwdEcy", false);
@@ -236,9 +231,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
                 ClientInfo = clientInfo,
                 LoginType = Authentication.LoginType.CP
             };
-            result = DoLogin(info);
-
-            return result;
+            return DoLogin(info);
         }
 
         /// <summary>
@@ -248,12 +241,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
         /// <returns></returns>
         public override LoginResult ValidateLoginInfo(LoginInfo param)
         {
-            LoginResult result = null;
-
-            result = DoLogin(param);
-
-
-            return result;
+            return DoLogin(param);
         }
 
         /// <summary>
@@ -265,9 +253,9 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
 
             //获取可用的数据中心
             AccountService service = new AccountService(base.KDContext);
-            string acctList = service.GetCPEnabledAcctId();
-            info.AcctID = acctList;
-            if (string.IsNullOrEmpty(acctList) || string.IsNullOrWhiteSpace(acctList))
+            string acctId = service.GetCPEnabledAcctId();
+            info.AcctID = acctId;
+            if (string.IsNullOrEmpty(acctId) || string.IsNullOrWhiteSpace(acctId))
             {
                 result = service.NotExistsEnabledDataCenter();
             }

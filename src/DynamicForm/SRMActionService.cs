@@ -32,7 +32,6 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
         /// <returns>返回登录结果</returns>
         public override LoginResult AutoLogin(JSONObject param)
         {
-            LoginResult result = null;
             string username = param.GetValue("user", C_DefUserName);
             string password = param.GetValue("pwd", C_DefPassword);
             bool pwdEcy = param.GetValue("pwdEcy", false);
@@ -52,9 +51,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
                 ClientInfo = clientObj,
                 LoginType = LoginType.Client_Html,
             };
-            result = DoLogin(info);
-
-            return result;
+            return DoLogin(info);
         }
 
         /// <summary>
@@ -64,11 +61,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
         /// <returns>返回登录结果</returns>
         public override LoginResult ValidateLoginInfo(LoginInfo param)
         {
-            LoginResult result = null;
             //服务端登陆，包括检查用户、密码等
-            result = DoLogin(param);
-
-            return result;
+            return DoLogin(param);
         }
 
         /// <summary>
@@ -120,9 +114,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DynamicForm
             info.LoginType = LoginType.Client_Html;
 
             UserService userService = new UserService(this.KDContext);
-            var result= userService.ValidateLoginInfo("", info);
-           
-            return result;
+            return userService.ValidateLoginInfo("", info);
         }
 
 
