@@ -274,9 +274,9 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Computing
 
             bool isNeedSaveCountLog = false;
             // Performance counters are recorded only for this one executor type name.
-            string functionKey = "Kingdee.K3.FIN.App.Core.OutAcctg.AcctgStencilService";
+            string countedExecutorType = "Kingdee.K3.FIN.App.Core.OutAcctg.AcctgStencilService";
             //如果是对应功能 创建计算程序记日志
-            if (task.ExecutorType.FullName == functionKey)
+            if (task.ExecutorType.FullName == countedExecutorType)
             {
                 isNeedSaveCountLog = true;
             }
@@ -287,17 +287,17 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Computing
 
             #region 计算性能日志准备
 
-            CounterInfo CounterInfoCache = null;
-            UECounter counterForCache = null;
+            CounterInfo counterInfo = null;
+            UECounter ueCounter = null;
             if (isNeedSaveCountLog)
             {
-                CounterInfoCache = new CounterInfo();
-                counterForCache = new UECounter(task.BOSContext);
-                counterForCache.Add(CounterInfoCache);
-                CounterInfoCache.BeginCount();
+                counterInfo = new CounterInfo();
+                ueCounter = new UECounter(task.BOSContext);
+                ueCounter.Add(counterInfo);
+                counterInfo.BeginCount();
                 // Substring(0, 50) throws if the executor's full name is shorter than 50
                 // characters.
-                CounterInfoCache.FunctionKey = "BOS_ComputeTask_" + task.ExecutorType.FullName.Substring(0, 50);
+                counterInfo.FunctionKey = "BOS_ComputeTask_" + task.ExecutorType.FullName.Substring(0, 50);
             }
 
             #endregion
@@ -349,10 +349,10 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Computing
 
             // The counter is committed only after the try block finishes, so it also covers
             // cancelled and failed runs.
-            if (isNeedSaveCountLog && CounterInfoCache != null)
+            if (isNeedSaveCountLog && counterInfo != null)
             {
-                CounterInfoCache.EndCount();
-                counterForCache.Commit();
+                counterInfo.EndCount();
+                ueCounter.Commit();
             }
 
             #endregion

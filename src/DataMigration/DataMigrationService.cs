@@ -41,8 +41,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.DataMigration
         /// <returns>返回表单元数据</returns>
         public Kingdee.BOS.Core.Metadata.FormMetadata GetFormMetadata(Kingdee.BOS.Context ctx, string id)
         {
-            var obj = Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.GetFormMetaData(ctx, id);
-            return obj;
+            return Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.GetFormMetaData(ctx, id);
         }
         #endregion
 
