@@ -26,8 +26,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Account
             var context = ObjectUtils.CreateCopy(KDContext.Session.AppContext) as Context;
             context.DatabaseType = dbtype;
             context.DBId = dbid;
-            var ret = DataCenterService.GetOrgList(context);
-            return ret;
+            return DataCenterService.GetOrgList(context);
         }
 
         public System.Collections.Generic.List<DataCenter> LoadDataCenterList(Context.DataBaseCategory dbCategory)
@@ -169,20 +168,20 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Account
             // The code stored under "VerificationCode" is kept in the session so the login check
             // can compare against the code drawn in the image.
             var checkCode = KDContext.Session["VerificationCode"];
-            bool flag = true;
-            var iscv = KDContext.Session["IsChangeVerificationCode"];
+            bool generateNewCode = true;
+            var isChangeVerificationCode = KDContext.Session["IsChangeVerificationCode"];
             // A session value of "0" asks for the current code to be redrawn instead of replaced;
             // the flag is removed so only the next request reuses the code, and later requests
             // generate a new one.
-            if (iscv == "0")
+            if (isChangeVerificationCode == "0")
             {
-                flag = false;
+                generateNewCode = false;
                 KDContext.Session.Remove("IsChangeVerificationCode");
             }
             byte[] buffer;
             // A new four-character code is generated when none exists yet or when no reuse was
             // requested; the ref argument receives the new code.
-            if (checkCode == null || flag)
+            if (checkCode == null || generateNewCode)
             {
                 buffer = ImageUtil.CreateValidateCodeImage(4, ref checkCode);
             }

@@ -14,9 +14,9 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
         /// </summary>
         public static DFormConfig GetIns(JSONObject config, JSONObject paras = null, DFormConfig cfg = null)
         {
-            var DefCfg = cfg == null ? new DFormConfig(config) : cfg.LoadConfig(config);
-            DefCfg.LoadParams(paras);
-            return DefCfg;
+            var formConfig = cfg == null ? new DFormConfig(config) : cfg.LoadConfig(config);
+            formConfig.LoadParams(paras);
+            return formConfig;
         }
 
         /// <summary>
@@ -55,56 +55,55 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
         /// <returns></returns>
         public DFormConfig LoadConfig(JSONObject config)
         {
-            var jo = config;
             // With a null config every field keeps its current value, but OriginConfig is still
             // set to null below.
-            if (jo != null && config != null)
+            if (config != null)
             {
                 object tmp;
                 // Each key that is absent falls back to a default: empty string for text, 0 for
                 // Width and Height, false for AllowEidtGroup, and true for the three Hidden flags.
-                this.LoadUrl = jo.TryGetValue("loadUrl", out tmp) ? (string)tmp : string.Empty;
-                this.ProxyUrl = jo.TryGetValue("proxyUrl", out tmp) ? (string)tmp : string.Empty;
-                this.ServiceUrl = jo.TryGetValue("serviceUrl", out tmp) ? (string)tmp : string.Empty;
-                this.ServiceName = jo.TryGetValue("serviceName", out tmp) ? (string)tmp : string.Empty;
-                this.PageId = jo.TryGetValue("pageId", out tmp) ? (string)tmp : string.Empty;                
-                this.FlexPageId = jo.TryGetValue("flexpageid", out tmp) ? (string)tmp : string.Empty;
-                this.FlexData = jo.TryGetValue("flexdata", out tmp) ? tmp : null;
+                this.LoadUrl = config.TryGetValue("loadUrl", out tmp) ? (string)tmp : string.Empty;
+                this.ProxyUrl = config.TryGetValue("proxyUrl", out tmp) ? (string)tmp : string.Empty;
+                this.ServiceUrl = config.TryGetValue("serviceUrl", out tmp) ? (string)tmp : string.Empty;
+                this.ServiceName = config.TryGetValue("serviceName", out tmp) ? (string)tmp : string.Empty;
+                this.PageId = config.TryGetValue("pageId", out tmp) ? (string)tmp : string.Empty;                
+                this.FlexPageId = config.TryGetValue("flexpageid", out tmp) ? (string)tmp : string.Empty;
+                this.FlexData = config.TryGetValue("flexdata", out tmp) ? tmp : null;
 
-                this.Xtype = jo.TryGetValue("xtype", out tmp) ? (string)tmp : string.Empty;
-                this.Width = jo.TryGetValue("width", out tmp) ? Convert.ToDouble(tmp) : 0;
-                this.Height = jo.TryGetValue("height", out tmp) ? Convert.ToDouble(tmp) : 0;
-                this.AllowEidtGroup = jo.TryGetValue("AllowEidtGroup", out tmp) ? (bool)tmp : false;
-                this.HiddenSideBar = jo.TryGetValue("hiddenSideBar", out tmp) ? (bool)tmp : true;
-                this.HiddenReferTabs = jo.TryGetValue("hiddenReferTabs", out tmp) ? (bool)tmp : true;
-                this.HiddenQuickFilter = jo.TryGetValue("hiddenQuickFilter", out tmp) ? (bool)tmp : true;
+                this.Xtype = config.TryGetValue("xtype", out tmp) ? (string)tmp : string.Empty;
+                this.Width = config.TryGetValue("width", out tmp) ? Convert.ToDouble(tmp) : 0;
+                this.Height = config.TryGetValue("height", out tmp) ? Convert.ToDouble(tmp) : 0;
+                this.AllowEidtGroup = config.TryGetValue("AllowEidtGroup", out tmp) ? (bool)tmp : false;
+                this.HiddenSideBar = config.TryGetValue("hiddenSideBar", out tmp) ? (bool)tmp : true;
+                this.HiddenReferTabs = config.TryGetValue("hiddenReferTabs", out tmp) ? (bool)tmp : true;
+                this.HiddenQuickFilter = config.TryGetValue("hiddenQuickFilter", out tmp) ? (bool)tmp : true;
 
                 // IintData is replaced on each load, so the entries from an earlier config never
                 // carry over.
                 this.IintData = new List<KeyValuePair<string, string>>();
-                if (jo.TryGetValue("InitData", out tmp))
+                if (config.TryGetValue("InitData", out tmp))
                 {
                     var ja = tmp as JSONArray;
                     if (ja != null)
                         foreach (var jobj in ja)
                         {
-                            var jo1 = jobj as JSONObject;
-                            if (jo1 != null)
+                            var initItem = jobj as JSONObject;
+                            if (initItem != null)
                             {
                                 // Only the first key of each InitData object is kept. An object
                                 // such as {"a":"1","b":"2"} adds only ("a","1"). An empty object
                                 // throws at keys[0], and a non-string value throws at the cast.
-                                string[] keys = new string[jo1.Count];
-                                jo1.Keys.CopyTo(keys, 0);
+                                string[] keys = new string[initItem.Count];
+                                initItem.Keys.CopyTo(keys, 0);
                                 string ikey = keys[0];
-                                string ivalue = (string)jo1[keys[0]];
+                                string ivalue = (string)initItem[keys[0]];
                                 IintData.Add(new KeyValuePair<string, string>(ikey, ivalue));
                             }
                         }
                 }
             }
 
-            OriginConfig = jo;
+            OriginConfig = config;
             return this;
         }
 

@@ -84,20 +84,19 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
             // method.
             if (string.IsNullOrEmpty(identityStr))
                 return null;
-            var paraments = method.GetParameters();
+            var parameters = method.GetParameters();
             // Arguments are matched by position and converted to each parameter type through a
             // serialize/deserialize round trip. With fewer pparams than parameters, indexing
             // throws.
-            object[] _params = new object[paraments.Length];
+            object[] args = new object[parameters.Length];
             int i = 0;
-            foreach (var para in paraments)
+            foreach (var para in parameters)
             {
                 var t = para.ParameterType;
-                var entityParam = KDObjectConverter.DeserializeObject(KDObjectConverter.SerializeObject(pparams[i]), t);
-                _params[i] = entityParam;
+                args[i] = KDObjectConverter.DeserializeObject(KDObjectConverter.SerializeObject(pparams[i]), t);
                 i++;
             }
-            return method.Invoke(webFormService, _params);
+            return method.Invoke(webFormService, args);
         }
 
 
@@ -112,10 +111,10 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
             object pageId_raw = "", formid_raw = ""; 
             // Every action must have a string "actionname", or the cast throws. Only the first
             // showDynamicForm action is searched.
-            var ShowForm = actions.FirstOrDefault(o => ((string)((JSONObject)o)["actionname"]).Equals("showDynamicForm")) as JSONObject;
-            if (ShowForm != null)
+            var showForm = actions.FirstOrDefault(o => ((string)((JSONObject)o)["actionname"]).Equals("showDynamicForm")) as JSONObject;
+            if (showForm != null)
             {
-                foreach (var action in (JSONArray)ShowForm["params"])
+                foreach (var action in (JSONArray)showForm["params"])
                 {
                     var paraJson = action as JSONObject;
                     // A params entry that is not an object stops the search and returns null.
@@ -151,15 +150,15 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
         }
         public IDynamicFormView GetView(string pageId)
         {
-            var View = ViewManager.GetView(CommonSession.GetCurrent(unittestUserToken).SessionManager, pageId);
-            if (View == null)
+            var view = ViewManager.GetView(CommonSession.GetCurrent(unittestUserToken).SessionManager, pageId);
+            if (view == null)
             { 
                 // A missing view is created by calling LoadData on the form controller service,
                 // and then looked up again.
-                CallDynamicFormService(formControllerServiceName, Convert.ToString(pageId), "LoadData");
-                View = ViewManager.GetView(CommonSession.GetCurrent(unittestUserToken).SessionManager, pageId);
+                CallDynamicFormService(formControllerServiceName, pageId, "LoadData");
+                view = ViewManager.GetView(CommonSession.GetCurrent(unittestUserToken).SessionManager, pageId);
             }
-            return View;            
+            return view;            
         }
   
 
