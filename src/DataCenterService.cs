@@ -113,7 +113,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         /// </summary>
         public string GetMrgUrl()
         {
-            string str;
+            string url;
             try
             {
                 Uri uri = new Uri(KDConfiguration.Current.ManagementSiteUrl);
@@ -129,19 +129,19 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                 }
                 if (mrgip == "")
                 {
-                    str = KDConfiguration.Current.ManagementSiteUrl;
+                    url = KDConfiguration.Current.ManagementSiteUrl;
                 }
                 else
                 {
-                    str = new Uri(string.Format("{0}://{1}:{2}{3}", new object[] { uri.Scheme, mrgip, uri.Port.ToString(), uri.PathAndQuery })).AbsoluteUri;
+                    url = new Uri(string.Format("{0}://{1}:{2}{3}", new object[] { uri.Scheme, mrgip, uri.Port.ToString(), uri.PathAndQuery })).AbsoluteUri;
                 }
             }
             catch
             {
-                str = KDConfiguration.Current.ManagementSiteUrl;
+                url = KDConfiguration.Current.ManagementSiteUrl;
             }
 
-            return str;
+            return url;
         }
 
         /// <summary>

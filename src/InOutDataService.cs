@@ -99,18 +99,17 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             ImportEngine importEngine = new ImportEngine();
             DataSet failDataSet = null;
             parameter.Info = formMetadata.BusinessInfo;
-            IOperationResult result1;
+            IOperationResult importResult;
             try
             {
-                result1 = importEngine.ImportData(this.KDContext.Session.AppContext, null, formMetadata, parameter, out failDataSet);//这个导入接口是复用平常的导入接口
+                importResult = importEngine.ImportData(this.KDContext.Session.AppContext, null, formMetadata, parameter, out failDataSet);//这个导入接口是复用平常的导入接口
             }
             finally
             {
                 importEngine.Dispose();
             }
-            importEngine = null;
             retParameter.FailDataSet = failDataSet;
-            retParameter.Result = result1;
+            retParameter.Result = importResult;
             return retParameter;
         }
 

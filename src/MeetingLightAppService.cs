@@ -52,29 +52,29 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         private void BuildXTDeptList(DepartmentList depts, DynamicObjectCollection result, bool buildUser = false)
         {
             depts.items = new List<DeptItems>();
-            string _deptId1;
+            string deptId;
             foreach (DynamicObject item in result)
             {
-                string _deptName = Convert.ToString(item["FDeptName"]) == "" ? "其他" : Convert.ToString(item["FDeptName"]);
+                string deptName = Convert.ToString(item["FDeptName"]) == "" ? "其他" : Convert.ToString(item["FDeptName"]);
 
-                _deptId1 = Convert.ToString(item["FDeptId"]);
-                if (!depts.items.Exists(x => x.DeptName == _deptName))
+                deptId = Convert.ToString(item["FDeptId"]);
+                if (!depts.items.Exists(x => x.DeptName == deptName))
                 {
-                    depts.items.Add(new DeptItems { DeptId = _deptId1, DeptName = _deptName, userItems = new List<UserItems>() });
+                    depts.items.Add(new DeptItems { DeptId = deptId, DeptName = deptName, userItems = new List<UserItems>() });
                 }
 
 
-                if (buildUser) BuildXTUserList(depts, item, _deptName);
+                if (buildUser) BuildXTUserList(depts, item, deptName);
             }
         }
 
         /// <summary>
         /// 构建部门用户
         /// </summary>
-        /// <param name="users"></param>
+        /// <param name="depts"></param>
         /// <param name="item"></param>
-        /// <param name="_deptName"></param>
-        private void BuildXTUserList(DepartmentList users, DynamicObject item, string _deptName)
+        /// <param name="deptName"></param>
+        private void BuildXTUserList(DepartmentList depts, DynamicObject item, string deptName)
         {
 
             UserItems user = new UserItems();
@@ -82,7 +82,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             user.UserId = Convert.ToString(item["FUSERID"]);
             user.UserName = Convert.ToString(item["FNAME"]);
 
-            users.items.First(x => x.DeptName == _deptName).userItems.Add(user);
+            depts.items.First(x => x.DeptName == deptName).userItems.Add(user);
 
 
         }

@@ -152,19 +152,19 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.QRCode
             QRResult<QRCoderResult> result = new QRResult<QRCoderResult>();
             try
             {   string strData = GetRequest(this.KDContext.WebContext.Context);
-                string[] entryResult = strData.Trim().Split('&');
-                foreach (var item in entryResult)
+                string[] pairs = strData.Trim().Split('&');
+                foreach (var item in pairs)
                 {
-                    string[] _result = item.Split('=');
-                    if (_result.Length == 2)
+                    string[] pair = item.Split('=');
+                    if (pair.Length == 2)
                     {
-                        if (_result[0].ToLower() == "token")
+                        if (pair[0].ToLower() == "token")
                         {
-                            token = _result[1];
+                            token = pair[1];
                         }
-                        if (_result[0].ToLower() == "ticket")
+                        if (pair[0].ToLower() == "ticket")
                         {
-                            ticket = _result[1];
+                            ticket = pair[1];
                         } 
                     } 
                 }
@@ -201,16 +201,16 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.QRCode
         public string GetRequest(System.Web.HttpContext ctx)
         {
             request = ctx.Request;
-            string resultstr5 = string.Empty;
+            string body = string.Empty;
             using (Stream stream = request.InputStream)
             {
                 Int32 length = Convert.ToInt32(stream.Length);
                 Byte[] buffer = new Byte[length];
                 stream.Read(buffer, 0, length);
                 stream.Close();
-                resultstr5 = System.Text.Encoding.UTF8.GetString(buffer);
+                body = System.Text.Encoding.UTF8.GetString(buffer);
             }
-            return resultstr5;
+            return body;
         }
     }
 }

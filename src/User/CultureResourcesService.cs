@@ -35,31 +35,31 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
         {
             // CultureInfo(lcid) throws for an lcid that names no culture; the resulting name, such
             // as zh-CN, selects the file SL.zh-CN.resources.
-            var lcname = string.Format("SL.{0}.resources", new CultureInfo(lcid).Name);
+            var fileName = string.Format("SL.{0}.resources", new CultureInfo(lcid).Name);
 
             // The resource file is looked up in the private bin search path, not the base
             // directory; a null RelativeSearchPath would fail on the EndsWith call.
-            string dllRootPath = System.AppDomain.CurrentDomain.RelativeSearchPath;
-            if (!dllRootPath.EndsWith(@"\"))
-                dllRootPath += @"\";
-            dllRootPath += lcname;
+            string filePath = System.AppDomain.CurrentDomain.RelativeSearchPath;
+            if (!filePath.EndsWith(@"\"))
+                filePath += @"\";
+            filePath += fileName;
             // A missing language pack is reported with a localized message naming the file rather
             // than letting ResourceReader fail.
-            if (!File.Exists(dllRootPath))
-                throw new Exception(string.Format(ResManager.LoadKDString("客户端语言包{0}不存在或者被删除。", "002099030015577", SubSystemType.SL), lcname));
-            ResourceReader properties = new ResourceReader(dllRootPath);
-            IEnumerable<DictionaryEntry> cultureItems = properties.Cast<DictionaryEntry>();
-            JSONObject jsons = new JSONObject();
-            JSONObject lans = new JSONObject();
+            if (!File.Exists(filePath))
+                throw new Exception(string.Format(ResManager.LoadKDString("客户端语言包{0}不存在或者被删除。", "002099030015577", SubSystemType.SL), fileName));
+            ResourceReader reader = new ResourceReader(filePath);
+            IEnumerable<DictionaryEntry> cultureItems = reader.Cast<DictionaryEntry>();
+            JSONObject result = new JSONObject();
+            JSONObject texts = new JSONObject();
             foreach (DictionaryEntry entry in cultureItems)
             {
                 // Add is called once per key; the result is keyed by the lcid string, so the
                 // client receives {"2052": {key: value, ...}}.
-                lans.Add(entry.Key.ToString(), entry.Value);
+                texts.Add(entry.Key.ToString(), entry.Value);
             }
-            properties.Close();
-            jsons.Add(lcid.ToString(), lans);
-            return jsons;
+            reader.Close();
+            result.Add(lcid.ToString(), texts);
+            return result;
         }
 
         /// <summary>
