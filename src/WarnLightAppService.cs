@@ -93,9 +93,9 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                     if (!string.IsNullOrWhiteSpace(format))
                     {
                         JSONObject formats = (JSONObject)JsonConvert.DeserializeObject(format, typeof(JSONObject), new List<JSONObjectConverter>() { new JSONObjectConverter() }.ToArray());
-                        JSONArray fs = formats["Styles"] as JSONArray;
+                        JSONArray styles = formats["Styles"] as JSONArray;
                     int index=0;
-                        foreach (Newtonsoft.Json.Linq.JObject style in fs)
+                        foreach (Newtonsoft.Json.Linq.JObject style in styles)
                         {
                             //样式项
                             JSONObject newStyle = new JSONObject();
@@ -106,33 +106,33 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                             {
                                 newStyle["IsTitle"] = true;
                             }
-                            string newColor = GetValue(style, "ForeColor");
-                            if (!string.IsNullOrWhiteSpace(newColor))
+                            string styleValue = GetValue(style, "ForeColor");
+                            if (!string.IsNullOrWhiteSpace(styleValue))
                             {
-                                if (newColor.Length==9&&newColor.Contains("#"))
+                                if (styleValue.Length==9&&styleValue.Contains("#"))
                                 {
-                                    newColor = "#" + newColor.Substring(3,6);
+                                    styleValue = "#" + styleValue.Substring(3,6);
                                 }
-                                newStyle["ForeColor"] = newColor;
+                                newStyle["ForeColor"] = styleValue;
                             }
                             else  if( foreColor.ContainsKey(styleKey))
                             {
                                 newStyle["ForeColor"] = foreColor[styleKey];
                             }
-                            newColor = GetValue(style, "FontSize");
-                            if (!string.IsNullOrWhiteSpace(newColor))
+                            styleValue = GetValue(style, "FontSize");
+                            if (!string.IsNullOrWhiteSpace(styleValue))
                             {
-                                newStyle["FontSize"] = newColor;
+                                newStyle["FontSize"] = styleValue;
                             }
-                            newColor = GetValue(style, "Tag");
-                            if (!string.IsNullOrWhiteSpace(newColor))
+                            styleValue = GetValue(style, "Tag");
+                            if (!string.IsNullOrWhiteSpace(styleValue))
                             {
-                                newStyle["Tag"] = newColor;
+                                newStyle["Tag"] = styleValue;
                             }
-                            newColor = GetValue(style, "StyleKey");
-                            if (!string.IsNullOrWhiteSpace(newColor))
+                            styleValue = GetValue(style, "StyleKey");
+                            if (!string.IsNullOrWhiteSpace(styleValue))
                             {
-                                newStyle["StyleKey"] = newColor;
+                                newStyle["StyleKey"] = styleValue;
                             }
                             itemStyles.Add(newStyle);
                             if (needGenerated)
@@ -208,8 +208,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             try
             {
                 JSONObject formats = (JSONObject)JsonConvert.DeserializeObject(value, typeof(JSONObject), new List<JSONObjectConverter>() { new JSONObjectConverter() }.ToArray());
-                JSONArray fs = formats["Styles"] as JSONArray;
-                foreach (Newtonsoft.Json.Linq.JObject style in fs)
+                JSONArray styles = formats["Styles"] as JSONArray;
+                foreach (Newtonsoft.Json.Linq.JObject style in styles)
                 {
                     WarnMobileMessageStyle newStyle = new WarnMobileMessageStyle();
                     newStyle.Key = GetValue(style, "Key");
