@@ -31,7 +31,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
         /// <param name="DoLoginCore"></param>
         public override void VerifyLogin(KDServiceContext context, StartAppResult ret, StartAppParameterProtocol sapp, Action<KDServiceContext, StartAppResult, PluginLoginInfo> DoLoginCore)
         {
-            VerifyLoginExt(context, ret, sapp, (ctx, sar, callback, spp) => DoLoginCore(ctx, sar, callback));
+            VerifyLoginExt(context, ret, sapp, (ctx, sar, loginInfo, spp) => DoLoginCore(ctx, sar, loginInfo));
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
             {
                 try
                 {
-                    PluginLoginInfo callback = new PluginLoginInfo
+                    PluginLoginInfo loginInfo = new PluginLoginInfo
                     {
                         PasswordIsEncrypted = false,//不进行加密验证
                         Password = sapp.password,
@@ -73,7 +73,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                         IsSameUserToken = !string.IsNullOrWhiteSpace(sapp.usertoken)
                     };
 
-                    DoLoginCoreExt(context, ret, callback, sapp);
+                    DoLoginCoreExt(context, ret, loginInfo, sapp);
                     StartAppHomePageArgs loginArgs = StartAppParameterUtils.GetStartAppHomePageArgs(sapp);
                     ret.CustomArgs = loginArgs.ToBase64String();
 

@@ -19,7 +19,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
         /// <param name="sapp"></param>
         public override void initProtocolParameter(StartAppParameterProtocol sapp)
         {
-            if (sapp.origintype != "KDHUB" || sapp.ClientInfo == null || string.IsNullOrWhiteSpace(sapp.ClientInfo.EntryPageUrl))
+            if (sapp.origintype != StartAppDefaultLoginStrategy.C_KEY_KingdeeHub || sapp.ClientInfo == null || string.IsNullOrWhiteSpace(sapp.ClientInfo.EntryPageUrl))
             {
                 return;
             }
@@ -36,14 +36,14 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
             {
                 strEntry = strEntry.Trim().Substring(1);
             }
-            string[] result1 = strEntry.Split('&');
+            string[] pairs = strEntry.Split('&');
             var entryResult = new JSONObject();
-            foreach (var item in result1)
+            foreach (var item in pairs)
             {
-                string[] result2 = item.Split('=');
-                if (result2.Length > 1)
+                string[] nameValue = item.Split('=');
+                if (nameValue.Length > 1)
                 {
-                    entryResult.Put(result2[0], result2[1]);
+                    entryResult.Put(nameValue[0], nameValue[1]);
                 }
             }
             var lcid = entryResult.GetValue<int>("lcid", 0);
@@ -75,7 +75,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                 try
                 {
 
-                    PluginLoginInfo callback = new PluginLoginInfo
+                    PluginLoginInfo loginInfo = new PluginLoginInfo
                     {
                         AuthenticateType = AuthenticationType.KingdeeHubAuth, // 标记为识别类型
                         ClientInfo = sapp.ClientInfo,
@@ -87,7 +87,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                         Lcid = sapp.lcid, // 授权设备的语言
                         OpenToken = sapp.opentoken
                     };
-                    DoLoginCore(context, ret, callback);
+                    DoLoginCore(context, ret, loginInfo);
 
                     StartAppHomePageArgs loginArgs = StartAppParameterUtils.GetStartAppHomePageArgs(sapp);
                     ret.CustomArgs = loginArgs.ToBase64String();

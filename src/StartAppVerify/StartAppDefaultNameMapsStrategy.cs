@@ -22,7 +22,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                 //没什么校验,直接登录
                 try
                 {
-                    var LoginInfo = new PluginLoginInfo()
+                    var loginInfo = new PluginLoginInfo()
                     {
                         AcctName = sapp.dbname,
                         Username = sapp.username,
@@ -33,7 +33,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                         IsSameUserToken = !string.IsNullOrWhiteSpace(sapp.usertoken),
                         Lcid = sapp.lcid
                     };
-                    DoLoginCore(context, ret, LoginInfo);
+                    DoLoginCore(context, ret, loginInfo);
                     var aH5Args = StartAppParameterUtils.GetStartAppHomePageArgs(sapp);
                     ret.CustomArgs = aH5Args.ToBase64String();
                 }

@@ -17,8 +17,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
     {
         public override void VerifyLogin(KDServiceContext context, StartAppResult ret, StartAppParameterProtocol sapp, Action<KDServiceContext, StartAppResult, PluginLoginInfo> DoLoginCore)
         {
-            VerifyLoginExt(context, ret, sapp, (ctx, sar, callback, spp) => {
-                DoLoginCore(ctx, sar, callback);
+            VerifyLoginExt(context, ret, sapp, (ctx, sar, loginInfo, spp) => {
+                DoLoginCore(ctx, sar, loginInfo);
             });
         }
 
@@ -37,7 +37,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                 //没什么校验,直接登录
                 try
                 {
-                    var LoginInfo = new PluginLoginInfo()
+                    var loginInfo = new PluginLoginInfo()
                     {
                         PasswordIsEncrypted = false,
                         Password = sapp.password,
@@ -56,7 +56,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                         UserToken = sapp.usertoken,
                         IsSameUserToken = !string.IsNullOrWhiteSpace(sapp.usertoken),
                     };
-                    DoLoginCoreExt(context, ret, LoginInfo, sapp);
+                    DoLoginCoreExt(context, ret, loginInfo, sapp);
                     var aH5Args = StartAppParameterUtils.GetStartAppHomePageArgs(sapp);
                     ret.CustomArgs = aH5Args.ToBase64String();
                 }

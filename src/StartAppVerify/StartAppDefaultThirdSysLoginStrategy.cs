@@ -29,23 +29,19 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
             {
                 search = search.Trim().Substring(1);
             }
-            var ary = search.Split('&');
-            JSONObject jsosn = new JSONObject();
-            foreach (var i in ary)
+            var pairs = search.Split('&');
+            JSONObject args = new JSONObject();
+            foreach (var pair in pairs)
             {
-                var tempary = i.Split(new char[] { '=' }, 2);
-                if (tempary.Length > 1)
+                var nameValue = pair.Split(new char[] { '=' }, 2);
+                if (nameValue.Length > 1)
                 {
-                    jsosn.Put(tempary[0], System.Web.HttpUtility.UrlDecode(tempary[1]));
+                    args.Put(nameValue[0], System.Web.HttpUtility.UrlDecode(nameValue[1]));
                 }
             }
-            var entryrole = jsosn.GetValue("entryrole", "");
-            var appid = jsosn.GetValue("appid", "");
-            var ticket = jsosn.GetValue("ticket", "");
-            var lcid = jsosn.GetValue("lcid", 0);
-            var msgShowStyle = jsosn.GetValue("msgShowStyle", "");
-            var signature = jsosn.GetValue("signature", "");
-            var content = jsosn.GetValue("content", "");
+            var entryrole = args.GetValue("entryrole", "");
+            var appid = args.GetValue("appid", "");
+            var lcid = args.GetValue("lcid", 0);
 
             if (string.IsNullOrWhiteSpace(sapp.entryrole))
             {
@@ -86,7 +82,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                 try
                 {
 
-                    var LoginInfo = new PluginLoginInfo()
+                    var loginInfo = new PluginLoginInfo()
                     {
                         AuthenticateType = AuthenticationType.Otherway,
 
@@ -101,7 +97,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                         Lcid = sapp.lcid,
                         OpenToken = sapp.opentoken
                     };
-                    DoLoginCore(context, ret, LoginInfo);
+                    DoLoginCore(context, ret, loginInfo);
                     var aH5Args = StartAppParameterUtils.GetStartAppHomePageArgs(sapp);
                     ret.CustomArgs = aH5Args.ToBase64String();
                 }

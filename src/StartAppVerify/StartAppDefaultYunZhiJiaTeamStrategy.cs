@@ -29,21 +29,21 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
             {
                 search = search.Trim().Substring(1);
             }
-            var ary = search.Split('&');
-            JSONObject jsosn = new JSONObject();
-            foreach (var i in ary)
+            var pairs = search.Split('&');
+            JSONObject args = new JSONObject();
+            foreach (var pair in pairs)
             {
-                var tempary = i.Split(new char[] { '=' }, 2);
-                if (tempary.Length > 1)
+                var nameValue = pair.Split(new char[] { '=' }, 2);
+                if (nameValue.Length > 1)
                 {
-                    jsosn.Put(tempary[0], System.Web.HttpUtility.UrlDecode(tempary[1]));
+                    args.Put(nameValue[0], System.Web.HttpUtility.UrlDecode(nameValue[1]));
                 }
             }
-            var entryrole = jsosn.GetValue("entryrole", "");
-            var appid = jsosn.GetValue("appid", "");
-            var ticket = jsosn.GetValue("ticket", "");
-            var lcid = jsosn.GetValue("lcid", 0);
-            var msgShowStyle = jsosn.GetValue("msgShowStyle", "");
+            var entryrole = args.GetValue("entryrole", "");
+            var appid = args.GetValue("appid", "");
+            var ticket = args.GetValue("ticket", "");
+            var lcid = args.GetValue("lcid", 0);
+            var msgShowStyle = args.GetValue("msgShowStyle", "");
 
             if (string.IsNullOrWhiteSpace(sapp.entryrole))
             {
@@ -58,12 +58,12 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
 
                 sapp.lcid = lcid;
             }
-            var context = new JSONObject();
-            context.Put("appId", appid);
-            context.Put("ticket", ticket);
-            context.Put("msgShowStyle", msgShowStyle);
+            var openToken = new JSONObject();
+            openToken.Put("appId", appid);
+            openToken.Put("ticket", ticket);
+            openToken.Put("msgShowStyle", msgShowStyle);
             sapp.appid = appid;
-            sapp.opentoken = context.ToJSONString();
+            sapp.opentoken = openToken.ToJSONString();
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                 try
                 {
 
-                    var LoginInfo = new PluginLoginInfo()
+                    var loginInfo = new PluginLoginInfo()
                     {
                         AuthenticateType = AuthenticationType.YZJTeam,
 
@@ -104,7 +104,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.StartAppVerify
                         Lcid = sapp.lcid,
                         OpenToken = sapp.opentoken
                     };
-                    DoLoginCore(context, ret, LoginInfo);
+                    DoLoginCore(context, ret, loginInfo);
                     var aH5Args = StartAppParameterUtils.GetStartAppHomePageArgs(sapp);
                     ret.CustomArgs = aH5Args.ToBase64String();
                 }
