@@ -20,9 +20,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         {
             Context ctx = this.KDContext.Session.AppContext;
 
-            var tip = BizTipsInfosHelper.GetBizTipsLastDate(ctx, bizHost);
-
-            return tip;
+            return BizTipsInfosHelper.GetBizTipsLastDate(ctx, bizHost);
         }
 
         /// <summary>
@@ -35,9 +33,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         {
             Context ctx = this.KDContext.Session.AppContext;
 
-            var tip = BizTipsInfosHelper.GetBizTipsInfos(ctx, bizHost, param);
-
-            return tip;
+            return BizTipsInfosHelper.GetBizTipsInfos(ctx, bizHost, param);
         }
 
         /// <summary>
@@ -96,14 +92,14 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         public Dictionary<string, bool> SaveRemoteBizTipsInfos(JSONArray tips)
         {
             string host = "";
-            List<IBizTipsInfos> ts = new List<IBizTipsInfos>(); ;
+            List<IBizTipsInfos> bizTips = new List<IBizTipsInfos>();
             for (int i = 0; i < tips.Count; i++)
             {
                 JSONObject jtip = JSONObject.Parse(tips[i].ToString());
-                var t = jtip.ConvertToObject<KDBizTipsInfos>();
-                ts.Add(t);
+                var tip = jtip.ConvertToObject<KDBizTipsInfos>();
+                bizTips.Add(tip);
             }
-            return SaveBizTipsInfos(host, ts);
+            return SaveBizTipsInfos(host, bizTips);
         }
 
         public DateTime GetRemoteBizTipsLastDate()
@@ -115,12 +111,12 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         public Dictionary<string, bool> SaveRemoteInvestigates(JSONArray tips)
         {
             string host = "";
-            List<KDBizTipsInvestigate> investigates = new List<KDBizTipsInvestigate>(); ;
+            List<KDBizTipsInvestigate> investigates = new List<KDBizTipsInvestigate>();
             for (int i = 0; i < tips.Count; i++)
             {
                 JSONObject jtip = JSONObject.Parse(tips[i].ToString());
-                var invts = jtip.ConvertToObject<KDBizTipsInvestigate>();
-                investigates.Add(invts);
+                var investigate = jtip.ConvertToObject<KDBizTipsInvestigate>();
+                investigates.Add(investigate);
             }
             return SaveInvestigates(host, investigates);
         }

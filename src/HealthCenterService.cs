@@ -47,14 +47,14 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
 
         private Dictionary<string, string> DeserializeDictionary(String strJsonParamters)
         {
-            JSONObject job = JSONObject.Parse(strJsonParamters);//串行化的参数
-            if (job.Count < 1)
+            JSONObject json = JSONObject.Parse(strJsonParamters);//串行化的参数
+            if (json.Count < 1)
             {
                 return null;
             }
             Dictionary<string, string> paramters = new Dictionary<string, string>();
 
-            foreach (var kvp in job)
+            foreach (var kvp in json)
             {
                 paramters[kvp.Key] = kvp.Value.ToString();
             }

@@ -34,8 +34,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         public virtual LightAppResult Login(string accId, string openToken, string  username,string pwd)
         {
             LoginInfo loginInfo = GetLoginInfoByXuntongToken(accId, openToken, username, pwd);
-            UserService UserService = new UserService(this.KDContext);
-            var result = UserService.ValidateLoginInfo("", loginInfo);
+            UserService userService = new UserService(this.KDContext);
+            var result = userService.ValidateLoginInfo("", loginInfo);
             if (result.Context != null) result.Context.ClientType = ClientType.MOBILE;
 
 
@@ -58,8 +58,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             if (string.IsNullOrWhiteSpace(accId))
             {
                 Kingdee.BOS.ServiceHelper.DataCenterService.GetManagementDataCenterContext("");
-                List<DataCenter> result = Kingdee.BOS.ServiceHelper.DataCenterService.GetDataCentersFromMCByParam(new DCListParam(BOS.Context.DataBaseCategory.XTOnly, null, null, HttpContext.Current.Request.Url.Host, true));
-                accId = result.Count > 0 ? result.First().Id : "";
+                List<DataCenter> dataCenters = Kingdee.BOS.ServiceHelper.DataCenterService.GetDataCentersFromMCByParam(new DCListParam(BOS.Context.DataBaseCategory.XTOnly, null, null, HttpContext.Current.Request.Url.Host, true));
+                accId = dataCenters.Count > 0 ? dataCenters.First().Id : "";
             }
             if (string.IsNullOrWhiteSpace(pwd))
             {
@@ -83,7 +83,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                 }
             }
             openToken = paramsobj.ToString();
-            var loginInfo = new LoginInfo()
+            return new LoginInfo()
             {
                 AcctID = accId,
                 AuthenticateType = AuthenticationType.OpenToken,
@@ -92,7 +92,6 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                 Username=username,
                 OpenToken = openToken
             };
-           return loginInfo;
         }
         #endregion
     }

@@ -117,16 +117,16 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                         {
                             return;
                         }
-                        string[] bf = PluginRegStr.Split(',');
-                        string assemblyName = bf.Length > 1 ? bf[1] : "";
-                        string classString = bf.Length > 0 ? bf[0] : "";
+                        string[] pluginSetting = PluginRegStr.Split(',');
+                        string assemblyName = pluginSetting.Length > 1 ? pluginSetting[1] : "";
+                        string classString = pluginSetting.Length > 0 ? pluginSetting[0] : "";
                         try
                         {
                             Assembly assembly = Assembly.Load(assemblyName);
-                            var obj = assembly.CreateInstance(classString);
+                            var instance = assembly.CreateInstance(classString);
                             // A type that does not implement IStartAppVerifyPlugin leaves Plugin
                             // null without any error being logged.
-                            Plugin = obj as IStartAppVerifyPlugin;
+                            Plugin = instance as IStartAppVerifyPlugin;
                         }
                         catch (Exception ex)
                         {

@@ -23,7 +23,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
     public abstract class StartAppVerifyServiceBase : IStartAppVerifyServicePlugin
     {
         /// <summary>
-        /// Not used by the code shown here; kept for derived plugins that read custom arguments.
+        /// The key of the start packet in the client's JSON, read by the default plugin.
         /// </summary>
         protected const string C_CustomArgs = "customArgs";
         /// <summary>
@@ -40,8 +40,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
         {
             // Overrides of the context-free overload are still reached through this one, so a
             // plugin only needs to override whichever signature it uses.
-            StartAppResult result = Verify(ipmac);
-            return result;
+            return Verify(ipmac);
         }
 
         /// <summary>

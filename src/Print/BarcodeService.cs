@@ -35,8 +35,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Print
         /// <returns>图片</returns>
         public Image CreateBarcode(BarcodeParameter s, string text)
         {
-            Image img = BarcodeServiceHelper.CreateBarcode(s, text);
-            return img;
+            return BarcodeServiceHelper.CreateBarcode(s, text);
         }
 
         /// <summary>
