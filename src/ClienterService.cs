@@ -93,7 +93,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
             {
                 JSONArray plugins = GetClientControlPlugins(type);
                 {
-                    String srializedata = new JsonSerializerProxy(System.Text.Encoding.UTF8).Serialize(plugins);
+                    String serializedPlugins = new JsonSerializerProxy(System.Text.Encoding.UTF8).Serialize(plugins);
                     {
                         JSONArray loginExtLinks = GetLoginExtLinks(type);
                         new JsonSerializerProxy(System.Text.Encoding.UTF8).Serialize(loginExtLinks);
@@ -104,7 +104,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub
                                 JSONArray urlBlockRules = GetUrlBlockRules(type);
                                 new JsonSerializerProxy(System.Text.Encoding.UTF8).Serialize(urlBlockRules);
 
-                                configstr.Append("'clientcontrolplugins':" + srializedata + ",");
+                                configstr.Append("'clientcontrolplugins':" + serializedPlugins + ",");
                                 count += 1;
 
                                 configstr.Append("'count':'" + count.ToString() + "'");

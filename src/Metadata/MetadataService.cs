@@ -163,8 +163,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Metadata
             DynamicObject[] dataObjs = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(this.KDContext.Session.AppContext, "BOS_TopClass");
             // Sorts by the Seq field, so callers receive the top classes in their configured order
             // rather than load order.
-            DynamicObject[] result = dataObjs.OrderBy(obj => obj["Seq"]).ToArray();
-            return result;
+            return dataObjs.OrderBy(obj => obj["Seq"]).ToArray();
 
         }
         /// <summary>
@@ -174,9 +173,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Metadata
         public DynamicObject[] GetSubSystems()
         {
 
-            DynamicObject[] dataObjs = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(this.KDContext.Session.AppContext, "BOS_SubSystem");
-            
-            return dataObjs;
+            return Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(this.KDContext.Session.AppContext, "BOS_SubSystem");
 
         }
 
@@ -187,8 +184,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Metadata
         /// <returns></returns>
         public DynamicObject[] GetPackages()
         {
-            DynamicObject[] dataObjs = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(this.KDContext.Session.AppContext, "BOS_CustomPackage");
-            return dataObjs;
+            return Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(this.KDContext.Session.AppContext, "BOS_CustomPackage");
         }
         /// <summary>
         /// 通过主键获取自定义包
@@ -200,8 +196,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.Metadata
             // list is empty, the condition becomes FID in(''), which matches only an empty id. A
             // null list throws before the load.
             var condition = string.Format("FID in('{0}')", String.Join("','", packageIds.Select(EscapeSqlValue)));
-            DynamicObject[] dataObjs = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(this.KDContext.Session.AppContext, "BOS_CustomPackage",null, OQLFilter.CreateHeadEntityFilter(condition));
-            return dataObjs;
+            return Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(this.KDContext.Session.AppContext, "BOS_CustomPackage",null, OQLFilter.CreateHeadEntityFilter(condition));
         }
         /// <summary>
         /// 通过id获取子系统

@@ -74,10 +74,10 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
 					UnitTestPlugIn.OnCreatePlugIn(new UnitTestContext(this.KDContext.Session.AppContext));
 				}
 			}
-			object FormId = null;
-			if (jsPara.TryGetValue("FormId", out FormId))
+			object formIdValue = null;
+			if (jsPara.TryGetValue("FormId", out formIdValue))
 			{
-				jsPara["formID"] = FormId;
+				jsPara["formID"] = formIdValue;
 			}
 			string formID = (string)jsPara["formID"];
 			TestResult.ObjectTypeId = formID;
@@ -134,8 +134,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
 				// process and shared by all instances.
 				if (_unitTestResultMeta == null)
 				{
-					MetadataService MetadataService = new MetadataService(this.KDContext);
-					_unitTestResultMeta = (FormMetadata)MetadataService.Load("BOS_UnitTestResult", true);
+					MetadataService metadataService = new MetadataService(this.KDContext);
+					_unitTestResultMeta = (FormMetadata)metadataService.Load("BOS_UnitTestResult", true);
 				}
 				DynamicObject unitTestResultObj = new DynamicObject(_unitTestResultMeta.BusinessInfo.GetDynamicObjectType());
 				unitTestResultObj["BillNo"] = _strBillNo;
@@ -176,8 +176,8 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
 					detailObj["FunctionName"] = subResult.MethodName;
 					details.Add(detailObj);
 				}
-				BusinessDataService BusinessDataService = new BusinessDataService(this.KDContext);
-				BusinessDataService.Save(unitTestResultObj);
+				BusinessDataService businessDataService = new BusinessDataService(this.KDContext);
+				businessDataService.Save(unitTestResultObj);
 			}
 			catch
 			{
@@ -652,18 +652,18 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.UnitTest
 		{
 			var sessionManager = Kingdee.BOS.Web.Core.CommonSession.GetCurrent(unittestUserToken).SessionManager;
 			var allObj = sessionManager.GetAllObjct();
-			int Count = allObj.Count();
+			int count = allObj.Count();
 			// The search runs from the newest session object backwards, so the most recently
 			// opened bill or filter page for this form and parent wins. When nothing matches, it
 			// falls back to the current page id.
-			for (int i = Count - 1; i >= 0; i--)  //倒序形式，就近取
+			for (int i = count - 1; i >= 0; i--)  //倒序形式，就近取
 			{
 				if (allObj[i].Value is BillOpenParameter)
 				{
-					var p2 = allObj[i].Value as BillOpenParameter;
-					if (p2.FormId == formID && p2.ParentPageId == this._currentPageId)
+					var billParameter = allObj[i].Value as BillOpenParameter;
+					if (billParameter.FormId == formID && billParameter.ParentPageId == this._currentPageId)
 					{
-						return p2.PageId;
+						return billParameter.PageId;
 					}
 				}
 				if (allObj[i].Value is SysReportFilterOpenParameter)
