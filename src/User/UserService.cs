@@ -129,8 +129,7 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
         {
             string acctId = "999";
             string ServerUrl = "";
-            LoginResult result = this.ValidateUser(ServerUrl, acctId, username, password, lcid);
-            return result;
+            return this.ValidateUser(ServerUrl, acctId, username, password, lcid);
         }
 
         private LoginResult ValidateUserWithClientType(string ServerUrl, string acctID, string username, string password, int lcid = 2052, ClientType clienttype = ClientType.Mobile)
@@ -187,13 +186,12 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
                 Context ctx = session.AppContext;
                 if (!isCreateNewSession)
                 {
-                    LoginResult ret = new LoginResult()
+                    return new LoginResult()
                     {
                         Context = ctx,
                         KDSVCSessionId = this.KDContext.Session.SessionId,
                         LoginResultType = LoginResultType.Success
                     };
-                    return ret;
                 }
                 else
                 {
@@ -211,13 +209,12 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
             }
             else
             {
-                LoginResult ret = new LoginResult()
+                return new LoginResult()
                 {
                     LoginResultType = LoginResultType.Failure,
                     MessageCode = "002099030027320",
                     Message = string.Format(ResManager.LoadKDString("会话标识[{0}]无效", "002099030027320", SubSystemType.BOS), userToken)
                 };
-                return ret;
             }
         }
 
@@ -512,13 +509,12 @@ namespace Kingdee.BOS.ServiceFacade.ServicesStub.User
             }
             else
             {
-                LoginResult ret = new LoginResult()
+                return new LoginResult()
                 {
                     LoginResultType = LoginResultType.Failure,
                     MessageCode = "002099030027320",
                     Message = string.Format(ResManager.LoadKDString("会话标识[{0}]无效", "002099030027320", SubSystemType.BOS), loginInfo.UserToken)
                 };
-                return ret;
             }
         }
 
